@@ -1,0 +1,130 @@
+using Godot;
+using System.Linq;
+
+namespace CyvaNia;
+
+/// <summary>
+/// The ocean surface. The four waves below are wave SAMPLE #12 — APPENDIX F.7 addendum
+/// `docs/FORMAT.md`, the full line
+/// `sample 12 waves 1.000 0.150 0.140 143.000;0.550 -0.830 0.080 61.000;-0.350 0.920 0.045 29.000;0.820 0.570 0.025 12.500`.
+///
+/// A sea state's rendered waves are this envelope scaled by its multiplier on the
+/// AMAZEMENT se[3] as reported by its OWN sim, and an observer shaded with a state it
+/// never ran is a defect to declare (#164). Move ONLY when a new addendum sample
+/// migrates (FORMAT.md's Migration note).
+/// </summary>
+public static class Ocean
+{
+    // x, y = step direction (normalized in use); z = steepness; w = wavelength (metres).
+    // The designed swell; the applied set is this scaled by the sea-state multiplier
+    // (IDoc_NetTransport.md B-12) — SetSeaState rewrites _activeWaves, and every shader
+    // grant afterwards reads THAT, never this.
+    public static readonly Vector4[] Waves =
+    {
+        new(1.0f, 0.15f, 0.14f, 143.0f),
+        new(0.55f, -0.83f, 0.08f, 61.0f),
+        new(-0.35f, 0.92f, 0.045f, 29.0f),
+        new(0.82f, 0.57f, 0.025f, 12.5f),
+    };
+
+    // What the surface shader and both samplers are GRANTED. Defaults to the designed
+    // swell so a match that never announces a sea state — every record-mode run,
+    // every observer finding —
+    // renders exactly what it always did; SetSeaState scales it once, from the
+    // announce.
+    private static Vector4[] _activeWaves = Waves;
+
+    /// <summary>Scales the service swell by this vessel's authored sea-state multiplier
+    /// and grants it to the shader. Called from SimHost.ApplyAnnouncement once the
+    /// AMAZEMENT se[3] has been read from the announce's own sim — an observer never
+    /// models sea state itself (B-12 option 3, #164).</summary>
+    public static void SetSeaState(ShaderMaterial material, float seaState)
+    {
+        // Scale the AMPLITUDE band only — the wavelengths stay tuned, and the multiplier
+        // is capped at 1.7.
+        var scale = Mathf.Min(seaState, 1.7f);
+        // A new array is built from Waves rather than scaling in place. Waves stays the designed
+        // swell, and repeated calls never compound: each one scales from the designed values.
+        var scaled = new System.Collections.Generic.List<Vector4>();
+        // Only steepness (Z) is scaled. With seaState 2.0 the cap gives 1.7, so the first wave's
+        // steepness becomes 0.14 × 1.7 = 0.238.
+        scaled.AddRange(Waves.Select(w => new Vector4(w.X, w.Y, w.Z * scale, w.W)));
+        _activeWaves = scaled.ToArray();
+        // Only this material gets the new set here; other materials pick it up through ApplyTo.
+        material.SetShaderParameter("waves", _activeWaves);
+    }
+
+    /// <summary>Hands the currently designated swell to a freshly restyled material. The swell is
+    /// session-stable, but on-site materials outlive the ocean's FIRST designation — a reload
+    /// stamping a new designation into every plane would MIX states across planes (#164).</summary>
+    public static void ApplyTo(ShaderMaterial material)
+        => material.SetShaderParameter("waves", _activeWaves);
+
+    public static void SetTime(ShaderMaterial material, double time) =>
+        material.SetShaderParameter("wave_time", (float)time);
+
+    // The height field is flat; waves are rendered entirely in the shader as an analytic
+    // height field (a sum of Gerstner waves), which is cheap and needs no vertex texture
+    // fetch. SampleHeight replicates that exact field on the CPU so the hull can be
+    // floated on it; keep both in lockstep if the waves are ever edited.
+    /// <summary>
+    /// True surface elevation at a horizontal point, by inverting the Gerstner DISPLACEMENT
+    /// the vertex shader applies: each water particle is displaced horizontally TOWARD the
+    /// crests as well as up/down, so the surface sits a little BEHIND the flat field's
+    /// apparent crest position. Sampling the flat field directly leaves a hull pitching/
+    /// rolling by that lag relative to the waterline it visually floats on.
+    /// </summary>
+public static float SampleSurfaceHeight(Vector2 worldXz, double time)
+    {
+        // Fixed-point invert the displacement: find the undisplaced point that lands here now.
+        // Converges in a few iterations since displacement magnitude << wavelength.
+        var p = worldXz;
+        // A fixed three passes. Each pass subtracts the horizontal displacement at the current
+        // guess from the target point.
+        for (var i = 0; i < 3; i++)
+        {
+            var d = GerstnerDisplacement(p, time);
+            p = worldXz - new Vector2(d.X, d.Z);
+        }
+        // Height is taken at the recovered undisplaced point, not at worldXz itself.
+        return GerstnerDisplacement(p, time).Y;
+    }
+
+    // Mirrors the shader's Gerstner displacement: amplitude = steepness / wavenumber.
+    private static Vector3 GerstnerDisplacement(Vector2 xz, double time)
+    {
+        var disp = Vector3.Zero;
+        foreach (var w in _activeWaves)
+        {
+            // Wavenumber 2π/L. For L = 143 m this is about 0.0439 rad/m, and the deep-water speed
+            // sqrt(9.8/k) comes to about 14.9 m/s.
+            var wave = 2.0f * Mathf.Pi / w.W;
+            var speed = Mathf.Sqrt(9.8f / wave);
+            // Normalised, so X and Y only set the heading and never the size of the wave.
+            var dir = new Vector2(w.X, w.Y).Normalized();
+            var phase = wave * (dir.Dot(xz) - speed * (float)time);
+            // k holds the amplitude, steepness / wavenumber: 0.14 / 0.0439 ≈ 3.19 m for the
+            // longest wave.
+            var k = w.Z / wave;
+            disp += new Vector3(dir.X * k * Mathf.Cos(phase), k * Mathf.Sin(phase), dir.Y * k * Mathf.Cos(phase));
+        }
+        return disp;
+    }
+
+    // Must stay in lockstep with vec3 wave(vec3 position, vec4 w) in ocean.gdshader.
+    public static float SampleHeight(Vector2 worldXz, double time)
+    {
+        // Vertical term only, taken at worldXz with no inversion of horizontal displacement, so
+        // the result can differ from SampleSurfaceHeight at the same point.
+        var height = 0.0f;
+        foreach (var w in _activeWaves)
+        {
+            var wave = 2.0f * Mathf.Pi / w.W;
+            var speed = Mathf.Sqrt(9.8f / wave);
+            var dir = new Vector2(w.X, w.Y).Normalized();
+            var phase = wave * (dir.Dot(worldXz) - speed * (float)time);
+            height += (w.Z / wave) * Mathf.Sin(phase);
+        }
+        return height;
+    }
+}

@@ -1,0 +1,4 @@
+namespace CyvaNia.Net;
+
+/// <summary>Local game outcome, reported after the fact.</summary>
+public sealed record FinishMessage(string Outcome);
