@@ -550,7 +550,7 @@ public sealed class Simulation
     public SimSnapshot Snapshot()
     {
         long tick = _state.Tick;
-        double incoming = _state.WindFrom;
+        double? incoming = _state.WindFrom;
         double time = _state.Tick * SecondsPerTick;
 
         List<VesselSnapshot> vesselList = [];

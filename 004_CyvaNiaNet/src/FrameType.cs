@@ -16,4 +16,5 @@ public enum FrameType : byte
     Desync,
     Leave,
     Error,
+    Finish,
 }

@@ -8,17 +8,18 @@ namespace CyvaNia.Net;
 public sealed record JoinMessage(string Code, string Name, string Build);
 
 /// <summary>One row in the lobby (a player, ready, or an open slot).</summary>
-public sealed record LobbySlot(int Slot, string Name, bool Ready);
+public sealed record LobbySlot(int Slot, string? Name, bool Ready, string? Vessel = null);
 
 /// <summary>Server → all. Full lobby snapshot. <paramref name="Mission"/> is
-/// set once the host picks a mission file; ignore it in earlier phases.</summary>
-public sealed record LobbyMessage(IReadOnlyList<LobbySlot> Slots, string? Mission = null);
+/// set once the host picks a mission file; ignore it in earlier phases. <paramref name="Started"/>
+/// false during a match means the room reopened for a rematch.</summary>
+public sealed record LobbyMessage(IReadOnlyList<LobbySlot> Slots, string? Mission = null, bool? Started = null);
 
-/// <summary>Server → all. Informational: a per-ship lock was granted.</summary>
-public sealed record ClaimMessage(int Slot);
+/// <summary>Client → Server. Take a slot; a null vessel asks for the mission's authored one.</summary>
+public sealed record ClaimMessage(int Slot, string? Vessel = null);
 
-/// <summary>Client → Server. Toggle own ready.</summary>
-public sealed record ReadyMessage(bool Ready);
+/// <summary>Client → Server. Toggle own ready; <paramref name="Loaded"/> says the mission is loaded.</summary>
+public sealed record ReadyMessage(bool Ready, bool Loaded = false);
 
 /// <summary>Server → all. Begin the mission with this seed.</summary>
 public sealed record StartMessage(string MissionId, ulong Seed, IReadOnlyList<LobbySlot> Slots,
@@ -34,3 +35,14 @@ public sealed record WindowCommand(int Slot, JsonElement Payload);
 /// <summary>Server → all. The fully ordered, empty-filled batch for window
 /// <paramref name="N"/> — the one thing a client applies to its local sim.</summary>
 public sealed record WindowMessage(long N, IReadOnlyList<WindowCommand> Cmds);
+
+public sealed record HashMessage(long Tick, string Hash);
+
+/// <summary>
+/// Hashes holds one reported hash per key, all for the same Tick.
+/// </summary>
+public sealed record DesyncMessage(long Tick, IReadOnlyDictionary<string, string> Hashes);
+
+public sealed record LeaveMessage(string Reason);
+
+public sealed record ErrorMessage(string Reason);

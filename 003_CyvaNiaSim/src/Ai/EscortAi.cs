@@ -1,6 +1,7 @@
 using CyvaNia.Sim.Data;
 using CyvaNia.Sim.Detection;
 using CyvaNia.Sim.Entities;
+using static CyvaNia.Sim.Data.AiSpec;
 
 namespace CyvaNia.Sim.Ai;
 
@@ -65,7 +66,7 @@ internal sealed class EscortAi : VesselAi
         var escort = ai.Escort;
 
         DetectionTrack? contact = null;
-        // Only hostile submarines that this escort's own track shows above Hidden count. The
+        // Only hostile submarines that this escort's own track shows above Unknown count. The
         // highest suspicion wins, and a tie keeps the earlier vessel in the list.
         foreach (var other in state.Vessels)
         {
@@ -75,7 +76,7 @@ internal sealed class EscortAi : VesselAi
             }
 
             if (!state.DetectionTracks.TryGetValue((self.Id, other.Id), out var track)
-                || track.StateFor(detection.Tracking.SuspectedThreshold) == DetectionState.Hidden)
+                || track.StateFor(detection.Tracking.SuspectedThreshold) == DetectionState.Unknown)
             {
                 continue;
             }
@@ -227,7 +228,7 @@ internal sealed class EscortAi : VesselAi
             }
 
             if (!state.DetectionTracks.TryGetValue((self.Id, other.Id), out var track)
-                || track.StateFor(detection.Tracking.SuspectedThreshold) == DetectionState.Hidden)
+                || track.StateFor(detection.Tracking.SuspectedThreshold) == DetectionState.Unknown)
             {
                 continue;
             }

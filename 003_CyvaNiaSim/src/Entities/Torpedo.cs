@@ -23,6 +23,19 @@ internal sealed class Torpedo
     /// </summary>
     private int _lockedTargetId;
 
+    public Torpedo(int id, WeaponSpec weapon, int ownerId, double x, double y, double heading,
+        IReadOnlyList<(double X, double Y)>? target, int firerSide)
+    {
+        Id = id;
+        Weapon = weapon;
+        OwnerId = ownerId;
+        X = x;
+        Y = y;
+        Heading = heading;
+        _route = target; // waypoints to follow, or null to run straight
+        OwnerSide = firerSide;
+    }
+
     public int Id { get; }
     public WeaponSpec Weapon { get; }
     public int OwnerId { get; }

@@ -81,7 +81,7 @@ public static class MissionSetup
                 !human && row.Unfilled == "ai" ? "crew" : null,
                 null,
                 aircraft,
-                Side: row.Side));
+                side: row.Side));
         }
 
         // ObjectiveTargetIds numbers these rows from FirstSpawnId in this same order and under the
@@ -98,7 +98,7 @@ public static class MissionSetup
                 spawn.Ai == "none" ? null : spawn.Ai,
                 spawn.Waypoints?.Select(w => (w.X, w.Y)).ToList(),
                 aircraft,
-                Side: spawn.Side));
+                side: spawn.Side));
         }
 
         foreach (var mine in mission.Mines ?? new List<MissionSpec.MineSpawnSpec>())

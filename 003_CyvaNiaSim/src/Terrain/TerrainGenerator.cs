@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using CyvaNia.Sim.Data.MissionSpec;
+using static CyvaNia.Sim.Data.MissionSpec;
 using CyvaNia.Sim.Entities;
 
 namespace CyvaNia.Sim.Terrain;

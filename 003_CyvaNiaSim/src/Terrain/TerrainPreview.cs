@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using CyvaNia.Sim.Data;
-using CyvaNia.Sim.Data.MissionSpec;
+using static CyvaNia.Sim.Data.MissionSpec;
 
 namespace CyvaNia.Sim.Terrain;
 

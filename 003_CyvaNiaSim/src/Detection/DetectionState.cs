@@ -1,0 +1,3 @@
+namespace CyvaNia.Sim.Detection;
+
+public enum DetectionState { Unknown, Suspected, Confirmed }

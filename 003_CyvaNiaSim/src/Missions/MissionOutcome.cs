@@ -1,0 +1,3 @@
+namespace CyvaNia.Sim.Missions;
+
+public enum MissionOutcome { InProgress, Won, Lost }
