@@ -44,3 +44,11 @@ public static class CommandFunnel
 		return CommandRoute.RecordedAndApplied;
 	}
 }
+
+/// <summary>How a player command reaches the sim; see <see cref="CommandFunnel.Route"/>.</summary>
+public enum CommandRoute
+{
+	RecordedAndApplied,
+	SentToRelay,
+	RefusedObserving,
+}

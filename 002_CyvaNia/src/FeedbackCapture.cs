@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Godot;
-using CyvaNia.Net.Commands;
 
 namespace CyvaNia;
 

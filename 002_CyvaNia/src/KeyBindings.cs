@@ -18,7 +18,7 @@ public static class KeyBindings
 
     /// <summary>Every catalogue action present in the input map — the whole rebind surface.</summary>
     public static IEnumerable<string> ActiveActions =>
-        Groups.SelectMany(g => g.Actions).Select(a => a.Action).Where(InputMap.HasAction);
+        Groups.SelectMany(g => g.Actions).Select(a => a.Action).Where(a => InputMap.HasAction(a));
 
     // The action catalogue, grouped:
     public static readonly KeyBindingTable.ActionGroup[] Groups = KeyBindingTable.Groups;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Godot;
+using FileAccess = Godot.FileAccess;
 
 namespace CyvaNia;
 
@@ -208,4 +209,13 @@ public static class Log
 		for (int i = 0; i < sessions.Count - KeepNewest + 1; i++)
 			DirAccess.RemoveAbsolute(LogDir + "/" + sessions[i]);
 	}
+}
+
+/// <summary>Log severity, lowest first: a level below <see cref="Log.MinLevel"/> is dropped.</summary>
+public enum LogLevel
+{
+	Debug,
+	Info,
+	Warn,
+	Error,
 }

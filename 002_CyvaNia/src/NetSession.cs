@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using CyvaNia.Net;
-using CyvaNia.Net.Commands;
 using CyvaNia.Sim;
 using CyvaNia.Sim.Commands;
 using CyvaNia.Sim.Missions;
@@ -648,6 +647,52 @@ public sealed partial class NetSession
               $"speed={start.Speed.ToString(CultureInfo.InvariantCulture)} rows=[{Describe(rows)}]");
     }
 
+    /// <summary>
+    /// A closed window: its commands are queued, in the relay's order, for the tick boundary before
+    /// the window's first tick, and its ticks are released. The first closed window proves every
+    /// client has loaded, so it moves Starting to Playing.
+    /// </summary>
+    private void ApplyWindow(WindowMessage window)
+    {
+        // A frozen or failed session takes nothing more, and outside a match a window is stale.
+        if (State is not (NetState.Starting or NetState.Playing))
+        {
+            return;
+        }
+
+        // Windows close in order with no gaps: a skipped or repeated one would split the replicas.
+        if (window.N != _highestWindow + 1)
+        {
+            Fail($"relay closed window {window.N}, expected {_highestWindow + 1}");
+            return;
+        }
+
+        // Window n holds ticks n*W+1 to (n+1)*W, so its commands apply at the boundary n*W.
+        var tick = window.N * _tickWindow;
+        foreach (var cmd in window.Cmds ?? [])
+        {
+            try
+            {
+                _pending.Enqueue((tick, cmd.Slot, CommandSerializer.Deserialize(cmd.Payload.GetRawText())));
+            }
+            catch (Exception ex) when (ex is UnknownCommandException or JsonException or KeyNotFoundException
+                                       or InvalidOperationException or FormatException or IndexOutOfRangeException)
+            {
+                // One command this build cannot read is dropped; the rest of the window still applies.
+                DroppedCommandCount++;
+                Diagnostics?.Invoke($"dropped a slot {cmd.Slot} command in window {window.N}: {ex.Message}");
+            }
+        }
+
+        _highestWindow = window.N;
+        if (State == NetState.Starting)
+        {
+            State = NetState.Playing;
+        }
+
+        Trace($"in window {window.N} cmds={window.Cmds?.Count ?? 0} released through tick {ReleasedThroughTick}");
+    }
+
     private void ApplyDesync(DesyncMessage desync)
     {
         // The hash keys and values are the relay's words, so they are screened and bounded before
@@ -919,4 +964,26 @@ public sealed partial class NetSession
         ObjectDisposedException => "the connection was closed",
         _ => "connection failed: " + e.Message,
     };
+}
+
+/// <summary>
+/// Where a session stands. The numbers are what GDScript and <see cref="NetDriver"/> read
+/// (Error = 5).
+/// </summary>
+public enum NetState
+{
+    Connecting,
+    Lobby,
+    Starting,
+    Playing,
+    Frozen,
+    Error,
+}
+
+/// <summary>What <see cref="NetSession.SendCommand"/> did with a command.</summary>
+public enum NetSendResult
+{
+    Sent,
+    Held,
+    NotInMatch,
 }

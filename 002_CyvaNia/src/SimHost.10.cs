@@ -1,7 +1,6 @@
 using Godot;
 using System.Collections.Generic;
 using CyvaNia.Sim.Data;
-using CyvaNia.Sim.Entities;
 
 namespace CyvaNia;
 
@@ -11,9 +10,6 @@ namespace CyvaNia;
 /// </summary>
 public partial class SimHost : Node3D
 {
-    /// <summary>The vessel the player commands: always vessel #0.</summary>
-    private int PlayerVesselId => 0;
-
     private readonly SimTickPump _pump = new();
     private readonly Dictionary<int, Node3D> _vesselNodes = new();
     private readonly Dictionary<int, MeshInstance3D> _silhouettes = new();
@@ -78,7 +74,7 @@ public partial class SimHost : Node3D
     private readonly Dictionary<int, Node3D> _thrownDcNodes = new();
     private readonly Dictionary<int, Dictionary<int, Node3D>> _deckPlanes =
         new();
-    private readonly Dictionary<int, (float Start, float T)> _climbOut = new();
+    private readonly Dictionary<int, (float Elapsed, float LaunchY)> _climbOut = new();
     private readonly HashSet<string> _reportedMissingMarkers = new();
 
     private readonly Dictionary<int, (int CarrierId, string AircraftId, int Remaining, Vector3 LastPos)> _recoveryWatch = new();
@@ -96,17 +92,6 @@ public partial class SimHost : Node3D
     private long _pauseHarnessTick = -1;
     private long _pauseHarnessHeldAt = -1;
     private int _observerAuditCountdown = -1;
-
-    /// <summary>
-    /// True only for vessel #0, the id PlayerVesselId returns; the three below make the same test.
-    /// </summary>
-    private bool IsPlayerVessel(VesselSnapshot v) => v.Id == PlayerVesselId;
-
-    private bool IsPlayerHull(VesselSnapshot v) => v.Id == PlayerVesselId;
-
-    private bool IsPlayerShip(VesselSnapshot v) => v.Id == PlayerVesselId;
-
-    private bool IsPlayerFlagship(VesselSnapshot v) => v.Id == PlayerVesselId;
 
     private sealed class AaRig
     {
@@ -164,7 +149,7 @@ public partial class SimHost : Node3D
         /// Each barrel keeps its rest transform, so it can be posed from that pose each frame
         /// instead of building on the last one.
         /// </summary>
-        public required (Node3D Barrel, Transform3D Rest)[] Barrels;
+        public required (Node3D Barrel, Transform3D RestPose)[] Barrels;
         public float Yaw;
         public float Pitch;
     }

@@ -247,7 +247,7 @@ public partial class SimHost : Godot.Node3D
 		{
 			Mesh = new CylinderMesh { TopRadius = 0.5f, BottomRadius = 0.5f, Height = 1.2f }
 		};
-		body.Mesh.Material = new StandardMaterial3D { AlbedoColor = new Color(0.12f, 0.12f, 0.14f) };
+		body.MaterialOverride = new StandardMaterial3D { AlbedoColor = new Color(0.12f, 0.12f, 0.14f) };
 		node.AddChild(body);
 		return node;
 	}
@@ -457,7 +457,7 @@ public partial class SimHost : Godot.Node3D
 		};
 		var bodyMaterial = new StandardMaterial3D { AlbedoColor = new Color(1f, 0.86f, 0.5f) };
 		bodyMaterial.ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded;
-		body.Mesh.Material = bodyMaterial;
+		body.MaterialOverride = bodyMaterial;
 		node.AddChild(body);
 		return node;
 	}

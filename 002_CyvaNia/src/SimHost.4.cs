@@ -4,7 +4,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using Godot;
 using CyvaNia.Net;
-using CyvaNia.Net.Commands;
 using CyvaNia.Sim;
 using CyvaNia.Sim.Data;
 using CyvaNia.Sim.Entities;

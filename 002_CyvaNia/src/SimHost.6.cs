@@ -1,6 +1,5 @@
 using Godot;
 using CyvaNia.Net;
-using CyvaNia.Net.Commands;
 using CyvaNia.Sim;
 using CyvaNia.Sim.Commands;
 using CyvaNia.Sim.Data;
@@ -105,7 +104,7 @@ public partial class SimHost
 
 	// ── depth orders ────────────────────────────────────────────────
 	public void OrderSurface() => EnqueuePlayer(new SetDepthOrderCommand(PlayerVesselId, DepthOrder.Surface));
-	public void OrderPeriscopeDepth() => EnqueuePlayer(new SetDepthOrderCommand(PlayerVesselId, DepthOrder.PeriscopeDepth));
+	public void OrderPeriscopeDepth() => EnqueuePlayer(new SetDepthOrderCommand(PlayerVesselId, DepthOrder.Periscope));
 	public void OrderDiveTo(double depth) => EnqueuePlayer(new SetDepthOrderCommand(PlayerVesselId, DepthOrder.ToDepth, depth));
 
 	// ── console commands ──────

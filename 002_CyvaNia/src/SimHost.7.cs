@@ -74,8 +74,8 @@ public partial class SimHost : context.Node3D
         // arm applies.
         mat2.AlbedoColor = track?.State switch
         {
-            DetectionState.Engaged => new context.Color(1.0f, 0.2f, 0.15f, 0.60f),
-            DetectionState.Detected => new context.Color(1.0f, 0.8f, 0.2f, 0.55f),
+            DetectionState.Confirmed => new context.Color(1.0f, 0.2f, 0.15f, 0.60f),
+            DetectionState.Suspected => new context.Color(1.0f, 0.8f, 0.2f, 0.55f),
             _ => new context.Color(AaFireHoldSeconds, 0.95f, 1.0f, 0.25f),
         };
     }
@@ -94,7 +94,7 @@ public partial class SimHost : context.Node3D
             }
 
             maxSuspicion = track.Suspicion;
-            // The enum name is upper-cased, so Detected becomes "DETECTED".
+            // The enum name is upper-cased, so Suspected becomes "SUSPECTED".
             state = track.State.ToString().ToUpperInvariant();
         }
 
@@ -203,7 +203,7 @@ public partial class SimHost : context.Node3D
 
     // Runs each frame while waiting: hands the still-connected NetSession to the
     // lobby once the server returned it (State == Lobby), else shows why when
-    // the server closed the room before returning (Dropped / ServerClosed).
+    // the server closed the room before returning (Error).
     private bool TryHandBackToLobby()
     {
         // Callers must only run this while a session is held.
@@ -219,7 +219,7 @@ public partial class SimHost : context.Node3D
             return true;
         }
 
-        if (net.State is NetState.Dropped or NetState.ServerClosed)
+        if (net.State == NetState.Error)
         {
             // Rewritten every frame while the room stays closed, and the method keeps returning
             // false.
@@ -344,12 +344,12 @@ public partial class SimHost : context.Node3D
             return;
         }
 
-        // Cycles Manual → Auto → Hold → Manual; any other mode resets to Manual.
+        // Cycles Direct → Auto → Targeted → Direct; any other mode resets to Direct.
         var next = mount.Mode switch
         {
-            FireMode.Manual => FireMode.Auto,
-            FireMode.Auto => FireMode.Hold,
-            _ => FireMode.Manual,
+            FireMode.Direct => FireMode.Auto,
+            FireMode.Auto => FireMode.Targeted,
+            _ => FireMode.Direct,
         };
         EnqueuePlayer(new SetFireModeCommand(PlayerVesselId, hardpointId, next));
     }

@@ -37,7 +37,7 @@ public partial class SimHost : Node3D
         if (!hit.ContainsKey("id")) return 0;
         int vesselId = hit["id"].AsInt32();
         // Chart T3 / controls §5.8: cursor-over-hostile auto-assigns every own gun on CanEngageSurface
-        // that is still in Passive mode (ADR-0032).
+        // that is still Targeted with no target (ADR-0032).
         var player = _current?.Vessels.FirstOrDefault(v => v.Id == PlayerVesselId);
         // The hostile is still returned for selection when there is no player vessel or it has no
         // mounts. Only the auto-assign is skipped.
@@ -45,9 +45,9 @@ public partial class SimHost : Node3D
             return vesselId;
         foreach (var m in player.Mounts)
         {
-            // Only surface-capable guns still in Passive mode are queued. Guns already given a
-            // mode or target keep their orders.
-            if (m.CanEngageSurface && m.Mode == FireMode.Passive)
+            // Only surface-capable guns still Targeted with no target are queued. Guns already given
+            // another mode or a target keep their orders.
+            if (m.CanEngageSurface && m.Mode == FireMode.Targeted && m.DesignatedTargetId == 0)
                 EnqueuePlayer(new DesignateTargetCommand(PlayerVesselId, m.HardpointId, vesselId));
         }
         return vesselId;
@@ -151,8 +151,82 @@ public partial class SimHost : Node3D
     /// Side 0 on either the player or the vessel counts as hostile, so an unsided scenario shows
     /// every contact as hostile.
     /// </summary>
-    private bool HostileToPlayer(VesselSnapshot vessel) =>
-        PlayerSide() is 0 || vessel.Side is 0 || vessel.Side != PlayerSide();
+    private bool HostileToPlayer(VesselSnapshot vessel) => Iff.Hostile(PlayerSide(), vessel.Side);
+
+    /// <summary>
+    /// The mission's hand-authored terrain blocks: rock columns of the block's radius rising to its
+    /// crown, the same cylinders the sim collides with.
+    /// </summary>
+    private void SpawnTerrain(IReadOnlyList<MissionSpec.TerrainSpec>? blocks)
+    {
+        foreach (var block in blocks ?? System.Array.Empty<MissionSpec.TerrainSpec>())
+        {
+            AddChild(new MeshInstance3D
+            {
+                Mesh = new CylinderMesh
+                {
+                    TopRadius = (float)block.Radius,
+                    BottomRadius = (float)block.Radius,
+                    Height = (float)block.Height,
+                    RadialSegments = 16,
+                },
+                // Sim Y maps to world -Z; the column stands on the surface.
+                Position = new Vector3((float)block.X, (float)block.Height / 2f, (float)-block.Y),
+                MaterialOverride = new StandardMaterial3D { AlbedoColor = new Color(0.35f, 0.33f, 0.3f, 1.0f) },
+            });
+        }
+    }
+
+    /// <summary>
+    /// M16: the generated island. The heightfield becomes chunk meshes coloured by the biome's
+    /// palette bands (plain rock without a biome), each flora point a placeholder billboard
+    /// sharing the one flora material, and the land mask goes to the map. Nothing without a field.
+    /// </summary>
+    private void SpawnTerrainField(TerrainFieldSnapshot? field)
+    {
+        if (field == null) return;
+        BuildTerrainFieldMap(field);
+
+        BiomePaletteSpec? palette = _biome?.Palette;
+        var gen = _mission.Map.TerrainGen?.Params ?? new MissionSpec.TerrainGenParamsSpec();
+        // Bands by height: seabed below the shelf, shelf, a 2 m shore, then lowland, slope and peak
+        // by fraction of the generated peak.
+        Color Band(double h) => palette == null
+            ? new Color(0.35f, 0.33f, 0.3f)
+            : new Color(h <= -gen.ShelfDepth ? palette.Seabed : h <= 0 ? palette.Shelf : h <= 2 ? palette.Shore
+                : h <= gen.Peak * 0.25 ? palette.Lowland : h <= gen.Peak * 0.8 ? palette.Slope : palette.Peak);
+        var ground = new StandardMaterial3D { VertexColorUseAsAlbedo = true };
+        foreach (var chunk in TerrainChunker.Build(field))
+        {
+            var arrays = new Godot.Collections.Array();
+            arrays.Resize((int)Mesh.ArrayType.Max);
+            // The chunker already gives Godot axes: height in Y, sim Y negated into Z.
+            arrays[(int)Mesh.ArrayType.Vertex] = chunk.Vertices.Select(v => new Vector3((float)v.X, (float)v.Y, (float)v.Z)).ToArray();
+            arrays[(int)Mesh.ArrayType.Normal] = chunk.Normals.Select(n => new Vector3((float)n.X, (float)n.Y, (float)n.Z)).ToArray();
+            arrays[(int)Mesh.ArrayType.Color] = chunk.Vertices.Select(v => Band(v.Y)).ToArray();
+            arrays[(int)Mesh.ArrayType.Index] = chunk.Indices.ToArray();
+            var mesh = new ArrayMesh();
+            mesh.AddSurfaceFromArrays(Mesh.PrimitiveType.Triangles, arrays);
+            AddChild(new MeshInstance3D { Mesh = mesh, MaterialOverride = ground });
+        }
+
+        if (field.Flora.IsDefaultOrEmpty) return;
+        var flora = new MultiMesh
+        {
+            TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
+            Mesh = new QuadMesh { Size = new Vector2(FloraPlaceholderHeight * 0.6f, FloraPlaceholderHeight) },
+            InstanceCount = field.Flora.Length,
+        };
+        for (int i = 0; i < field.Flora.Length; i++)
+        {
+            var f = field.Flora[i];
+            float size = (float)f.Scale;
+            // Stood on the terrain height Z, so the quad's centre is half its height above it.
+            flora.SetInstanceTransform(i, new Transform3D(Basis.Identity.Scaled(new Vector3(size, size, size)),
+                new Vector3((float)f.X, (float)f.Z + FloraPlaceholderHeight * size / 2f, (float)-f.Y)));
+        }
+        AddChild(new MultiMeshInstance3D { Multimesh = flora, MaterialOverride = GD.Load<Material>(FloraMaterialPath) });
+    }
 
     // Land/sea binary map for the diagram tile layer. Subsample to a ~56-cell grid so blob count stays O(shipped terrain patch).
     private void BuildTerrainFieldMap(TerrainFieldSnapshot terrain)
@@ -247,6 +321,15 @@ public partial class SimHost : Node3D
         data["map_size"] = _mission?.Map.Size ?? 0.0;
 
         return data;
+    }
+
+    /// <summary>The mission wind for the map: <c>from</c>, the bearing it blows from in radians
+    /// (sim convention), or an empty dictionary when the mission sets no wind.</summary>
+    private Godot.Collections.Dictionary GetWind()
+    {
+        var wind = new Godot.Collections.Dictionary();
+        if (_current?.WindFrom is double from) wind["from"] = from;
+        return wind;
     }
 
     /// <summary>Player carrier deck occupancy + stock board (ADR-0023); {} unless the player vessel carries a Deck.</summary>
@@ -384,6 +467,18 @@ public partial class SimHost : Node3D
         float bestDistance = float.MaxValue;
         int bestId = int.MaxValue;
 
+        // The nearest candidate wins; an equal distance goes to the lower priority, then the
+        // lower id. A winner replaces whatever the previous best wrote into the result.
+        void TryCommit(int priority, float dist, int tieId, Action apply)
+        {
+            if ((dist, priority, tieId).CompareTo((bestDistance, bestPriority, bestId)) >= 0) return;
+            bestDistance = dist;
+            bestPriority = priority;
+            bestId = tieId;
+            result.Clear();
+            apply();
+        }
+
         // Own mount anchors (ADR-0032): a sea weapon's hover body is the pivot mid-hull, so the
         // silhouette test lands ON the ship, not on a +12 m dome. Compared against vessels and
         // wings by the same screen rule; ties go to the mount (player-owned priority).
@@ -463,6 +558,19 @@ public partial class SimHost : Node3D
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// Squared screen distance from <paramref name="screen"/> to where <paramref name="world"/>
+    /// projects; false, with no distance, when there is no camera or the point is behind it.
+    /// </summary>
+    private bool TryScreenDistSq(Vector3 world, out float distSq, Vector2 screen)
+    {
+        distSq = 0f;
+        var camera = GetViewport().GetCamera3D();
+        if (camera == null || camera.IsPositionBehind(world)) return false;
+        distSq = camera.UnprojectPosition(world).DistanceSquaredTo(screen);
+        return true;
     }
 
     /// <summary>

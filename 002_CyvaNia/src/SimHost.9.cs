@@ -84,7 +84,7 @@ public partial class SimHost : Node3D
         foreach (Variant id in hardpointIds)
         {
             string hardpointId = id.AsString();
-            EnqueuePlayer(new SetFireModeCommand(vesselId, hardpointId, FireMode.Designated));
+            EnqueuePlayer(new SetFireModeCommand(vesselId, hardpointId, FireMode.Targeted));
             EnqueuePlayer(new DesignateTargetCommand(vesselId, hardpointId, targetId));
         }
     }
@@ -141,7 +141,7 @@ public partial class SimHost : Node3D
         {
             // A vessel with side 0 counts as hostile whatever the player's side is, as does
             // everything when the player's side is 0.
-            bool hostile = playerSide == 0 || vessel.Side == 0 || vessel.Side != playerSide;
+            bool hostile = Iff.Hostile(playerSide, vessel.Side);
             if (vessel.Id == PlayerVesselId || !hostile || !_vesselNodes.TryGetValue(vessel.Id, out var node)) continue;
             // UnprojectPosition also returns a screen point for positions behind the camera, so
             // those must be skipped first.
@@ -249,7 +249,7 @@ public partial class SimHost : Node3D
     /// (side 1 when the carrier is unknown or sideless).</summary>
     public void OrderLaunchWingFrom(int carrierId, string aircraftId, int count, int orderKind, double x, double y)
     {
-        var kind = orderKind == 1 ? WingOrderKind.Strike : WingOrderKind.Patrol;
+        var kind = orderKind == 1 ? WingOrderKind.FlyTo : WingOrderKind.Orbit;
         // An unknown carrier yields side 0, which is then sent as side 1.
         int side = _current?.Vessels.FirstOrDefault(v => v.Id == carrierId)?.Side ?? 0;
         EnqueuePlayer(new LaunchWingCommand(carrierId, aircraftId, count, side == 0 ? 1 : side, new WingOrder(kind, x, y)));
@@ -387,7 +387,7 @@ public partial class SimHost : Node3D
         else
         {
             if (FactionPalettes.TryGetValue(vessel.SpecId, out var palette))
-                node.Call("set_palette", palette.Hull, palette.Trim);
+                node.Call("set_palette", palette.Primary, palette.Secondary);
             // Side > 0 keeps sideless vessels without the insignia even when PlayerSide() is 0.
             if (vessel.Side > 0 && vessel.Side == PlayerSide())
                 Profile.ApplyInsignia(node);

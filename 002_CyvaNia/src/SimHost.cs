@@ -195,9 +195,9 @@ public partial class SimHost : Node3D
     private bool _observerHarnessFailed;
 
     private string? _observerAuditRequest;
-    public static string? MissionPath { get; set; }
+    public static string? MissionPath { get; set; } = "missions/slice_convoy_01.yaml";
 
-    public static string? ReturnScene { get; set; }
+    public static string? ReturnScene { get; set; } = "res://menu.tscn";
 
     /// <summary>
     /// The boot order matters. Sinks are installed, then the replay sources are read, then the net
@@ -534,7 +534,7 @@ public partial class SimHost : Node3D
     private void EnqueuePlayer(SimCommand command)
     {
         CommandRoute route = CommandFunnel.Route(_playback != null, _net != null);
-        if (route == CommandRoute.Refused)
+        if (route == CommandRoute.RefusedObserving)
         {
             NoteRefusedObserverInput(command);
             return;
@@ -560,6 +560,41 @@ public partial class SimHost : Node3D
         // The tick is 0 before the first snapshot exists.
         _recorder?.Record(_current?.Tick ?? 0L, command);
         _sim.Enqueue(command);
+    }
+
+    /// <summary>
+    /// NET.5: a relayed command applies only when its slot owns what it names: the hull (or the
+    /// launching carrier) must be the slot's own, and a wing must fly on that hull's side. Decided
+    /// from the shared sim state alone, so every client drops the same commands.
+    /// </summary>
+    public static bool ValidateRemoteCommand(Simulation sim, SlotEntityMap slots, int slot, SimCommand command, out string invalid)
+    {
+        invalid = "";
+        // The wire names of the command's fields: "vessel", "carrier" or "wing" say what it drives.
+        var fields = CommandSerializer.Serialize(command);
+        if (fields == null)
+        {
+            invalid = $"{command.GetType().Name} has no wire form";
+            return false;
+        }
+        if ((fields.GetValueOrDefault("vessel") ?? fields.GetValueOrDefault("carrier")) is int vessel
+            && !VesselOwnership.IsOwnVessel(slot, slots, vessel))
+        {
+            invalid = $"{command.GetType().Name} for vessel {vessel}, which slot {slot} does not own";
+            return false;
+        }
+        if (fields.GetValueOrDefault("wing") is int wing)
+        {
+            SimSnapshot world = sim.Snapshot();
+            int own = VesselOwnership.OwnVesselId(slot, slots);
+            int? side = world.Vessels.FirstOrDefault(v => v.Id == own)?.Side;
+            if (!world.Aircraft.Any(a => a.WingId == wing && a.Side == side))
+            {
+                invalid = $"{command.GetType().Name} for wing {wing}, which is not on slot {slot}'s side";
+                return false;
+            }
+        }
+        return true;
     }
 
     private void AdvancePlayback(double delta)
@@ -761,13 +796,13 @@ public partial class SimHost : Node3D
                 return;
             }
         }
-        else if (_outcome != MissionOutcome.None)
+        else if (_outcome != MissionOutcome.InProgress)
         {
             return;
         }
 
         // Connecting, holding and finished states render but do not step.
-        if (net.State != NetState.Running)
+        if (net.State != NetState.Playing)
         {
             return;
         }
@@ -794,7 +829,7 @@ public partial class SimHost : Node3D
             SpawnGunFireVfx();
             if (run.Driven && !run.Ended)
             {
-                run.Observe(_current.Tick, MissionTracker.Evaluate(_current, NetRunReferenceVesselId, _objectiveTargetIds, _mission) != MissionOutcome.None);
+                run.Observe(_current.Tick, MissionTracker.Evaluate(_current, NetRunReferenceVesselId, _objectiveTargetIds, _mission) != MissionOutcome.InProgress);
                 if (run.Ended)
                 {
                     Log.Info($"NTEST.2 net run ends at tick {run.EndTick} ({run.Reason}) for slot {_netSlot}");
@@ -848,6 +883,40 @@ public partial class SimHost : Node3D
             FinishNetRun("complete");
         }
     }
+
+    /// <summary>
+    /// NTEST.2: a budgeted net run is over. Its result line goes to the file CYVANIA_NET_RESULT
+    /// names (when set), once, and the game quits: 0 for a completed run, 1 otherwise.
+    /// </summary>
+    private void FinishNetRun(string outcome, string status = "ended", string? reason = null)
+    {
+        if (_netRunFinished)
+        {
+            return;
+        }
+
+        _netRunFinished = true;
+        string line = NetRunStop.ResultLine(status, _current.Tick, _sim.StateHash(), _netSlot,
+            _net?.DroppedCommandCount ?? 0, _net?.HeldCommandCount ?? 0, outcome, _mission.Id, _seed, reason);
+        Log.Info("NTEST.2 net run result: " + line.TrimEnd());
+        string? resultFile = System.Environment.GetEnvironmentVariable("CYVANIA_NET_RESULT");
+        if (resultFile != null)
+        {
+            try
+            {
+                File.WriteAllText(resultFile, line);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                Log.Error($"NTEST.2 net run result write failed: {ex.Message}");
+            }
+        }
+        GetTree().Quit(outcome == "complete" ? 0 : 1);
+    }
+
+    /// <summary>A budgeted net run that lost its connection: the result line carries the reason.</summary>
+    private void FinishNetRunDisconnected(string reason) =>
+        FinishNetRun(NetRunStop.DisconnectedStatus, NetRunStop.DisconnectedStatus, reason);
 
     /// <summary>Whether the session is holding for the load signal.</summary>
     public bool NetHoldingForLoad => _net?.HoldingForLoad ?? false;

@@ -1,13 +1,12 @@
 using System.Collections.Generic;
 using System.Text.Json;
 
-using CyvaNia.Net.Commands;
 using CyvaNia.Sim;
 
-namespace CyvaNia.Ui;
+namespace CyvaNia;
 
 /// A lobby slot as the UI sees it: immutable.
-public readonly record struct LobbySlotView(int Slot, string Name, bool Ready, string? Vessel = null);
+public readonly record struct LobbySlotView(int Slot, string? Name, bool Ready, string? Vessel = null);
 
 /// Match parameters for starting a lobby match.
 public readonly record struct StartInfo(

@@ -1,0 +1,44 @@
+// Part of the Godot engine stand-in for CyvaNia (not the real engine): the engine's executable.
+using CyvaNia;
+using Godot;
+
+namespace GodotHost;
+
+/// <summary>
+/// Runs the project: <c>GodotHost [--headless] [--quit-after N] [-- user args]</c>. Without --headless, standard input
+/// drives the text display, one action per line (see <see cref="StandInLoop.Help"/>); at the end of input it quits with 0.
+/// </summary>
+public static class Host
+{
+    /// <summary>What the missing .tscn files would give: each scene's root (and the children the code expects).</summary>
+    public static readonly IReadOnlyDictionary<string, Func<Node>> Scenes = new Dictionary<string, Func<Node>>
+    {
+        ["res://menu.tscn"] = () =>
+        {
+            var menu = new Menu { Name = "Menu" };
+            // The overlay panels start closed.
+            foreach (var panel in new[] { "Options", "Controls", "Replays", "Profile" })
+                menu.AddChild(new PanelContainer { Name = panel, Visible = false });
+            return menu;
+        },
+        ["res://main.tscn"] = () =>
+        {
+            var host = new SimHost { Name = "Main" };
+            // The sea's surface shader: SimHost casts its material to a ShaderMaterial.
+            host.AddChild(new MeshInstance3D { Name = "Sea", MaterialOverride = new ShaderMaterial() });
+            host.AddChild(new CyvaNia.Console { Name = "Console" });
+            host.AddChild(new DebugCapture { Name = "DebugCapture" });
+            host.AddChild(new FeedbackCapture { Name = "FeedbackCapture" });
+            return host;
+        },
+        ["res://editor.tscn"] = () => new EditorHost { Name = "Editor" },
+        ["res://netdriver.tscn"] = () => new NetDriver { Name = "NetDriver" },
+        ["res://turntable.tscn"] = () => new Turntable { Name = "Turntable" },
+        ["res://lobby.tscn"] = () => new Control { Name = "Lobby" },
+    };
+
+    public static int Run(string[] args, TextReader input, TextWriter output) => StandInLoop.Run(Scenes, args, input, output);
+
+    // Environment.Exit ends the process even while background threads (net sessions) are still running.
+    public static void Main(string[] args) => System.Environment.Exit(Run(args, System.Console.In, System.Console.Out));
+}
