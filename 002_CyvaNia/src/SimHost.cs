@@ -527,6 +527,18 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
+    /// The mission's scene is ending (a scene change or the game quitting): the recording gets its
+    /// footer, so it can be verified.
+    /// </summary>
+    public override void _ExitTree()
+    {
+        if (_sim != null && _current != null)
+        {
+            _recorder?.Close(_current.Tick, _sim.StateHash());
+        }
+    }
+
+    /// <summary>
     /// Observer and playback input is refused and counted. In a net session input goes to the
     /// relay, and the local sim only sees it once it is released. Otherwise it is recorded at the
     /// current tick and queued on the local sim.

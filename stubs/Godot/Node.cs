@@ -36,6 +36,7 @@ public partial class Node : GodotObject
     public virtual void _Process(double delta) { }
     public virtual void _Input(InputEvent @event) { }
     public virtual void _UnhandledInput(InputEvent @event) { }
+    public virtual void _ExitTree() { }
 
     /// <summary>Stand-in hook: called once per frame for every processing node in the tree, after <see cref="_Process"/>.
     /// Engine classes override it to finish playback (audio/animation) and the like.</summary>
@@ -97,6 +98,8 @@ public partial class Node : GodotObject
     private void Exit()
     {
         foreach (var c in _children.ToList()) c.Exit();
+        // Children leave first; the node itself is still inside the tree for its own _ExitTree.
+        SceneTree.Guard(_ExitTree);
         if (_tree?.CurrentScene == this) _tree.CurrentScene = null;
         _tree = null;
     }
