@@ -105,6 +105,9 @@ public sealed class ReplayPlayer
     /// </summary>
     public IReadOnlyDictionary<int, string>? NetSlotVessels { get; private set; }
 
+    /// <summary>The helm assist factor the run was played with; 1 (off) when the header has none.</summary>
+    public double HelmAssist { get; private set; } = 1.0;
+
     /// <summary>The footer's tick — the run's end; null on an interrupted recording.</summary>
     public long? EndTick { get; private set; }
 
@@ -274,6 +277,8 @@ public sealed class ReplayPlayer
             // Absent for old recordings, which predate this field.
             NetHumans = nhv;
         }
+        if (root.TryGetProperty("helm_assist", out var ha) && ha.ValueKind == JsonValueKind.Number)
+            HelmAssist = ha.GetDouble();
         // These two never fail the load; bad entries are dropped one by one.
         NetHumanSlots = ReadHumanSlots(root);
         NetSlotVessels = ReadSlotVessels(root);

@@ -441,7 +441,7 @@ public partial class SimHost : Node3D
         // net-only meta fields stay null in single-player.
         _recorder = _playback != null
             ? null
-            : new ReplayRecorder(ProjectSettings.GlobalizePath("user://replays"), BuildInfo.Version, _mission.Id, MissionPath, _seed, _net?.Start?.Slots.Count, _net != null ? _humanPlayers : null, _net == null ? null : _humanSlots, _net == null ? null : _vesselPicks);
+            : new ReplayRecorder(ProjectSettings.GlobalizePath("user://replays"), BuildInfo.Version, _mission.Id, MissionPath, _seed, _net?.Start?.Slots.Count, _net != null ? _humanPlayers : null, _net == null ? null : _humanSlots, _net == null ? null : _vesselPicks, HelmAssistOptions.CurrentFactor());
         if (_net != null && _recorder != null)
         {
             // Every command released into this simulation, stamped with the tick
@@ -489,27 +489,28 @@ public partial class SimHost : Node3D
 
     /// <summary>
     /// HELM.3b: install the player's helm-assist factor on this single-player
-    /// session's own hull. No-op at the "Off" setting (factor 1), in a
+    /// session's own hull (in playback, the recording's factor). No-op at the "Off" setting (factor 1), in a
     /// multiplayer session (logged), or when there is no player vessel.
     /// </summary>
     private void ApplyHelmAssist(MissionSpec mission)
     {
         // A vessel id of 0 is treated as having no player vessel.
         int assistVesselId = PlayerVesselId;
-        double factor = HelmAssistOptions.CurrentFactor();
+        double factor = _playback?.HelmAssist ?? HelmAssistOptions.CurrentFactor();
+        string label = _playback != null ? "as recorded" : HelmAssistOptions.CurrentLabel();
         // A factor of exactly 1.0 is the "Off" setting.
         if (factor == 1.0 || _sim.Crew.IsMultiplayer || assistVesselId == 0)
         {
             if (_sim.Crew.IsMultiplayer && factor != 1.0)
             {
-                Log.Info("HELM.3b: helm assist '" + HelmAssistOptions.CurrentLabel() + "' (x" + factor
+                Log.Info("HELM.3b: helm assist '" + label + "' (x" + factor
                     + ") NOT applied — " + _sim.Crew.HumanPlayers + " humans are crewing this session, and the assist is refused in "
                     + "a genuinely multiplayer session (it would desync lockstep clients)");
             }
             return;
         }
         _sim.Enqueue(new SetHelmAssistCommand(assistVesselId, factor, mission, _sim.Crew));
-        Log.Info("HELM.3b: helm assist '" + HelmAssistOptions.CurrentLabel() + "' (x" + factor + ") applied to vessel "
+        Log.Info("HELM.3b: helm assist '" + label + "' (x" + factor + ") applied to vessel "
             + assistVesselId + " — " + _sim.Crew);
     }
 
