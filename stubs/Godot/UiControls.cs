@@ -215,9 +215,10 @@ public class Range : Control
     public delegate void ValueChangedEventHandler(double value);
     public event ValueChangedEventHandler ValueChanged;
 
-    private double _value;
-    public double MinValue { get; set; }
-    public double MaxValue { get; set; } = 100;
+    private double _value, _min, _max = 100;
+    // A new bound re-clamps the value, as Godot's does.
+    public double MinValue { get => _min; set { _min = value; Value = _value; } }
+    public double MaxValue { get => _max; set { _max = value; Value = _value; } }
     public double Step { get; set; } = 0.01;
 
     /// <summary>Snapped to <see cref="Step"/> from <see cref="MinValue"/>, clamped to the range; a change raises <see cref="ValueChanged"/>.</summary>

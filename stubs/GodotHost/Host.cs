@@ -31,7 +31,21 @@ public static class Host
             host.AddChild(new FeedbackCapture { Name = "FeedbackCapture" });
             return host;
         },
-        ["res://editor.tscn"] = () => new EditorHost { Name = "Editor" },
+        ["res://editor.tscn"] = () =>
+        {
+            var editor = new EditorHost { Name = "Editor" };
+            // The overview camera looks straight down from 2000 m, north up the screen.
+            editor.AddChild(new Camera3D { Name = "Camera", Position = new Vector3(0, 2000, 0), RotationDegrees = new Vector3(-90, 0, 0) });
+            // The ranges the scene gives its inspector and sea-state boxes.
+            editor.GetNode<HSlider>("Ui/Inspector/Rows/Heading").MaxValue = 360;
+            var radius = editor.GetNode<SpinBox>("Ui/Inspector/Rows/RadiusBox");
+            (radius.MinValue, radius.MaxValue) = (10, 5000);
+            var height = editor.GetNode<SpinBox>("Ui/Inspector/Rows/HeightMBox");
+            (height.MinValue, height.MaxValue) = (-100, 1000);
+            var sea = editor.GetNode<SpinBox>("Ui/TopBar/SeaState");
+            (sea.MinValue, sea.MaxValue, sea.Step) = (0.1, 3, 0.1);
+            return editor;
+        },
         ["res://netdriver.tscn"] = () => new NetDriver { Name = "NetDriver" },
         ["res://turntable.tscn"] = () => new Turntable { Name = "Turntable" },
         ["res://lobby.tscn"] = () => new Control { Name = "Lobby" },

@@ -108,42 +108,23 @@ public static class MissionWriter
             sb.AppendLine("  terrain_gen:");
             sb.AppendLine($"    seed: {gen.Seed}");
             sb.AppendLine($"    biome: {gen.Biome}");
-            // Tuning is emitted only where it deviates from the preset default, so a
-            // generated island's block stays as lean as a hand-authored one.
-            var baseline = new MissionSpec.TerrainGenParamsSpec();
-            var paramLines = new System.Collections.Generic.List<string>();
-            void Emit(string key, double value, double fallback)
-            {
-                // The comparison is exact, so a value equal to the default is dropped and reloads
-                // as that default, while any other value, however close, is written.
-                if (value != fallback)
-                {
-                    paramLines.Add($"      {key}: {N(value)}");
-                }
-            }
-            Emit("center_x", gen.Params.CenterX, baseline.CenterX);
-            Emit("center_y", gen.Params.CenterY, baseline.CenterY);
-            Emit("radius", gen.Params.Radius, baseline.Radius);
-            Emit("peak", gen.Params.Peak, baseline.Peak);
-            Emit("detail", gen.Params.Detail, baseline.Detail);
-            Emit("noise_scale", gen.Params.NoiseScale, baseline.NoiseScale);
-            Emit("octaves", gen.Params.Octaves, baseline.Octaves);
-            Emit("shelf_depth", gen.Params.ShelfDepth, baseline.ShelfDepth);
-            Emit("shelf_width", gen.Params.ShelfWidth, baseline.ShelfWidth);
-            Emit("sea_depth", gen.Params.SeaDepth, baseline.SeaDepth);
-            Emit("rocks", gen.Params.Rocks, baseline.Rocks);
-            Emit("flora", gen.Params.Flora, baseline.Flora);
-            Emit("caldera_depth", gen.Params.CalderaDepth, baseline.CalderaDepth);
-            // The "params:" header appears only when at least one value differs; an all-default
-            // generator has no params block.
-            if (paramLines.Count > 0)
-            {
-                sb.AppendLine("    params:");
-                foreach (var line in paramLines)
-                {
-                    sb.AppendLine(line);
-                }
-            }
+            // Every param is written: the loader fills an omitted key from the biome, whose default
+            // need not be the value held here.
+            sb.AppendLine("    params:");
+            void Emit(string key, double value) => sb.AppendLine($"      {key}: {N(value)}");
+            Emit("center_x", gen.Params.CenterX);
+            Emit("center_y", gen.Params.CenterY);
+            Emit("radius", gen.Params.Radius);
+            Emit("peak", gen.Params.Peak);
+            Emit("detail", gen.Params.Detail);
+            Emit("noise_scale", gen.Params.NoiseScale);
+            Emit("octaves", gen.Params.Octaves);
+            Emit("shelf_depth", gen.Params.ShelfDepth);
+            Emit("shelf_width", gen.Params.ShelfWidth);
+            Emit("sea_depth", gen.Params.SeaDepth);
+            Emit("rocks", gen.Params.Rocks);
+            Emit("flora", gen.Params.Flora);
+            Emit("caldera_depth", gen.Params.CalderaDepth);
             if (gen.Pads is { Count: > 0 } pads)
             {
                 sb.AppendLine("    pads:");
@@ -172,6 +153,11 @@ public static class MissionWriter
         {
             sb.AppendLine("player:");
             sb.AppendLine($"  vessel: {mission.Player.Vessel}");
+            if (mission.Player.At is { Length: > 0 })
+            {
+                sb.AppendLine($"  at: {mission.Player.At}");
+            }
+
             sb.AppendLine($"  x: {N(mission.Player.X)}");
             sb.AppendLine($"  y: {N(mission.Player.Y)}");
             sb.AppendLine($"  heading: {N(mission.Player.Heading)}");
@@ -201,6 +187,16 @@ public static class MissionWriter
             foreach (var a in aircraft)
             {
                 WriteAircraft(sb, a);
+            }
+        }
+
+        // Side 0 is the default and omitted.
+        if (mission.Mines is { Count: > 0 } mines)
+        {
+            sb.AppendLine("mines:");
+            foreach (var m in mines)
+            {
+                sb.AppendLine($"  - {{ weapon: {m.Weapon}, x: {N(m.X)}, y: {N(m.Y)}{(m.Side != 0 ? $", side: {m.Side}" : "")} }}");
             }
         }
 
@@ -303,6 +299,12 @@ public static class MissionWriter
         sb.AppendLine($"    x: {N(a.X)}");
         sb.AppendLine($"    y: {N(a.Y)}");
         sb.AppendLine($"    heading: {N(a.Heading)}");
+        // An aircraft's side defaults to 1, so only another side is written.
+        if (a.Side != 1)
+        {
+            sb.AppendLine($"    side: {a.Side}");
+        }
+
         sb.AppendLine("    waypoints:");
         foreach (var wp in a.Waypoints)
         {
