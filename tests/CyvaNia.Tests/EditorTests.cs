@@ -118,7 +118,7 @@ public class EditorTests
     [Fact]
     public void Save_keeps_the_mines_the_aircraft_side_the_player_seat_and_the_params_the_loader_read()
     {
-        const string mission = "schema: 1\ndisplay_name: \"Keep\"\nmap: {size: 20000, sea_state: 1, terrain_gen: {seed: 7, biome: temperate_isles, params: {rocks: 0}, "
+        const string mission = "schema: 1\ndisplay_name: \"Keep\"\nmap: {size: 20000, sea_state: 1, terrain_gen: {seed: 7, biome: north_atlantic, params: {rocks: 0}, "
             + "pads: [{x: 0, y: 0, radius: 60}]}}\nplayer: {vessel: uboat_type7, at: pad:0, x: 5, y: 5, heading: 0, side: 1}\n"
             + "spawns: [{vessel: freighter, x: 3000, y: 0, heading: 0, side: 2, objective_target: true}]\n"
             + "mines: [{weapon: magnetic_mine, x: -3000, y: 0, side: 2}]\n"
