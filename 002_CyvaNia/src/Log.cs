@@ -198,7 +198,7 @@ public static class Log
 	private static void Rotate()
 	{
 		string[] names = DirAccess.GetFilesAt(LogDir);
-		if (names == null || names.Length <= KeepNewest)
+		if (names == null || names.Length < KeepNewest)
 			return;
 		var sessions = new List<string>();
 		foreach (string name in names)

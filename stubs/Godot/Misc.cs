@@ -39,7 +39,7 @@ public static class GD
     public static Resource Load(string path) => ResourceLoader.Load(path);
 }
 
-/// <summary>Loads resources as cached blank placeholders of the asked type; <see cref="Exists"/> tells the truth.</summary>
+/// <summary>Loads resources as cached blank placeholders of the asked type.</summary>
 public static class ResourceLoader
 {
     public enum CacheMode { Ignore, Reuse, Replace, IgnoreDeep, ReplaceDeep }
@@ -48,8 +48,11 @@ public static class ResourceLoader
 
     internal static void Reset() { lock (Cache) Cache.Clear(); }
 
+    /// <summary>A scene of the table, a file, or a model the missing art holds: res://vessels|aircraft/&lt;id&gt;.tscn per data id.</summary>
     public static bool Exists(string path, string typeHint = "")
-        => SceneTree.Scenes.ContainsKey(path) || File.Exists(ProjectSettings.GlobalizePath(path));
+        => SceneTree.Scenes.ContainsKey(path) || File.Exists(ProjectSettings.GlobalizePath(path))
+           || System.Text.RegularExpressions.Regex.Match(path, @"^res://(vessels|aircraft)/(\w+)\.tscn$") is { Success: true } m
+              && File.Exists(ProjectSettings.GlobalizePath($"res://../data/{m.Groups[1]}/{m.Groups[2]}.yaml"));
 
     public static T Load<T>(string path, string typeHint = "", CacheMode cacheMode = CacheMode.Reuse) where T : class
         => (T)(object)LoadAs(path, typeof(T), cacheMode);

@@ -19,6 +19,13 @@ public static class Host
             // The overlay panels start closed.
             foreach (var panel in new[] { "Options", "Controls", "Replays", "Profile" })
                 menu.AddChild(new PanelContainer { Name = panel, Visible = false });
+            // The ranges the scene gives the sliders whose values the code sets (volumes 0–1, livery scale 0.25–4).
+            foreach (var (path, min, max) in new[] { ("Options/Rows/Scroll/List/VolumeRow/Volume", 0, 1), ("Options/Rows/Scroll/List/SfxRow/Sfx", 0, 1),
+                ("Options/Rows/Scroll/List/MusicRow/Music", 0, 1), ("Profile/Rows/ScaleRow/Scale", 0.25, 4) })
+            {
+                var slider = menu.GetNode<HSlider>(path);
+                (slider.MinValue, slider.MaxValue, slider.Step) = (min, max, 0.01);
+            }
             return menu;
         },
         ["res://main.tscn"] = () =>
