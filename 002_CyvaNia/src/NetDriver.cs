@@ -409,10 +409,10 @@ public partial class NetDriver : Godot.Node
 
     private void Fail(string reason)
     {
-        // Failed is set first so that no later frame acts before Quit takes effect.
-        _phase = Phase.Failed;
         Log.Error("NTEST.2 driver FAILED: " + reason);
+        // The result names the phase that failed; Failed is set next so that no later frame acts before Quit takes effect.
         WriteResult(reason);
+        _phase = Phase.Failed;
         _net.Leave("driver failed");
         // Exit code 1 lets an external launcher see the failure without reading the log.
         GetTree().Quit(1);

@@ -923,6 +923,8 @@ public partial class SimHost : Node3D
                 Log.Error($"NTEST.2 net run result write failed: {ex.Message}");
             }
         }
+        // The relay learns this seat is done, so its leaving does not cut the partner's run short.
+        _net?.Finish(_outcome == MissionOutcome.Won ? "won" : "lost");
         GetTree().Quit(outcome == "complete" ? 0 : 1);
     }
 

@@ -355,9 +355,9 @@ static class Relay
             room.Rows[row] = new Row();
         }
 
-        if (room.Started && room.SeatOf(c) >= 0 && !room.Stopped)
+        if (room.Started && room.SeatOf(c) >= 0 && !room.Stopped && !room.Finished.Contains(c))
         {
-            // A seat lost mid-match ends it for everyone; a lobby departure is only a new roster.
+            // A seat lost mid-match ends it for everyone; a lobby departure or a finished seat's is only a new roster.
             room.Stopped = true;
             Log($"room {room.Code}: '{c.Name}' dropped mid-match ({reason})");
             room.Broadcast(FrameType.Leave, new LeaveMessage($"{c.Name} left the match: {reason}"));
