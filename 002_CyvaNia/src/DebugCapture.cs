@@ -32,6 +32,8 @@ public partial class DebugCapture : Node
         // Without a capture dir, _Process never runs, so demo input and the camera pin stay off as
         // well.
         SetProcess(_dir != null);
+        // The captures are written into the dir, so it must exist.
+        if (_dir != null) Directory.CreateDirectory(_dir);
         _canGrabFrames = DisplayServer.GetName() != "headless";
         if (_dir != null && !_canGrabFrames)
             Log.Info("DebugCapture: headless run has no rendering device (dummy renderer) — PNG frame "

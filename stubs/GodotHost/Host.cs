@@ -29,6 +29,15 @@ public static class Host
             host.AddChild(new CyvaNia.Console { Name = "Console" });
             host.AddChild(new DebugCapture { Name = "DebugCapture" });
             host.AddChild(new FeedbackCapture { Name = "FeedbackCapture" });
+            // The mission-over panel starts hidden; its hint names the single-player keys (SimHost sets it in a session).
+            var layout = new VBoxContainer { Name = "Layout" };
+            layout.AddChild(new Label { Name = "Result" });
+            layout.AddChild(new Label { Name = "Hint", Text = "ENTER play again   ·   ESC leave" });
+            var panel = new Control { Name = "Panel", Visible = false };
+            panel.AddChild(layout);
+            var over = new CanvasLayer { Name = "MissionOver" };
+            over.AddChild(panel);
+            host.AddChild(over);
             return host;
         },
         ["res://editor.tscn"] = () => new EditorHost { Name = "Editor" },
