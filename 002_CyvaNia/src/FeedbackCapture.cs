@@ -20,8 +20,8 @@ public partial class FeedbackCapture : Node
         // keyboard can still exercise the sidecar.
         var selfTestArg = Settings.GetArg(Settings.FeedbackSelfTest);
         // Only the milliseconds after '@' set the delay, converted to seconds of frame time:
-        // "...@2500" fires once 2.5 s have elapsed.
-        if (!string.IsNullOrEmpty(selfTestArg)) _selfTestAt = selfTestArg.Split("@")[1].ToFloat() / 1000.0;
+        // "...@2500" fires once 2.5 s have elapsed; with no '@' part it fires on the first frame.
+        if (!string.IsNullOrEmpty(selfTestArg)) _selfTestAt = (selfTestArg.Split("@").ElementAtOrDefault(1) ?? "0").ToFloat() / 1000.0;
     }
 
     public override void _Process(double delta)
