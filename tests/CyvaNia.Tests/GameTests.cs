@@ -21,10 +21,8 @@ public class GameTests
     [Fact]
     public void Headless_start_boots_the_default_mission_and_the_simulation_ticks()
     {
-        string script = Path.GetTempFileName();
-        File.WriteAllText(script, "@90 hash\n");
         var (code, output, _) = Game.Run(["--headless", "--quit-after", "200", "--fixed-fps", "60"], "",
-            ("CYVANIA_CONSOLE_SCRIPT", script));
+            ("CYVANIA_CONSOLE_SCRIPT", Game.Script("@90 hash\n")));
 
         Assert.Equal(0, code);
         Assert.Contains("boot OK — mission 'Convoy Attack' with 4 vessels", output);

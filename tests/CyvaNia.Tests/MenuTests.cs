@@ -1,5 +1,3 @@
-using System.Diagnostics;
-
 namespace CyvaNia.Tests;
 
 [Collection("Game")]
@@ -122,16 +120,11 @@ public class MenuTests
     /// <summary>Log settings are read once per process, so these runs start the host in its own process.</summary>
     static string Host(string home, params string[] env)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardInput = true };
-        foreach (string a in new[] { typeof(GodotHost.Host).Assembly.Location, "--headless", "--fixed-fps", "60", "--quit-after", "40" })
-            start.ArgumentList.Add(a);
-        start.Environment["XDG_DATA_HOME"] = home;
-        start.Environment["CYVANIA_MISSION"] = "missions/slice_convoy_01.yaml";
-        foreach (string e in env) start.Environment[e[..e.IndexOf('=')]] = e[(e.IndexOf('=') + 1)..];
-        using var p = Process.Start(start)!;
-        string output = p.StandardOutput.ReadToEnd();
-        p.WaitForExit();
-        return output;
+        using var game = new Child("GodotHost.dll", Game.Root, ["--headless", "--fixed-fps", "60", "--quit-after", "40"],
+            [("XDG_DATA_HOME", home), ("CYVANIA_MISSION", "missions/slice_convoy_01.yaml"),
+             .. env.Select(e => (e[..e.IndexOf('=')], e[(e.IndexOf('=') + 1)..]))]);
+        game.Exit();
+        return game.Output;
     }
 
     [Fact]
@@ -141,8 +134,7 @@ public class MenuTests
         string logs = Path.Combine(home, "godot", "app_userdata", "CyvaNia", "logs");
         Directory.CreateDirectory(logs);
         for (int i = 10; i < 30; i++) File.WriteAllText(Path.Combine(logs, $"session_20000101-0000{i}.log"), "");
-        string script = Path.GetTempFileName();
-        File.WriteAllText(script, "@1 echo hidden\n@5 log info\n@9 echo shown\n");
+        string script = Game.Script("@1 echo hidden\n@5 log info\n@9 echo shown\n");
         string output = Host(home, "CYVANIA_LOG_LEVEL=warn", $"CYVANIA_CONSOLE_SCRIPT={script}");
         Assert.DoesNotContain("boot OK", output);
         Assert.DoesNotContain("hidden", output);

@@ -13,21 +13,12 @@ public class MissionTests
     private static string Replays(string user) =>
         string.Join("\n", Directory.GetFiles(Path.Combine(user, "replays")).Select(File.ReadAllText));
 
-    private static string Script(string lines)
-    {
-        string file = Path.GetTempFileName();
-        File.WriteAllText(file, lines);
-        return file;
-    }
-
     /// <summary>A mission file outside the data folder, named relative to it as CYVANIA_MISSION is.</summary>
     private static string Mission(string yaml)
     {
         string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "drill.yaml");
         File.WriteAllText(file, yaml);
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "data", "missions"))) dir = dir.Parent!;
-        return Path.GetRelativePath(Path.Combine(dir.FullName, "data"), file);
+        return Path.GetRelativePath(RepoData.Root, file);
     }
 
     [Fact]
@@ -80,7 +71,7 @@ public class MissionTests
     [Fact]
     public void Hostile_ai_escorts_convoys_brawlers_and_torpedo_runs_act_on_their_own()
     {
-        var (_, output, _) = Game.Run([.. Headless, "1300"], "", ("CYVANIA_MISSION", Convoy), ("CYVANIA_CONSOLE_SCRIPT", Script(
+        var (_, output, _) = Game.Run([.. Headless, "1300"], "", ("CYVANIA_MISSION", Convoy), ("CYVANIA_CONSOLE_SCRIPT", Game.Script(
             "@1 spawn escort_destroyer 0 -5000 0 2 brawler\n@1 spawn uboat_type7 1000 0 180 2 torpedo_run\n@300 hash\n@600 ents\n")));
 
         Assert.Contains("@300: hash → tick 300", output);
@@ -118,7 +109,7 @@ public class MissionTests
             "hash", "dump", "hud map on", "perf", "tip hi", "net", "frobnicate"];
         var (_, output, _) = Game.Run(Display,
             "wait 2\naction console_toggle\n" + string.Join("\n", typed.Select(t => Input + t)) + "\ntext\n",
-            ("CYVANIA_MISSION", Convoy), ("CYVANIA_CONSOLE_SCRIPT", Script("# checks\n@5 echo scripted\nwibble\n")));
+            ("CYVANIA_MISSION", Convoy), ("CYVANIA_CONSOLE_SCRIPT", Game.Script("# checks\n@5 echo scripted\nwibble\n")));
 
         string shown = output.Split("Output [RichTextLabel]: ")[1].Replace("\\n", "\n");
         Assert.DoesNotContain("gone", shown);
@@ -138,7 +129,7 @@ public class MissionTests
     public void Recording_holds_header_commands_and_footer_when_the_game_quits()
     {
         var (_, _, user) = Game.Run([.. Headless, "120"], "", ("CYVANIA_MISSION", Convoy),
-            ("CYVANIA_CONSOLE_SCRIPT", Script("@10 telegraph me 0.5\n")));
+            ("CYVANIA_CONSOLE_SCRIPT", Game.Script("@10 telegraph me 0.5\n")));
 
         var lines = File.ReadAllLines(Directory.GetFiles(Path.Combine(user, "replays"), "replay_*_slice_convoy_01.jsonl").Single());
         Assert.StartsWith("{\"replay\":1,\"build\":\"dev\",\"mission_id\":\"slice_convoy_01\",\"mission_path\":\"missions/", lines[0]);
@@ -149,7 +140,6 @@ public class MissionTests
     [Fact]
     public void Debug_capture_writes_its_files_into_a_new_dir_at_the_capture_times_and_quits()
     {
-        SimHost.MissionPath = Convoy;
         string dir = Path.Combine(Directory.CreateTempSubdirectory().FullName, "cap");
         var (code, _, _) = Game.Run([.. Headless, "4000"], "", ("CYVANIA_CAPTURE_DIR", dir));
 

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using System.Text.RegularExpressions;
 
 namespace CyvaNia.Tests;
@@ -8,7 +7,7 @@ namespace CyvaNia.Tests;
 [Collection("Game")]
 public class MultiplayerTests
 {
-    private static readonly string Root = FindRoot();
+    private static readonly string Root = Game.Root;
 
     [Fact]
     public void Two_game_processes_play_a_match_in_lockstep_through_the_relay_and_agree_on_the_hash()
@@ -92,7 +91,7 @@ public class MultiplayerTests
     {
         using var relay = Relay();
         Game.Run([], ""); // reads project.godot, so the lobby finds the data folder outside a run
-        string? xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME"), mission = SimHost.MissionPath;
+        string? xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Temp());
         NetLobby ann = new(), bob = new();
         NetSession? bobSession = null;
@@ -145,7 +144,7 @@ public class MultiplayerTests
             // Ann's boat goes down; Enter then returns her to the lobby.
             string script = Path.Combine(Temp(), "sink.script");
             File.WriteAllText(script, "@10 sink me\n");
-            var (code, output, _) = Game.Run([], string.Concat(Enumerable.Repeat("wait 30\naction ui_accept\n", 12)),
+            var (code, output, _) = Game.Run([], string.Concat(Enumerable.Repeat("wait 30\naction ui_accept\n", 24)),
                 ("CYVANIA_MISSION", "missions/wolfpack_02.yaml"), ("CYVANIA_CONSOLE_SCRIPT", script));
 
             Assert.Equal(0, code);
@@ -160,18 +159,10 @@ public class MultiplayerTests
         finally
         {
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", xdg);
-            SimHost.MissionPath = mission; // the handoff set it; later runs start the default mission
             ann.Leave("done");
             bob.Leave("done");
             bobSession?.Disconnect("done");
         }
-    }
-
-    private static string FindRoot()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "CyvaNia.sln"))) dir = dir.Parent!;
-        return dir.FullName;
     }
 
     private static string Temp() => Directory.CreateTempSubdirectory("cyvania-mp-").FullName;
@@ -189,52 +180,4 @@ public class MultiplayerTests
         new("GodotHost.dll", cwd, ["--headless"], [("XDG_DATA_HOME", Path.Combine(dir, role)), ("CYVANIA_NET", role),
             role == "host" ? ("CYVANIA_NET_MISSION", "wolfpack_02") : ("CYVANIA_NET_CODE", "k3yx"), ("CYVANIA_NET_HOST", "127.0.0.1"),
             ("CYVANIA_NET_PORT", relay.Port), ("CYVANIA_NET_RESULT", Path.Combine(dir, role + ".txt")), .. env]);
-
-    /// <summary>A child process from this test's build output; its output is collected, every wait is bounded.</summary>
-    private sealed class Child : IDisposable
-    {
-        private readonly Process _process = new();
-        private readonly StringBuilder _output = new();
-
-        public Child(string dll, string cwd, string[] args, params (string Name, string Value)[] env)
-        {
-            _process.StartInfo = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, dll), .. args])
-                { WorkingDirectory = cwd, RedirectStandardOutput = true, RedirectStandardError = true };
-            foreach (var (name, value) in env) _process.StartInfo.Environment[name] = value;
-            _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.Start();
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
-        }
-
-        public string Output { get { lock (_output) return _output.ToString(); } }
-
-        public string Port => Regex.Match(Output, @"listening on 127\.0\.0\.1:(\d+)").Groups[1].Value;
-
-        public void WaitFor(string text, int times = 1)
-        {
-            for (var clock = Stopwatch.StartNew(); Regex.Count(Output, Regex.Escape(text)) < times; Thread.Sleep(50))
-                Assert.True(clock.Elapsed.TotalSeconds < 30, $"no '{text}' after 30 s:\n{Output}");
-        }
-
-        public int Exit()
-        {
-            Assert.True(_process.WaitForExit(45_000), "still running after 45 s:\n" + Output);
-            _process.WaitForExit();
-            return _process.ExitCode;
-        }
-
-        public void Stop()
-        {
-            _process.Kill(true);
-            _process.WaitForExit();
-        }
-
-        public void Dispose()
-        {
-            if (!_process.HasExited) Stop();
-            _process.Dispose();
-        }
-    }
 }

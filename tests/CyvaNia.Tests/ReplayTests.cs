@@ -9,8 +9,7 @@ public class ReplayTests
     // public methods and console commands from a script; the end of input quits, which writes the footer.
     private static readonly Lazy<string> Recording = new(() =>
     {
-        string script = Path.GetTempFileName();
-        File.WriteAllText(script, "@30 damage 2 5\n@45 heading me 30\n");
+        string script = Game.Script("@30 damage 2 5\n@45 heading me 30\n");
         var (code, _, user) = Game.Run(["--fixed-fps", "60"],
             "press Layout/OptionsButton\npick Options/Rows/Scroll/List/HelmAssistRow/HelmAssist Strong\npress Options/Rows/Close\n" +
             "press \"Convoy Attack\"\nwait 20\ncall . OrderTelegraph 1\nwait 30\ncall . OrderFireTorpedo\nwait 60\n",
@@ -70,8 +69,7 @@ public class ReplayTests
     [Fact]
     public void Watch_paces_pauses_and_speeds_up_refuses_live_orders_and_the_harness_judges_the_run()
     {
-        string script = Path.GetTempFileName();
-        File.WriteAllText(script, "@1 timescale 3\n@2 timescale 2\n");
+        string script = Game.Script("@1 timescale 3\n@2 timescale 2\n");
         var (code, output) = Run(["--fixed-fps", "60"],
             "wait 30\naction replay_pause\ncall . get_PlaybackTick\nwait 30\ncall . get_PlaybackTick\naction replay_pause\n" +
             "action time_scale_cycle\ncall . OrderTelegraph 0\ncall . get_RefusedObserverInput\ncall . get_ObserverSpeed\n",

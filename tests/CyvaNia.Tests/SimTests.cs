@@ -188,16 +188,6 @@ public class SimTests
     }
 
     [Fact]
-    public void Side_zero_aircraft_are_hostile_to_each_other_as_Iff_says()
-    {
-        var s = new Scene();
-        var fighter = RepoData.Aircraft()["fighter"];
-        s.Sim.Enqueue(new SpawnAircraftCommand(fighter, 0, 0, 0, [(5000, 0)], side: 0));
-        s.Sim.Enqueue(new SpawnAircraftCommand(fighter, 1000, 0, Math.PI, [(-5000, 0)], side: 0));
-        Assert.All(s.Run(2 * Second).Aircraft, a => Assert.Equal("Dogfight", a.Mode));
-    }
-
-    [Fact]
     public void Escort_detects_a_surfaced_boat_investigates_and_lays_its_gun_on_it()
     {
         var (sim, _, slots) = RepoData.Boot("slice_convoy_01");

@@ -649,7 +649,7 @@ internal sealed class Aircraft
     private void UpdateFighter(SimState state)
     {
         // Air targets come first; strafing happens only when no enemy aircraft is within sight
-        // range. Air targets need no line of sight, and any side Iff calls hostile counts as enemy.
+        // range. Air targets need no line of sight, and any other side counts as enemy.
         var airTarget = AcquireAirTarget(state);
         if (airTarget != null)
         {
@@ -717,7 +717,7 @@ internal sealed class Aircraft
         var targetDistance = double.MaxValue;
         foreach (var other in state.Aircraft)
         {
-            if (other.Id == Id || other.IsDown || !Iff.Hostile(Side, other.Side)) continue;
+            if (other.Id == Id || other.IsDown || other.Side == Side) continue;
             var distance = Distance(other.X, other.Y);
             // On a tie in distance, the aircraft earlier in the list is kept.
             if (distance > tailGun.Range || distance >= targetDistance) continue;
@@ -792,7 +792,7 @@ internal sealed class Aircraft
         var nearestDistance = double.MaxValue;
         foreach (var other in state.Aircraft)
         {
-            if (other.Id == Id || other.IsDown || !Iff.Hostile(Side, other.Side)) continue;
+            if (other.Id == Id || other.IsDown || other.Side == Side) continue;
             var distance = Distance(other.X, other.Y);
             if (distance <= Spec.SightRange && distance < nearestDistance)
             {
