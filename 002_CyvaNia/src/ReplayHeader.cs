@@ -1,4 +1,5 @@
 using System.Text.Json;
+using CyvaNia.Sim;
 
 namespace CyvaNia;
 
@@ -32,9 +33,9 @@ public sealed class ReplayHeader
     /// <summary>A footer is present, so playback can check the final state hash.</summary>
     public bool Verifiable => EndTick != null;
 
-    /// <summary>Play time at 30 ticks a second, e.g. <c>1:05</c>, or "interrupted" without a footer.</summary>
+    /// <summary>Play time, e.g. <c>1:05</c>, or "interrupted" without a footer.</summary>
     public string LengthText => EndTick is long tick
-        ? $"{tick / 30 / 60}:{tick / 30 % 60:00}"
+        ? $"{tick / Scenario.TicksPerSecond / 60}:{tick / Scenario.TicksPerSecond % 60:00}"
         : "interrupted";
 
     /// <summary>Why Watch cannot play this recording, or null when it can.</summary>

@@ -81,7 +81,6 @@ public static class Input
 
     public static void ParseInputEvent(InputEvent @event) => Queue.Enqueue(@event);
 
-    public static bool IsActionPressed(StringName action, bool exactMatch = false) => GetActionStrength(action) > 0;
 
     public static float GetActionStrength(StringName action, bool exactMatch = false)
     {

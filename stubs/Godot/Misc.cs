@@ -6,12 +6,8 @@ namespace Godot;
 
 public enum Error
 {
-    Ok, Failed, Unavailable, Unconfigured, Unauthorized, ParameterRangeError, OutOfMemory, FileNotFound, FileBadDrive,
-    FileBadPath, FileNoPermission, FileAlreadyInUse, FileCantOpen, FileCantWrite, FileCantRead, FileUnrecognized,
-    FileCorrupt, FileMissingDependencies, FileEof, CantOpen, CantCreate, QueryFailed, AlreadyInUse, Locked, Timeout,
-    CantConnect, CantResolve, ConnectionError, CantAcquireResource, CantFork, InvalidData, InvalidParameter,
-    AlreadyExists, DoesNotExist, DatabaseCantRead, DatabaseCantWrite, CompilationFailed, MethodNotFound, LinkFailed,
-    ScriptFailed, CyclicLink, InvalidDeclaration, DuplicateSymbol, ParseError, Busy, Skip, Help, Bug, PrinterOnFire,
+    Ok, Failed, Unavailable, Unconfigured, FileNotFound, FileNoPermission, FileCantOpen, FileCantWrite, CantOpen,
+    CantCreate, InvalidParameter, ParseError,
 }
 
 /// <summary>Printing (thread-safe) and random numbers.</summary>
@@ -88,8 +84,6 @@ public static class ResourceLoader
 public partial class PackedScene : Resource
 {
     public enum GenEditState { Disabled, Instance, Main, MainInherited }
-
-    public bool CanInstantiate() => true;
 
     public Node Instantiate(GenEditState editState = GenEditState.Disabled) => Instantiate<Node3D>(editState);
 

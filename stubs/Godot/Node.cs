@@ -108,7 +108,6 @@ public partial class Node : GodotObject
 
     public bool IsInsideTree() => _tree != null;
 
-    public bool IsQueuedForDeletion() => _queued;
 
     public SceneTree GetTree() => _tree ?? SceneTree.Current ?? throw new InvalidOperationException("Node is not inside a SceneTree.");
 

@@ -269,7 +269,6 @@ public sealed class NodePath : IEquatable<NodePath>
     public static implicit operator NodePath(string s) => new(s);
     public static implicit operator string(NodePath? p) => p?._path!;
 
-    public bool IsAbsolute() => _path.StartsWith('/');
     public bool IsEmpty => _path.Length == 0;
     public override string ToString() => _path;
     public bool Equals(NodePath? other) => other is not null && other._path == _path;

@@ -151,7 +151,7 @@ public class Environment : Resource
 /// <summary>A pixel grid of 8-bit channels (RGB or RGBA).</summary>
 public class Image : Resource
 {
-    public enum Format { L8, La8, R8, Rg8, Rgb8, Rgba8 }
+    public enum Format { Rgb8, Rgba8 }
 
     private int _width, _height;
     private Format _format;

@@ -22,6 +22,9 @@ public class MenuTests
         output = Again(user, "text\npress \"Convoy Attack\"\nwait 2\n");
         Assert.Contains("[CheckBox]: [x] Show dev missions", output);
         Assert.Contains("boot OK — mission 'Convoy Attack'", output);
+
+        // Multiplayer leaves the menu for the lobby's (GDScript) screen.
+        Assert.Contains("error: no node 'Layout/Quit'", Again(user, "press Layout/MultiplayerButton\nwait 2\npress Layout/Quit\n"));
     }
 
     [Fact]

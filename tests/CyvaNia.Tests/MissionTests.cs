@@ -93,7 +93,7 @@ public class MissionTests
             "action return_to_menu", "wait 2", "text"));
 
         Assert.Equal(0, code);
-        Assert.Contains("Result [Label]: CONVOY DESTROYED\nMissionOver/Panel/Layout/Hint [Label]: ENTER play again", output);
+        Assert.Contains("MissionOver/Panel/Layout/Result [Label]: CONVOY DESTROYED", output);
         Assert.Equal(2, output.Split("boot OK — mission 'Convoy Attack'").Length - 1);
         Assert.Contains("Result [Label]: BOAT LOST", output);
         Assert.Contains("Tip [Label]: TIP — ", output.Split("BOAT LOST")[1]);
@@ -149,7 +149,7 @@ public class MissionTests
     }
 
     [Fact]
-    public void Feedback_selftest_saves_the_sidecar_and_logs_it()
+    public void Feedback_capture_saves_the_sidecar_from_the_selftest_and_the_screenshot_from_the_key()
     {
         var (_, output, user) = Game.Run([.. Headless, "120", "--", "--feedback-selftest", "30@500"], "", ("CYVANIA_MISSION", Convoy));
 
@@ -157,5 +157,9 @@ public class MissionTests
         Assert.Contains("\"mission_id\": \"slice_convoy_01\"", json);
         Assert.Contains("\"player_spec\": \"uboat_type7\"", json);
         Assert.Contains("feedback captured → ", output);
+
+        // The player's key on the display saves the screenshot beside the sidecar.
+        (_, _, user) = Game.Run(Display, "wait 5\naction feedback_capture\n", ("CYVANIA_MISSION", Convoy));
+        Assert.Equal([".json", ".png"], Directory.GetFiles(Path.Combine(user, "feedback")).Select(f => Path.GetExtension(f)!).Order().ToArray());
     }
 }
