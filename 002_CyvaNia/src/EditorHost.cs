@@ -111,7 +111,7 @@ public partial class EditorHost : Node3D {
         try {
             // The same validation the game loader runs, so a hand-edit in the
             // YAML pane cannot save a mission the game would reject.
-            string yaml = MissionWriter.WriteValidated(_mission);
+            string yaml = MissionWriter.WriteValidated(_mission, MissionCatalogue.Biomes);
             // An existing mission with the same id is overwritten.
             File.WriteAllText(GamePaths.DataPath($"missions/{id}.yaml"), yaml);
             _lastLoadedId = id;
@@ -131,7 +131,7 @@ public partial class EditorHost : Node3D {
         // run it. It is validated first — a mission you cannot save should
         // not run.
         try {
-            string yaml = MissionWriter.WriteValidated(_mission);
+            string yaml = MissionWriter.WriteValidated(_mission, MissionCatalogue.Biomes);
             // Only the preview slot is written and _lastLoadedId is unchanged. On return, _Ready
             // reloads missions/{_lastLoadedId}.yaml, or starts a new mission if nothing was loaded
             // or saved.

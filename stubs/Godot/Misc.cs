@@ -132,9 +132,18 @@ public static class OS
 
     public static string GetExecutablePath() => System.Environment.ProcessPath ?? AppContext.BaseDirectory;
 
-    public static Error ShellOpen(string uri) => Error.Ok;
+    /// <summary>No desktop here: prints what the engine would open.</summary>
+    public static Error ShellOpen(string uri)
+    {
+        GD.Print($"open: {uri}");
+        return Error.Ok;
+    }
 
-    public static Error ShellShowInFileManager(string fileOrDirPath, bool openFolder = true) => Error.Ok;
+    public static Error ShellShowInFileManager(string fileOrDirPath, bool openFolder = true)
+    {
+        GD.Print($"show in file manager: {fileOrDirPath}");
+        return Error.Ok;
+    }
 
     /// <summary>Godot's key name: letters and digits as themselves, else the name in Godot's spelling.</summary>
     public static string GetKeycodeString(Key code) => code switch

@@ -141,8 +141,11 @@ public class DataTests
     public void MissionWriter_output_loads_back(string id)
     {
         var mission = RepoData.Mission(id);
+        mission.DisplayName += @" ""quoted"" C:\temp";
+        mission.Tips = [new() { When = "mission_start", Text = @"say ""hi"" \" }];
         var back = MissionLoader.Load(MissionWriter.WriteValidated(mission), id);
         Assert.Equal(mission.DisplayName, back.DisplayName);
+        Assert.Equal(mission.Tips[0].Text, back.Tips![0].Text);
         Assert.Equal(mission.Category, back.Category);
         Assert.Equal(mission.PlayerSlots.Select(p => (p.Vessel, p.Side)), back.PlayerSlots.Select(p => (p.Vessel, p.Side)));
         Assert.Equal(mission.Spawns.Select(s => (s.Vessel, s.X, s.Y, s.Ai, s.Side, s.ObjectiveTarget, s.MinPlayers)),

@@ -37,11 +37,16 @@ public class EditorTests
     }
 
     /// <summary>The terrain panel's controls carry engine names, numbered after the palette's buttons: the
-    /// checkbox, the seed and biome rows, then a row per param (2 = radius, 3 = peak).</summary>
+    /// checkbox (-1), the seed and biome (-2) rows, then a row per param (2 = radius, 3 = peak).</summary>
     private static string Terrain(string root, int param = -1)
     {
         int n = Directory.GetFiles(Path.Combine(root, "data/vessels")).Length + Directory.GetFiles(Path.Combine(root, "data/aircraft")).Length + 5;
-        return "Ui/TerrainPanel/Scroll/Rows/" + (param < 0 ? $"@CheckBox@{n + 2}" : $"@HBoxContainer@{n + 11 + 3 * param}/@SpinBox@{n + 10 + 3 * param}");
+        return "Ui/TerrainPanel/Scroll/Rows/" + param switch
+        {
+            -1 => $"@CheckBox@{n + 2}",
+            -2 => $"@HBoxContainer@{n + 8}/@LineEdit@{n + 7}",
+            _ => $"@HBoxContainer@{n + 11 + 3 * param}/@SpinBox@{n + 10 + 3 * param}",
+        };
     }
 
     [Fact]
@@ -98,16 +103,20 @@ public class EditorTests
     }
 
     [Fact]
-    public void Save_refuses_an_unwinnable_mission_then_writes_one_the_menu_lists_and_plays_and_that_loads_back_equal()
+    public void Save_refuses_an_unwinnable_mission_or_an_unknown_biome_then_writes_one_the_menu_lists_and_plays_and_that_loads_back_equal()
     {
         string root = Project();
         string output = Run(root, PanEast + "press \"+ freighter\"\npress \"+ patrol_plane\"\npress \"+ nav point\"\npress \"+ terrain block\"\n"
-            + "press Ui/TopBar/Save\ntext\nclick 576 324\ntoggle Ui/Inspector/Rows/Objective on\ntype Ui/TopBar/MissionName Harbour Raid\n"
-            + "press Ui/TopBar/Save\ntext\npress Ui/TopBar/Back\ntext\npress \"Harbour Raid\"\nwait 3\n");
+            + "press Ui/TopBar/Save\ntext\nclick 576 324\ntoggle Ui/Inspector/Rows/Objective on\n"
+            + $"type {Terrain(root, -2)} no_such_biome\ntoggle {Terrain(root)} on\npress Ui/TopBar/Save\ntext\npress Ui/TopBar/Play\ntext\n"
+            + $"toggle {Terrain(root)} off\ntype Ui/TopBar/MissionName Harbour Raid\npress Ui/TopBar/Save\ntext\npress Ui/TopBar/Back\ntext\npress \"Harbour Raid\"\nwait 3\n");
         string[] texts = output.Split("--\n");
         Assert.Contains("Toast [Label]: NOT SAVED — ", texts[0]);
-        Assert.Contains("Toast [Label]: saved missions/harbour_raid.yaml", texts[1]);
-        Assert.Contains("[Button]: Harbour Raid", texts[2]);
+        Assert.Contains("Toast [Label]: NOT SAVED — new_mission: map.terrain_gen.biome 'no_such_biome' is not a known biome", texts[1]);
+        Assert.Contains("Toast [Label]: CANNOT PLAY — new_mission: map.terrain_gen.biome 'no_such_biome'", texts[2]);
+        Assert.False(File.Exists(Path.Combine(root, "data/missions/new_mission.yaml")) || File.Exists(Path.Combine(root, "data/missions/_editor_preview.yaml")));
+        Assert.Contains("Toast [Label]: saved missions/harbour_raid.yaml", texts[3]);
+        Assert.Contains("[Button]: Harbour Raid", texts[4]);
         Assert.Contains("boot OK — mission 'Harbour Raid' with 2 vessels", output);
         string path = Path.Combine(root, "data/missions/harbour_raid.yaml"), saved = File.ReadAllText(path);
         Run(root, "press Ui/TopBar/Save\n", false, ("CYVANIA_MISSION", "missions/harbour_raid.yaml"));

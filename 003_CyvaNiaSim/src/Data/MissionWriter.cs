@@ -16,15 +16,15 @@ public static class MissionWriter
     /// Serialises and then re-loads the result through the real
     /// <see cref="MissionLoader"/>, throwing <see cref="DataException"/> if the
     /// loader would reject it. Guards against the editor producing a file it
-    /// could never read back.
+    /// could never read back. Given <paramref name="biomes"/>, the biome is checked too.
     /// </summary>
-    public static string WriteValidated(MissionSpec mission)
+    public static string WriteValidated(MissionSpec mission, IReadOnlyDictionary<string, BiomeSpec>? biomes = null)
     {
         // The returned text is exactly the text checked below. The loaded result is discarded, so
         // only the throw matters, and an empty id is reported under the name "unsaved".
         var yaml = Write(mission);
         // Re-load through the real loader so an invalid result throws here.
-        MissionLoader.Load(yaml, mission.Id.Length > 0 ? mission.Id : "unsaved");
+        MissionLoader.Load(yaml, mission.Id.Length > 0 ? mission.Id : "unsaved", null, biomes);
         return yaml;
     }
 
@@ -33,7 +33,7 @@ public static class MissionWriter
     {
         var sb = new StringBuilder();
         sb.AppendLine($"schema: {mission.Schema}");
-        sb.AppendLine($"display_name: \"{mission.DisplayName}\""); // quoted: may contain spaces
+        sb.AppendLine($"display_name: {Q(mission.DisplayName)}"); // quoted: may contain spaces
 
         // Emitted only where a mission overrides its default category, so an
         // ordinary scenario stays lean.
@@ -207,7 +207,7 @@ public static class MissionWriter
             foreach (var tip in tips)
             {
                 sb.AppendLine($"  - when: {tip.When}");
-                sb.AppendLine($"    text: \"{tip.Text}\"");
+                sb.AppendLine($"    text: {Q(tip.Text)}");
             }
         }
 
@@ -317,4 +317,7 @@ public static class MissionWriter
     /// decimals, with trailing zeros dropped: 12.3456 → "12.346", 2.0 → "2", 0.0004 → "0".
     /// </summary>
     private static string N(double value) => value.ToString("0.###", CultureInfo.InvariantCulture);
+
+    /// <summary>A double-quoted YAML scalar, with '\\' and '"' escaped.</summary>
+    private static string Q(string text) => $"\"{text.Replace("\\", "\\\\").Replace("\"", "\\\"")}\"";
 }
