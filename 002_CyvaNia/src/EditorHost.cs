@@ -36,6 +36,7 @@ public partial class EditorHost : Node3D {
     private Dictionary<string, AircraftSpec> _aircraft = new();
     private readonly List<Entity> _entities = [];
     private Camera3D _camera = null!;
+    private Tween? _toastFade;
     private Entity? _selected;
     private bool _dragging;
     /// <summary>Waypoint placement is a mode, not a default click action: the
@@ -76,10 +77,14 @@ public partial class EditorHost : Node3D {
             // Never list the reserved preview slot.
             if (!id.StartsWith('_')) picker.AddItem(id);
         }
-        picker.ItemSelected += index => {
-            // Item 0 is the "load mission" header and loads nothing.
-            if (index > 0) LoadMission($"missions/{picker.GetItemText((int)index)}.yaml");
-        };
+        // A save lists the missions again, so the handler is taken off before it is added.
+        picker.ItemSelected -= OnMissionPicked;
+        picker.ItemSelected += OnMissionPicked;
+    }
+
+    private void OnMissionPicked(long index) {
+        // Item 0 is the "load mission" header and loads nothing.
+        if (index > 0) LoadMission($"missions/{GetNode<OptionButton>("Ui/TopBar/MissionPicker").GetItemText((int)index)}.yaml");
     }
 
     private void NewMission() {
@@ -380,7 +385,9 @@ public partial class EditorHost : Node3D {
         // Resetting to opaque lets a label that has already faded show again; it then holds for
         // 2.5 s and fades over 1 s.
         label.Modulate = Colors.White;
-        Tween fade = label.CreateTween();
+        // An earlier toast's fade is stopped so it can't fade this message early.
+        _toastFade?.Kill();
+        Tween fade = _toastFade = label.CreateTween();
         fade.TweenInterval(2.5);
         fade.TweenProperty(label, "modulate:a", 0f, 1.0);
     }
@@ -488,9 +495,10 @@ public partial class EditorHost : Node3D {
             FinalizeSpawnDrag();
             return;
         }
-        // A moved pad changes the terrain key and so regenerates the preview. Blocks are not part
-        // of the field, so only the warnings need rerunning.
-        if (_selected?.Kind is "pad") RefreshTerrainPreview();
+        // A moved pad changes the terrain key and so regenerates the preview, and its anchored
+        // spawns' markers move with it. Blocks are not part of the field, so only the warnings
+        // need rerunning.
+        if (_selected?.Kind is "pad") RebuildSceneKeepSelection();
         else if (_selected?.Kind is "block") RefreshWarnings();
     }
 

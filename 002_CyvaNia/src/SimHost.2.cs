@@ -282,8 +282,9 @@ public partial class SimHost : Godot.Node3D
 				new Vector2(node.Position.X - (float)v.X, node.Position.Z + (float)v.Y).Length() < 70f);
 			// Also cover the frame where sim.Tick removed the vessel entirely:
 			// nearVessel would be false, but the torpedo still impacted
-			// whoever it was targeting.
-			if (nearVessel || _vesselNodes.Keys.Any(vid => _current.Vessels.All(v => v.Id != vid)))
+			// the removed vessel whose node is still near it.
+			if (nearVessel || _vesselNodes.Any(kv => _current.Vessels.All(v => v.Id != kv.Key)
+				&& new Vector2(node.Position.X - kv.Value.Position.X, node.Position.Z - kv.Value.Position.Z).Length() < 70f))
 			{
 				var waterFlash = node.Position;
 				waterFlash.Y = 0.5f;

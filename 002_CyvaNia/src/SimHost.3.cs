@@ -197,7 +197,7 @@ public partial class SimHost : Node3D
             silhouette.Rotation = new Vector3(0, yaw, 0);
             var mat = (StandardMaterial3D)silhouette.MaterialOverride;
             var c = mat.AlbedoColor;
-            c.A = 0.55f * (1.0f - Mathf.Clamp((depth - 12.0f) / MountPickRadiusPx, 0f, 1f));
+            c.A = 0.55f * (1.0f - Mathf.Clamp((depth - 12.0f) / 28.0f, 0f, 1f));
             mat.AlbedoColor = c;
         }
     }

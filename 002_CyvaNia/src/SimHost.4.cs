@@ -347,10 +347,10 @@ public partial class SimHost
                 node = CreateAircraftNode(aircraft.SpecId, aircraft.Side);
                 AddChild(node);
                 _aircraftNodes[aircraft.Id] = node;
-                // A new aircraft of a wing near a carrier climbs out from the
-                // deck's launch point.
+                // A new aircraft of a wing near a carrier of its side climbs out
+                // from the deck's launch point.
                 if (aircraft.WingId != 0
-                    && _current.Vessels.FirstOrDefault(v => v.Deck is not null
+                    && _current.Vessels.FirstOrDefault(v => v.Deck is not null && v.Side == aircraft.Side
                             && new Vector2((float)(v.X - aircraft.X), (float)(v.Y - aircraft.Y)).Length() < RecoveryWatchRange)
                         is { } carrier)
                 {

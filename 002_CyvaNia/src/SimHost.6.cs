@@ -364,9 +364,9 @@ public partial class SimHost
 			"feature" => ApplyFeatureVariant(domain, v),
 			_ => $"'{domainId}' kind '{domain.Kind}' is not switchable in-session — applies at next mission load",
 		};
-		// The choice is recorded for every kind, including those that only take effect at the next
-		// mission load.
-		_activeVariant[domainId] = version;
+		// The choice is recorded for every other kind, including those that only take effect at the
+		// next mission load; a balance or model variant records it once it has been applied.
+		if (domain.Kind is not ("balance" or "model")) _activeVariant[domainId] = version;
 		return outcome;
 	}
 
@@ -386,6 +386,7 @@ public partial class SimHost
 		// Overrides are parsed here but applied only when the queued command runs, so they are
 		// replay-recorded like any other input.
 		EnqueuePlayer(new ReloadSpecOverlayCommand(domain.Id, version.Name, overrides));
+		_activeVariant[domain.Id] = version.Name;
 		return $"balance '{domain.Id}' → {version.Name}: {overrides.Count} override(s) applied through the command queue " +
 			"(deterministic; state hash legitimately changes from here; replay-recorded)";
 	}
@@ -408,6 +409,7 @@ public partial class SimHost
 		else _modelSceneOverride.Remove(specId);
 		// This runs after the override map is updated, so rebuilt hulls pick up the new scene.
 		int n = RebuildVesselNodesForSpec(specId);
+		_activeVariant[domain.Id] = version.Name;
 		return $"model '{domain.Id}' → {version.Name}: hot-swapped {n} live hull(s)";
 	}
 

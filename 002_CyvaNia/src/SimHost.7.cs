@@ -76,7 +76,7 @@ public partial class SimHost : context.Node3D
         {
             DetectionState.Confirmed => new context.Color(1.0f, 0.2f, 0.15f, 0.60f),
             DetectionState.Suspected => new context.Color(1.0f, 0.8f, 0.2f, 0.55f),
-            _ => new context.Color(AaFireHoldSeconds, 0.95f, 1.0f, 0.25f),
+            _ => new context.Color(0.9f, 0.95f, 1.0f, 0.25f),
         };
     }
 
@@ -571,7 +571,7 @@ public partial class SimHost : context.Node3D
 
         var elevation = 0.0;
         var target = _current.Vessels
-            .Where(v => v.Id != PlayerVesselId && v.Depth <= ScopeMaxDepth)
+            .Where(v => v.Id != PlayerVesselId && v.Depth <= ScopeMaxDepth && HostileToPlayer(v))
             .OrderBy(v => Sq(v.X - player.X) + Sq(v.Y - player.Y))
             .FirstOrDefault();
         if (target is not null)

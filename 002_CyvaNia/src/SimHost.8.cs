@@ -380,12 +380,12 @@ public partial class SimHost : Node3D
         // Deck was non-null above, so _current is non-null here.
         foreach (var group in _current!.Aircraft
                      .Where(a => a.WingId != 0 && a.Side == player.Side)
-                     .GroupBy(a => a.WingId)
+                     .GroupBy(a => (a.WingId, a.SpecId))
                      .OrderBy(g => g.Key))
             airborne.Add(new Godot.Collections.Dictionary
             {
-                ["wing"] = group.Key,
-                ["aircraft"] = group.First().SpecId,
+                ["wing"] = group.Key.WingId,
+                ["aircraft"] = group.Key.SpecId,
                 ["count"] = group.Count(),
                 ["fuel_min"] = group.Min(a => a.FuelSeconds),
                 ["returning"] = group.Count(a => a.Mode == "Returning"),
@@ -421,9 +421,9 @@ public partial class SimHost : Node3D
             return invalid;
         var from = cam.ProjectRayOrigin(screenPos);
         var dir = cam.ProjectRayNormal(screenPos);
-        // A ray parallel to the sea never meets it. This also keeps the division below from going
-        // by zero.
-        if (Mathf.IsZeroApprox(dir.Y))
+        // A ray parallel to the sea, or pointing up from a camera above it, never meets it. This
+        // also keeps the division below from going by zero.
+        if (Mathf.IsZeroApprox(dir.Y) || dir.Y > 0f)
             return invalid;
         // The ray reaches the y = 0 sea plane where origin height plus t times the ray's height
         // step is zero. For example, a camera at height 100 with dir.Y = -0.5 gives t = 200, a
@@ -495,7 +495,7 @@ public partial class SimHost : Node3D
                 var anchor = GunSightAnchor(m.HardpointId);
                 float mountRadius = MountPickRadiusPx * scale;
                 if (!anchor.IsFinite() || !TryScreenDistSq(anchor, out float md, screenPos)
-                    || md > mountRadius)
+                    || md > mountRadius * mountRadius)
                     continue;
                 // The value is copied into a local so the lambda captures this mount's id rather
                 // than the loop variable.
@@ -519,7 +519,7 @@ public partial class SimHost : Node3D
             float vesselRadius = 40f * scale;
             if (!_vesselNodes.TryGetValue(vessel.Id, out var node)
                 || !TryScreenDistSq(node.GlobalPosition, out var distSq, screenPos)
-                || distSq > vesselRadius)
+                || distSq > vesselRadius * vesselRadius)
                 continue;
             int id = vessel.Id;
             var ns = camera.UnprojectPosition(node.GlobalPosition);
@@ -542,7 +542,7 @@ public partial class SimHost : Node3D
                 float wingRadius = WingPickRadiusPx * scale;
                 if (!_aircraftNodes.TryGetValue(aircraft.Id, out var anode)
                     || !TryScreenDistSq(anode.GlobalPosition, out var wingDistSq, screenPos)
-                    || wingDistSq > wingRadius)
+                    || wingDistSq > wingRadius * wingRadius)
                     continue;
                 int wingId = aircraft.WingId;
                 var wingScreen = camera.UnprojectPosition(anode.GlobalPosition);

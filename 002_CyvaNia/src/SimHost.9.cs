@@ -237,7 +237,7 @@ public partial class SimHost : Node3D
             {
                 ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
                 Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
-                AlbedoColor = new Color(0.45f, AaFireHoldSeconds, 1f, 0.85f),
+                AlbedoColor = new Color(0.45f, 0.9f, 1f, 0.85f),
             },
             Visible = false,
             TopLevel = true,

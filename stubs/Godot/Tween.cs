@@ -8,7 +8,7 @@ public partial class Tween : RefCounted
 
     private readonly Node _bound;
     private readonly List<List<Tweener>> _steps = new();
-    private bool _parallel, _chain;
+    private bool _parallel, _chain, _killed;
     private int _step;
 
     internal Tween(Node bound) => _bound = bound;
@@ -32,10 +32,12 @@ public partial class Tween : RefCounted
 
     public Tween Chain() { _chain = true; return this; }
 
+    public void Kill() => _killed = true;
+
     /// <summary>Advances by delta; false once finished or killed (the tree then drops it).</summary>
     internal bool Step(double delta)
     {
-        if (_bound._freed) return false;
+        if (_killed || _bound._freed) return false;
         if (!_bound.IsInsideTree() || !_bound.CanProcess()) return true;
         while (_step < _steps.Count)
         {

@@ -66,13 +66,13 @@ public class EditorTests
         string output = Run(root, PanEast + "wheel up 0 0\n" + $"toggle {Terrain(root)} on\n"
             + "press \"+ pad\"\naction telegraph_up down\nwait 14\naction telegraph_up up\npress \"+ freighter\"\npress \"+ buoy\"\n"
             + "click 576 40\ntext\ndrag 576 324 586 400\ntext\ndrag 576 324 576 224\nclick 586 400\n"
-            + "toggle Ui/Inspector/Rows/Objective on\ntype Ui/TopBar/MissionName Drag Test\npress Ui/TopBar/Save\n");
+            + "toggle Ui/Inspector/Rows/Objective on\ndrag 576 408 576 308\nclick 586 400\ntype Ui/TopBar/MissionName Drag Test\npress Ui/TopBar/Save\n");
         string[] texts = output.Split("--\n");
         Assert.DoesNotContain("SelTitle", texts[0]);   // nothing within reach of that click
         Assert.Contains("SelTitle [Label]: freighter @ pad:0", texts[1]);
         // At 1800 m a pixel is 4.263 m; the focus moved 826.667 m east and then 15 x 24 m north.
         string yaml = File.ReadAllText(Path.Combine(root, "data/missions/drag_test.yaml"));
-        Assert.Contains("- { x: 826.667, y: -0, radius: 60 }", yaml);
+        Assert.Contains("- { x: 826.667, y: 428.207, radius: 60 }", yaml);   // dragged 100 px north; its freighter moved along, so its old spot picks nothing
         Assert.Contains("    at: pad:0\n    x: 42.629\n    y: 36.017\n", yaml);
         Assert.Contains("- { type: buoy, x: 826.667, y: 786.293 }", yaml);
         Directory.Delete(root, true);
