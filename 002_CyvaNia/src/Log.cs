@@ -75,7 +75,8 @@ public static class Log
 	/// reported path is live.</summary>
 	public static string Describe()
 	{
-		Initialise();
+		lock (Gate)
+			Initialise();
 		return $"level {MinLevel}, file {FilePath ?? "(off)"}";
 	}
 
@@ -127,6 +128,7 @@ public static class Log
 				_sinkFailed = true;
 				_file = null;
 				FilePath = null;
+				f.Close();
 				// Printed directly rather than through Warn so the warning does not route back
 				// into the file sink.
 				GD.Print("CyvaNia [WARN]: log file sink dropped: " + e.Message);
@@ -189,6 +191,7 @@ public static class Log
 		catch (Exception e)
 		{
 			_sinkFailed = true;
+			_file?.Close();
 			_file = null;
 			FilePath = null;
 			GD.Print("CyvaNia [WARN]: log file sink unavailable: " + e.Message);

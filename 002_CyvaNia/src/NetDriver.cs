@@ -421,8 +421,8 @@ public partial class NetDriver : Godot.Node
     private void WriteResult(string reason)
     {
         var path = Environment.GetEnvironmentVariable("CYVANIA_NET_RESULT");
-        // When the variable is unset, no file is written and the verdict lives only in the log.
-        if (path is null)
+        // When the variable is unset or empty, no file is written and the verdict lives only in the log.
+        if (string.IsNullOrEmpty(path))
         {
             return;
         }

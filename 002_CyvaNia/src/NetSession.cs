@@ -316,8 +316,8 @@ public sealed partial class NetSession
             // Queued rather than written from this thread: the writer owns the socket's stream,
             // and closing first would cut a command mid-frame.
             _closeAfterFlush = true;
-            // _closeAfterFlush must be set before this frame is queued. The writer checks the flag
-            // after draining, so the pass that writes the goodbye is the pass that exits.
+            // The writer may see the flag before this frame is queued, so it exits only once it
+            // has written the goodbye itself.
             Send(FrameType.Leave, new LeaveMessage(reason));
             return;
         }
@@ -866,6 +866,7 @@ public sealed partial class NetSession
     {
         try
         {
+            var goodbyeWritten = false;
             do
             {
                 await _outboxSignal.WaitAsync(_cancel.Token).ConfigureAwait(false);
@@ -874,9 +875,10 @@ public sealed partial class NetSession
                     // All queued frames are written on every wake. A semaphore release whose frame
                     // was already written just causes an empty pass.
                     await Frames.WriteAsync(stream, frame.Type, frame.Payload, _cancel.Token).ConfigureAwait(false);
+                    goodbyeWritten |= frame.Type == FrameType.Leave;
                 }
             }
-            while (!_closeAfterFlush);
+            while (!_closeAfterFlush || !goodbyeWritten);
 
             // Cancelling after the goodbye ends the reader's pending read, and through it the
             // socket.

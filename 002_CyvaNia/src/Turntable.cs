@@ -67,6 +67,8 @@ public partial class Turntable : Node
 
         BuildStillJobs();
         BuildAnimJobs(ship);
+        // No job (angles of separators only, no clip) would leave _Process idle, so finish here.
+        if (_jobs.Count == 0) Finish("0 shots");
     }
 
     /// <summary>Accept either a full res:// path or a bare name, resolving across

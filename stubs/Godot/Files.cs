@@ -125,9 +125,10 @@ public partial class FileAccess : RefCounted
         lock (_stream) _stream.Flush();
     }
 
+    /// <summary>As in Godot, closing raises nothing: a final flush that fails (a full disk) is dropped.</summary>
     public void Close()
     {
-        lock (_stream) _stream.Dispose();
+        lock (_stream) try { _stream.Dispose(); } catch (IOException) { }
     }
 
     protected override void Dispose(bool disposing) => Close();

@@ -87,6 +87,14 @@ public class MultiplayerTests
     }
 
     [Fact]
+    public void A_driver_whose_result_variable_is_empty_still_quits_with_its_failure()
+    {
+        using var driver = new Child("GodotHost.dll", Root, ["--headless"], ("XDG_DATA_HOME", Temp()), ("CYVANIA_NET", "join"), ("CYVANIA_NET_RESULT", ""));
+        Assert.Equal(1, driver.Exit());
+        Assert.Contains("NTEST.2 driver FAILED: joining needs CYVANIA_NET_CODE", driver.Output);
+    }
+
+    [Fact]
     public void The_lobby_API_takes_two_players_from_an_empty_room_into_the_mission_and_back_to_the_lobby()
     {
         using var relay = Relay();
