@@ -899,7 +899,7 @@ public partial class SimHost : Node3D
 
     /// <summary>
     /// NTEST.2: a budgeted net run is over. Its result line goes to the file CYVANIA_NET_RESULT
-    /// names (when set), once, and the game quits: 0 for a completed run, 1 otherwise.
+    /// names (when set and not empty), once, and the game quits: 0 for a completed run, 1 otherwise.
     /// </summary>
     private void FinishNetRun(string outcome, string status = "ended", string? reason = null)
     {
@@ -913,7 +913,7 @@ public partial class SimHost : Node3D
             _net?.DroppedCommandCount ?? 0, _net?.HeldCommandCount ?? 0, outcome, _mission.Id, _seed, reason);
         Log.Info("NTEST.2 net run result: " + line.TrimEnd());
         string? resultFile = System.Environment.GetEnvironmentVariable("CYVANIA_NET_RESULT");
-        if (resultFile != null)
+        if (!string.IsNullOrEmpty(resultFile))
         {
             try
             {
