@@ -69,9 +69,10 @@ public static class WireText
 
     public static bool IsClean(string? value)
     {
+        if (value is null) return false;
         var run = 0;
         // Length and surrounding whitespace are not checked here.
-        for (var index = 0; index < value!.Length; index++)
+        for (var index = 0; index < value.Length; index++)
         {
             UnicodeCategory category;
             if (char.IsHighSurrogate(value[index]) && index + 1 < value.Length

@@ -85,6 +85,12 @@ public class DataTests
         Assert.NotNull(field);
         Assert.True(field.HeightAt(0, 0) > 0);
         Assert.True(field.HeightAt(-7000, -2000) < 0);                             // the player starts at sea
+
+        // A biome with no flora authors an empty flora_set; leaving the key out is refused.
+        var text = File.ReadAllText(RepoData.PathOf("biomes/north_atlantic.yaml"));
+        var bare = text[..text.IndexOf("flora_set:")] + "flora_set: []\n" + text[text.IndexOf("rock_set:")..];
+        Assert.Empty(BiomeLoader.Load(bare, "north_atlantic").FloraSet!);
+        Assert.Throws<DataException>(() => BiomeLoader.Load(bare.Replace("flora_set: []\n", ""), "north_atlantic"));
     }
 
     public static TheoryData<string, string, string> BadFiles => new()

@@ -165,6 +165,15 @@ public class MultiplayerTests
         }
     }
 
+    [Fact]
+    public void Two_claims_of_one_boat_row_seat_only_the_first()
+    {
+        var plan = CyvaNia.Sim.Missions.MissionSeating.Plan(RepoData.Mission("wolfpack_02"), [new(0, "Ann"), new(0, "Bob")]);
+        Assert.Equal(["Ann"], plan.Seated.Select(c => c.Name));
+        Assert.Contains("Bob (BOAT 1) has no boat here", plan.Explain());
+        Assert.EndsWith("Claim BOAT 1–2 instead — 1 of them is still open.", plan.Explain());
+    }
+
     private static string Temp() => Directory.CreateTempSubdirectory("cyvania-mp-").FullName;
 
     /// <summary>The relay stand-in on a free loopback port, with the next room's code fixed to K3YX.</summary>

@@ -75,6 +75,7 @@ public class NetTests
         Assert.False(WireText.IsClean("A\u200B"));
         Assert.False(WireText.IsClean("A\uD800"));
         Assert.False(WireText.IsClean("e" + new string('\u0301', 5)));
+        Assert.False(WireText.IsClean(WireText.PlayerName("\u200B")));  // nothing survived: null
     }
 
     [Fact]

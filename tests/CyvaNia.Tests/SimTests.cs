@@ -188,6 +188,36 @@ public class SimTests
     }
 
     [Fact]
+    public void Returning_flight_lands_on_a_live_carrier_when_its_home_sinks_under_it()
+    {
+        var s = new Scene();
+        var home = s.Add("escort_carrier", 0, 0);
+        var other = s.Add("escort_carrier", 0, 4000);
+        s.Sim.Enqueue(new LaunchWingCommand(home, "patrol_plane", 1, 1, WingOrder.FlyTo(3000, 0)));
+        var wing = s.Run(10 * Second).Aircraft.Single().WingId;
+        s.Sim.Enqueue(new RecallWingCommand(wing));
+        while (s.Run(1).Aircraft.Single() is var a && double.Hypot(a.X, a.Y) > 252) { } // one 2 m step off the 250 m recovery radius
+        s.Sim.Enqueue(new SinkCommand(home)); // the tick it would have touched down
+        Assert.Equal("Returning", Assert.Single(s.Run(1).Aircraft).Mode);
+        var snap = s.Run(100 * Second);
+        Assert.Empty(snap.Aircraft);
+        Assert.Equal("patrol_plane", Assert.Single(Find(snap, other)!.Deck!.Rearm).AircraftSpecId);
+    }
+
+    [Fact]
+    public void Patrol_plane_and_fighter_drop_a_submarine_that_sank_this_tick()
+    {
+        var s = new Scene();
+        var cv = s.Add("escort_carrier", 0, 0);
+        var sub = s.Add("uboat_type7", 2000, 0, side: 2);
+        s.Sim.Enqueue(new LaunchWingCommand(cv, "patrol_plane", 1, 1, WingOrder.FlyTo(5000, 0)));
+        s.Sim.Enqueue(new LaunchWingCommand(cv, "fighter", 1, 1, WingOrder.FlyTo(5000, 0)));
+        Assert.Equal(["AttackRun", "Strafe"], s.Run(15 * Second).Aircraft.Select(a => a.Mode));
+        s.Sim.Enqueue(new SinkCommand(sub));
+        Assert.All(s.Run(1).Aircraft, a => Assert.Equal("Patrol", a.Mode));
+    }
+
+    [Fact]
     public void Escort_detects_a_surfaced_boat_investigates_and_lays_its_gun_on_it()
     {
         var (sim, _, slots) = RepoData.Boot("slice_convoy_01");

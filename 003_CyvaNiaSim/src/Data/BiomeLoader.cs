@@ -234,14 +234,14 @@ public static class BiomeLoader
     }
 
     private static void ValidateFloraSet(
-        List<BiomeFloraSpec> set, string fileId)
+        List<BiomeFloraSpec>? set, string fileId)
     {
-        // An omitted flora_set arrives as an empty list and fails here.
-        DataYaml.Require(fileId, set.Count > 0,
-            "flora_set must list at least one kind " +
+        // An omitted flora_set arrives as null and fails here; an explicit empty list passes.
+        DataYaml.Require(fileId, set != null,
+            "flora_set is required " +
             "(a biome with no flora authors an empty list explicitly)");
         var kinds = new HashSet<string>(StringComparer.Ordinal);
-        foreach (var flora in set)
+        foreach (var flora in set!)
         {
             var where = $"flora_set '{flora.Kind}'";
             DataYaml.Require(fileId, flora.Kind.Trim().Length > 0,

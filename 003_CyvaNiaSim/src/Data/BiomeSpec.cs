@@ -36,9 +36,10 @@ public sealed class BiomeSpec
     /// </summary>
     public BiomeTerrainDefaultsSpec TerrainDefaults { get; set; } = new();
     /// <summary>
-    /// An omitted list arrives empty and is rejected; both sets need at least one entry.
+    /// An omitted flora_set arrives null and is rejected; an explicit empty list is a biome with no
+    /// flora. An omitted rock_set arrives empty and is rejected; it needs at least one entry.
     /// </summary>
-    public List<BiomeFloraSpec> FloraSet { get; set; } = new();
+    public List<BiomeFloraSpec>? FloraSet { get; set; }
     public List<BiomeRockSpec> RockSet { get; set; } = new();
 }
 

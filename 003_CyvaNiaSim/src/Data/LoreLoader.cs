@@ -55,7 +55,7 @@ public static class LoreLoader
         DataYaml.Require(fileId, spec.Id == IdPrefix + fileId,
             $"id '{spec.Id}' must be '{IdPrefix}{fileId}' (the file name is the id)");
         // A whitespace-only title is rejected; summary and body follow the same rule.
-        DataYaml.Require(fileId, spec.Title.Trim().Length > 0, "title is required");
+        DataYaml.Require(fileId, spec.Title?.Trim().Length > 0, "title is required");
         // Array Contains uses ordinal equality, so "Place" is rejected.
         DataYaml.Require(fileId, KnownCategories.Contains(spec.Category),
             $"category '{spec.Category}' is not one of: " +
@@ -63,13 +63,13 @@ public static class LoreLoader
         // Unlock defaults to "default", so a file that omits it passes.
         DataYaml.Require(fileId, KnownUnlocks.Contains(spec.Unlock),
             $"unlock '{spec.Unlock}' is not one of: " + string.Join(", ", KnownUnlocks));
-        DataYaml.Require(fileId, spec.Summary.Trim().Length > 0, "summary is required");
-        DataYaml.Require(fileId, spec.Body.Trim().Length > 0, "body is required");
+        DataYaml.Require(fileId, spec.Summary?.Trim().Length > 0, "summary is required");
+        DataYaml.Require(fileId, spec.Body?.Trim().Length > 0, "body is required");
         // Tags are checked only for emptiness: a whitespace-only tag passes and repeats are
         // allowed.
         foreach (var tag in spec.Tags)
         {
-            DataYaml.Require(fileId, tag.Length > 0, "tags must be non-empty strings");
+            DataYaml.Require(fileId, !string.IsNullOrEmpty(tag), "tags must be non-empty strings");
         }
 
         // The default string comparer is ordinal; the second occurrence of a related id is the one
@@ -79,7 +79,7 @@ public static class LoreLoader
         // compares against that.
         foreach (var reference in spec.Related)
         {
-            DataYaml.Require(fileId, reference.Length > 0,
+            DataYaml.Require(fileId, !string.IsNullOrEmpty(reference),
                 "related ids must be non-empty strings");
             // Referenced ids are not checked against real entries.
             DataYaml.Require(fileId, reference != spec.Id,

@@ -231,8 +231,9 @@ internal sealed class AirGroup
         for (var i = 0; i < _spots.Length; i++)
         {
             var s = _spots[i];
-            // Roll progress runs from 0 toward 1. For example, 15 of 60 ticks left gives 0.75.
-            var progress = s.Occupied ? 1 - (double)s.RollTicksLeft / _rollTicks : 0;
+            // Roll progress runs from 0 toward 1. For example, 15 of 60 ticks left gives 0.75; a
+            // zero-tick roll shows 1.
+            var progress = s.Occupied ? 1 - (double)s.RollTicksLeft / Math.Max(_rollTicks, 1) : 0;
             spots.Add(new DeckSpotSnapshot(i, s.Occupied, s.Occupied ? s.Type.Id : null, s.WingId, progress));
         }
         var stock = ImmutableArray.CreateBuilder<AirStockSnapshot>(_stock.Count);

@@ -317,9 +317,9 @@ internal sealed class Aircraft
         if (Returning || HomeCarrierId == 0) return;
 
         var carrier = state.FindVessel(HomeCarrierId);
-        // A lost home, or one without an air group, is replaced by the nearest friendly carrier
-        // for this estimate only. UpdateReturning is where the new carrier is adopted.
-        if (carrier?.AirGroup == null)
+        // A lost or sunk home, or one without an air group, is replaced by the nearest friendly
+        // carrier for this estimate only. UpdateReturning is where the new carrier is adopted.
+        if (carrier?.AirGroup == null || carrier.IsSunk)
         {
             carrier = NearestFriendlyCarrier(state);
             if (carrier == null) return;
@@ -341,9 +341,9 @@ internal sealed class Aircraft
     private void UpdateFormingUp(SimState state)
     {
         var carrier = state.FindVessel(HomeCarrierId);
-        // Forming up ends as soon as the home carrier is gone or stops launching this aircraft's
-        // wing. An aircraft in no wing is looked up as wing 0.
-        if (carrier?.AirGroup == null
+        // Forming up ends as soon as the home carrier is gone or sunk, or stops launching this
+        // aircraft's wing. An aircraft in no wing is looked up as wing 0.
+        if (carrier?.AirGroup == null || carrier.IsSunk
             || !carrier.AirGroup.WingLaunching(state.WingMembership.GetValueOrDefault(Id)))
         {
             _formingUp = false;
@@ -417,7 +417,7 @@ internal sealed class Aircraft
     private void UpdateReturning(SimState state)
     {
         var carrier = state.FindVessel(HomeCarrierId);
-        if (carrier?.AirGroup == null)
+        if (carrier?.AirGroup == null || carrier.IsSunk)
         {
             carrier = NearestFriendlyCarrier(state);
             // Fuel keeps draining while circling, so a flight with no carrier is eventually lost.
@@ -761,7 +761,7 @@ internal sealed class Aircraft
         var nearestDistance = double.MaxValue;
         foreach (var vessel in state.Vessels)
         {
-            if (vessel.Spec.Class != "submarine" || vessel.Depth >= SafeDepth) continue;
+            if (vessel.IsSunk || vessel.Spec.Class != "submarine" || vessel.Depth >= SafeDepth) continue;
             if (!Iff.Hostile(Side, vessel.Side)) continue;
             var distance = Distance(vessel.X, vessel.Y);
             if (distance <= Spec.SightRange && distance < nearestDistance && CanSee(state, vessel))
@@ -809,7 +809,7 @@ internal sealed class Aircraft
         var nearestDistance = double.MaxValue;
         foreach (var vessel in state.Vessels)
         {
-            if (vessel.Depth >= SafeDepth || !Iff.Hostile(Side, vessel.Side)) continue;
+            if (vessel.IsSunk || vessel.Depth >= SafeDepth || !Iff.Hostile(Side, vessel.Side)) continue;
             var distance = Distance(vessel.X, vessel.Y);
             if (distance <= Spec.SightRange && distance < nearestDistance && CanSee(state, vessel))
             {

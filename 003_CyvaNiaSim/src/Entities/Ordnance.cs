@@ -40,8 +40,12 @@ internal sealed class DepthCharge {
         Detonated = true;
         state.DetonationsThisTick.Add(new DetonationSnapshot(X, Y, depth));
         double r = Weapon.DepthCharge.BlastRadius;
-        // Every vessel in range is hit, whatever its side.
+        // Every naval vessel in range is hit, whatever its side; as with mines, land-based units
+        // are out of reach of an underwater blast.
         foreach (Vessel vessel in state.Vessels) {
+            if (vessel.Spec.IsLandBased) {
+                continue;
+            }
             double dx = vessel.X - X;
             double dy = vessel.Y - Y;
             double dz = vessel.Depth - depth;

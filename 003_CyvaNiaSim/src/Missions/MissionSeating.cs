@@ -12,7 +12,7 @@ public readonly record struct SeatClaim(int Slot, string Name);
 /// <summary>
 /// What a set of seat claims would actually produce. <see cref="Seated"/> are
 /// the claims that land on a player boat of the mission; <see cref="Unseated"/>
-/// claimed a row past <see cref="Capacity"/> and need a different pick.
+/// claimed a row past <see cref="Capacity"/>, or one already claimed, and need a different pick.
 /// <see cref="Overbooked"/> tells when no pick can seat everyone.
 /// </summary>
 public sealed class SeatingPlan
@@ -46,7 +46,7 @@ public sealed class SeatingPlan
 
     /// <summary>
     /// One sentence either way: that everyone has a boat, or who claimed a row
-    /// that is no player boat here and what to do about it.
+    /// that is taken or no player boat here and what to do about it.
     /// </summary>
     public string Explain()
     {
@@ -63,8 +63,8 @@ public sealed class SeatingPlan
             .Append(Names(Unseated))
             .Append(Unseated.Count == 1 ? " has no boat here" : " have no boat here")
             .Append(Unseated.Count == 1
-                ? " — that slot is not a player hull in this mission, so it would attach to a vessel that is not theirs. "
-                : " — those slots are not player hulls in this mission, so they would attach to vessels that are not theirs. ")
+                ? " — that slot is taken or is not a player hull in this mission, so it would attach to a vessel that is not theirs. "
+                : " — those slots are taken or are not player hulls in this mission, so they would attach to vessels that are not theirs. ")
             .Append(Overbooked
                 ? $"Start again on a mission with at least {JoinedPlayers} boats, or one of you sits this one out."
                 : $"Claim BOAT 1–{Capacity} instead — {feasible} of them {(feasible == 1 ? "is" : "are")} still open.");
@@ -110,14 +110,17 @@ public static class MissionSeating
     public static SeatingPlan Plan(MissionSpec mission, IEnumerable<SeatClaim> claims)
     {
         var capacity = Capacity(mission);
-        // OrderBy is stable, so claims for the same slot keep their input order; none are dropped
-        // or split off as duplicates.
+        // OrderBy is stable, so claims for the same slot keep their input order; none are dropped,
+        // and only the first claim of a row is seated on it.
         var ordered = claims.OrderBy(c => c.Slot).ToList();
+        List<SeatClaim> seated = [], unseated = [];
+        foreach (var claim in ordered)
+            (claim.Slot < capacity && !seated.Exists(c => c.Slot == claim.Slot) ? seated : unseated).Add(claim);
         return new SeatingPlan(
             mission.Id,
             mission.DisplayName.Length > 0 ? mission.DisplayName : mission.Id,
             capacity,
-            [.. ordered.Where(c => c.Slot < capacity)],
-            [.. ordered.Where(c => c.Slot >= capacity)]);
+            seated,
+            unseated);
     }
 }
