@@ -11,7 +11,7 @@ public static class ProjectSettings
     private static readonly List<(string section, string key, Variant value)> Entries = new();
     internal static string ResDir = "";
 
-    /// <summary>Finds and reads project.godot: the given folder, else 002_CyvaNia/ in the working folder,
+    /// <summary>Finds and reads project.godot: the given folder, else CyvaNia/ in the working folder,
     /// the executable's folder or any of their parents.</summary>
     internal static void Load(string? projectDir)
     {
@@ -28,7 +28,7 @@ public static class ProjectSettings
         for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
         {
             if (File.Exists(Path.Combine(d.FullName, "project.godot"))) return d.FullName;
-            if (File.Exists(Path.Combine(d.FullName, "002_CyvaNia", "project.godot"))) return Path.Combine(d.FullName, "002_CyvaNia");
+            if (File.Exists(Path.Combine(d.FullName, "CyvaNia", "project.godot"))) return Path.Combine(d.FullName, "CyvaNia");
         }
         return null;
     }

@@ -19,7 +19,7 @@ public class EditorTests
         string root = Directory.CreateTempSubdirectory("cyvania-editor-").FullName;
         var files = Directory.GetFiles(RepoData.Root, "*", SearchOption.AllDirectories)
             .Select(f => (Path.Combine("data", Path.GetRelativePath(RepoData.Root, f)), File.ReadAllText(f)))
-            .Append(("game/project.godot", File.ReadAllText(RepoData.PathOf("../002_CyvaNia/project.godot"))));
+            .Append(("game/project.godot", File.ReadAllText(RepoData.PathOf("../CyvaNia/project.godot"))));
         foreach (var (file, text) in files.Concat(extra.Select(e => ("data/" + e.File, e.Text))))
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(root, file))!);

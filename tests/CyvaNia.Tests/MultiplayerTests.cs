@@ -53,7 +53,7 @@ public class MultiplayerTests
     {
         // A second install of the same build whose Wolfpack mission moves one freighter.
         string dir = Temp(), install = Path.Combine(dir, "install");
-        foreach (var file in Directory.GetFiles(Path.Combine(Root, "data"), "*", SearchOption.AllDirectories).Append(Path.Combine(Root, "002_CyvaNia", "project.godot")))
+        foreach (var file in Directory.GetFiles(Path.Combine(Root, "data"), "*", SearchOption.AllDirectories).Append(Path.Combine(Root, "CyvaNia", "project.godot")))
         {
             string to = Path.Combine(install, Path.GetRelativePath(Root, file));
             Directory.CreateDirectory(Path.GetDirectoryName(to)!);
