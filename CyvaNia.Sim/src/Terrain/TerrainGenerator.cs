@@ -26,7 +26,7 @@ internal static class TerrainGenerator
         double originX = p.CenterX - half;
         double originY = p.CenterY - half;
         // Must match CellSize in TerrainPreview, which rebuilds the snapshot with this spacing.
-        double cell = 25.0;
+        double cell = TerrainField.CellSize;
         // Samples per side: 3200 / 25 + 1 = 129. Truncation can leave the far edge short of origin
         // + 2 * half.
         int count = (int)(half * 2.0 / cell) + 1;

@@ -41,7 +41,7 @@ public static class TerrainPreview
         // CellSize must equal the generator's 25-unit spacing, or HeightAt reads the wrong
         // samples.
         var snapshot = new TerrainFieldSnapshot(
-            CellSize: 25.0,
+            CellSize: TerrainField.CellSize,
             OriginX: field.OriginX,
             OriginY: field.OriginY,
             CountX: field.CountX,
