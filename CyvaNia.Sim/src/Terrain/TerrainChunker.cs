@@ -156,12 +156,12 @@ public static class TerrainChunker
         var dx = (Math.Min(ix + 1, field.CountX - 1) - Math.Max(ix - 1, 0)) * field.CellSize;
         var dz = (Math.Min(iy + 1, field.CountY - 1) - Math.Max(iy - 1, 0)) * field.CellSize;
         var slopeX = dx > 0 ? (right - left) / dx : 0.0;
-        var slopeSouth = dz > 0 ? (north - south) / dz : 0.0;
+        var slopeY = dz > 0 ? (north - south) / dz : 0.0;
         var nx = -slopeX;
         var ny = 1.0;
         // This is not negated because Z is negated world Y, so the slope along Z is minus
-        // slopeSouth.
-        var nz = slopeSouth;
+        // slopeY.
+        var nz = slopeY;
         var length = Math.Sqrt(nx * nx + ny * ny + nz * nz);
         return new TerrainVertex(nx / length, ny / length, nz / length);
     }
