@@ -23,7 +23,7 @@ public static class HelmLoader
     /// factor. A bit-exact equality check, which is why the files carry the
     /// literal <c>1.0</c>, not something close to it.
     /// </summary>
-    public const double Off = 1.0;
+    public const double OffFactor = 1.0;
 
     /// <summary>Sanity ceiling on an authored assist factor.
     /// A multiplier this large snaps the rudder to the ordered heading within
@@ -50,7 +50,7 @@ public static class HelmLoader
     }
 
     /// <summary>The preset's factor for a preset named by id; an unknown id
-    /// yields <see cref="Off"/>. Throws <see cref="ArgumentNullException"/>
+    /// yields <see cref="OffFactor"/>. Throws <see cref="ArgumentNullException"/>
     /// on a null spec.
     /// </summary>
     public static double FactorFor(HelmSpec spec, string presetId)
@@ -67,12 +67,12 @@ public static class HelmLoader
         }
 
         // An id matching no preset gives the inert factor rather than an error.
-        return Off;
+        return OffFactor;
     }
 
     /// <summary>The cycle order's integrity:
     /// a schema-1 file; a non-empty ladder starting at the off rung (factor
-    /// exactly <see cref="Off"/>); unique non-empty ids; non-empty labels;
+    /// exactly <see cref="OffFactor"/>); unique non-empty ids; non-empty labels;
     /// factors finite, > 0 and at most <see cref="MaxFactor"/>; and
     /// <c>default</c> naming an authored id.</summary>
     private static void Validate(HelmSpec spec, string id)
@@ -86,8 +86,8 @@ public static class HelmLoader
             "assist.presets: at least one preset is required");
         // Exact double equality: 1.0 passes and 0.9999999 fails. A NaN first factor also fails
         // here.
-        DataYaml.Require(id, presets[0].Factor == Off,
-            $"assist.presets[0] must be the off rung (factor exactly {Off}), got " +
+        DataYaml.Require(id, presets[0].Factor == OffFactor,
+            $"assist.presets[0] must be the off rung (factor exactly {OffFactor}), got " +
             $"{presets[0].Factor} — the assist ships off and the player must be " +
             "able to get back to it from the same control");
 

@@ -30,7 +30,7 @@ public sealed class HelmSpec
 
         /// <summary>The presets in cycle order:
         /// the first entry MUST be the off rung — factor exactly
-        /// <see cref="HelmLoader.Off"/> — so the player can
+        /// <see cref="HelmLoader.OffFactor"/> — so the player can
         /// always get back to off; the loader rejects a first entry that is
         /// not.</summary>
         public List<PresetSpec> Presets { get; set; } = new();
