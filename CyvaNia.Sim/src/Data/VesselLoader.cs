@@ -6,7 +6,7 @@ namespace CyvaNia.Sim.Data;
 /// Manual-mapping loader for <c>data/vessels/*.yaml</c> (SCHEMA.md §11 — the v2 reshape declared
 /// <c>data/SCHEMA.md</c> the authority; v1 cutover fails loud). Parses YAML into
 /// <see cref="VesselSpec"/> and runs structural
-/// validation (throws DataSchemaException — load phase, fix and re-run). Does NOT bind names to
+/// validation (throws DataException — load phase, fix and re-run). Does NOT bind names to
 /// the loaded content set — that is <c>ContentServices</c>' labelled startup pass.
 /// </summary>
 public static class VesselLoader

@@ -5,7 +5,7 @@ namespace CyvaNia.Sim.Data;
 /// <summary>
 /// Manual-mapping loader for <c>data/weapons/*.yaml</c>. Parses YAML into
 /// <see cref="WeaponSpec"/> and runs structural
-/// validation (throws DataSchemaException — a load-phase error by design). Does NOT bind names
+/// validation (throws DataException — a load-phase error by design). Does NOT bind names
 /// to the loaded content set — that is <c>ContentServices</c>' labelled startup pass (run-phase).
 /// </summary>
 public static class WeaponLoader
