@@ -11,7 +11,7 @@ namespace CyvaNia.Sim.Data;
 /// </summary>
 public static class OverlayLoader
 {
-    /// <summary>Highest overlay schema this build understands.</summary>
+    /// <summary>The overlay schema this build understands.</summary>
     public const int SupportedSchema = 1;
 
     /// <summary>Loads an overlay from a file path.</summary>
