@@ -4,7 +4,7 @@ using CyvaNia.Sim.Entities;
 namespace CyvaNia.Sim.Ai;
 
 /// <summary>
-/// The gunfight mission's AI (spec §5): every gun on the vessel is set to automatic fire, and
+/// The gunfight mission's AI: every gun on the vessel is set to automatic fire, and
 /// the vessel steers toward the nearest hostile surface ship at 30% telegraph while it is
 /// beyond standoff range, stopping once it is within it (or when there is no target).
 /// </summary>

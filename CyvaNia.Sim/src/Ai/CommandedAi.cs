@@ -4,7 +4,7 @@ using CyvaNia.Sim.Entities;
 namespace CyvaNia.Sim.Ai;
 
 /// <summary>
-/// A ship carrying orders (HELM.1b): either drive a list of waypoints at an ordered telegraph,
+/// A ship carrying orders: either drive a list of waypoints at an ordered telegraph,
 /// or hold position and defend.
 /// </summary>
 internal sealed class CommandedAi : VesselAi

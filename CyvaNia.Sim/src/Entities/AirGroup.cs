@@ -7,14 +7,14 @@ using CyvaNia.Sim.Data;
 namespace CyvaNia.Sim.Entities;
 
 /// <summary>
-/// A carrier's organic air component (plan 008 Part A): a deck of launch spots, a per-type
+/// A carrier's organic air component: a deck of launch spots, a per-type
 /// airframe stock, launch-on-demand, a cadence between launches, a steady-wind gate, and a marshal
 /// queue of recovering aircraft. Owned by a Vessel; absent on any vessel whose spec lacks air_group.
 /// </summary>
 internal sealed class AirGroup
 {
     // An organic wing's orbit station — beyond the merge radius, so a freshly launched wing holds loose until a
-    // human expresses intent (§21.9's original geometry, back when the orbit was the wing's base behaviour).
+    // human expresses intent (the original geometry, back when the orbit was the wing's base behaviour).
     private const double OrbitRadius = 1200;
 
     private readonly Data.VesselSpec.AirGroupSpec.DeckSpec _deck;
@@ -55,25 +55,25 @@ internal sealed class AirGroup
         _typeOrder = _stock.Keys.OrderBy(k => k, StringComparer.Ordinal).ToList();
     }
 
-    /// <summary>Stocks at least one aircraft of this type (drawdown, pc/doc/012 §2.2).</summary>
+    /// <summary>Stocks at least one aircraft of this type (drawdown).</summary>
     public bool Stocks(string aircraftId) => _specs.ContainsKey(aircraftId);
 
-    /// <summary>Whether the wing's launch is in progress here — pending, or part-launched on a spot (pc/doc/012 §2.1).</summary>
+    /// <summary>Whether the wing's launch is in progress here — pending, or part-launched on a spot.</summary>
     public bool WingLaunching(int wingId) =>
         _pending.Exists(w => w.WingId == wingId) || Array.Exists(_spots, s => s.Occupied && s.WingId == wingId);
 
-    /// <summary>Whether the aircraft is holding in this carrier's marshal queue (pc/doc/012 §3.2).</summary>
+    /// <summary>Whether the aircraft is holding in this carrier's marshal queue.</summary>
     public bool IsMarshalled(int aircraftId) => _marshal.Contains(aircraftId);
 
-    /// <summary>Marshal a separated aircraft for recovery (pc/doc/012 §3.2); already queued aircraft keep their place.</summary>
+    /// <summary>Marshal a separated aircraft for recovery; already queued aircraft keep their place.</summary>
     public void JoinMarshal(int aircraftId) { if (!_marshal.Contains(aircraftId)) _marshal.Add(aircraftId); }
 
     /// <summary>The aircraft holding the first landing slot — the carrier's Deck Officer grants it the slot, and
-    /// Carrier Air Ops directs its approach (docs/002 §7.2, pc/doc/012 §3.1/§3.2): the marshal queue's front
+    /// Carrier Air Ops directs its approach: the marshal queue's front
     /// when the deck is clear, else none (0) until a spot clears.</summary>
     public int LandingSlotHolder => _marshal.Count > 0 && _spots.All(s => !s.Occupied) ? _marshal[0] : 0;
 
-    /// <summary>The Deck Officer's waveoff (docs/002 §7.2, pc/doc/012 §3.2): send the aircraft round for
+    /// <summary>The Deck Officer's waveoff: send the aircraft round for
     /// another pass — it leaves its place in the marshal queue and rejoins at the tail, no penalty. A no-op
     /// when the queue is empty or the aircraft is already last in line.</summary>
     public void WaveOff(int aircraftId)
@@ -87,7 +87,7 @@ internal sealed class AirGroup
     }
 
     /// <summary>
-    /// Take an airframe off-deck to rearm, preserving its wing identity (docs/006 §8.2, pc/doc/012 §6.2).
+    /// Take an airframe off-deck to rearm, preserving its wing identity.
     /// Without a resume route it re-enters stock after <c>RearmSeconds</c>; with one it re-pends as a
     /// one-airframe wing flying that route once the rearm completes.
     /// </summary>
@@ -100,7 +100,7 @@ internal sealed class AirGroup
             _rearm.Add(new RearmEntry(typeIndex, _rearmTicks) { ResumeWingId = wingId, ResumeSide = side, ResumeRoute = resumeRoute });
     }
 
-    /// <summary>Pend a launch of <paramref name="count"/> airframes as one wing, in pend order (pc/doc/012 §2.1).
+    /// <summary>Pend a launch of <paramref name="count"/> airframes as one wing, in pend order.
     /// Unknown types and non-positive counts are ignored.</summary>
     public void Enqueue(string aircraftId, int count, int side, WingOrder order, int wingId)
     {
@@ -108,16 +108,16 @@ internal sealed class AirGroup
         _pending.Add(new WingLaunch(wingId, spec, side, count, order, null));
     }
 
-    /// <summary>One air-group sub-tick (docs/004 §8), before physics: marshal pruning → rearms firing →
+    /// <summary>One air-group sub-tick, before physics: marshal pruning → rearms firing →
     /// deck spot rolls → cadence countdown → damage/wind gate → pull. The hold reason is re-derived each
     /// call so a lifted halt or a turn into the wind clears it automatically.</summary>
     public void Update(Vessel carrier, SimState state)
     {
-        // Marshal first: an aircraft drops out unless it is still returning and not yet recovered (docs/004 §8.4).
+        // Marshal first: an aircraft drops out unless it is still returning and not yet recovered.
         _marshal.RemoveAll(id => !(state.Aircraft.Find(a => a.Id == id) is { Returning: true, Recovered: false }));
-        // Rearms tick and fire (docs/004 §8.6): returns with a held route re-pend for a second pass (pc/doc/012
-        // §6.2) — count 1, no stock, default order. They compete with first-pass wings for the next cadence
-        // slot in pend order (pc/fix/021); their airframes already left the stock pool (pc/doc/012 §6.2).
+        // Rearms tick and fire: returns with a held route re-pend for a second pass —
+        // count 1, no stock, default order. They compete with first-pass wings for the next cadence
+        // slot in pend order; their airframes already left the stock pool.
         foreach (var entry in _rearm)
         {
             // The decrement happens before the test, so an entry made with N ticks fires on the
@@ -133,7 +133,7 @@ internal sealed class AirGroup
         // Fired entries are removed after the loop because the list cannot change while foreach
         // walks it.
         _rearm.RemoveAll(entry => entry.TicksLeft <= 0);
-        // Deck spots roll; at rotation a climb-out forms at the launch datum (docs/004 §8.2).
+        // Deck spots roll; at rotation a climb-out forms at the launch datum.
         foreach (var spot in _spots)
         {
             if (!spot.Occupied) continue;
@@ -145,7 +145,7 @@ internal sealed class AirGroup
             Launch(spot, carrier, state);
             spot.Clear();
         }
-        // The cadence cools toward the next launch (docs/004 §8.3).
+        // The cadence cools toward the next launch.
         if (_cadenceTicks > 0) _cadenceTicks--;
         // Hold reason: a flight-ops halt beats wind and stops all launches; re-derived each tick so both clear on their own.
         _holdReason = "";
@@ -158,7 +158,7 @@ internal sealed class AirGroup
         }
         else if (state.WindFrom is { } windFrom && _pending.Count > 0)
         {
-            // The steady-wind launch gate (docs/004 §8.3).
+            // The steady-wind launch gate.
             var offAngle = Math.Abs(SimMath.NormalizeAngle(carrier.Heading - windFrom));
             // The wind gate applies only when wind is set and a launch is pending. Heading more
             // than MaxOffAngle off the wind, or speed below MinSpeed, holds the launch. Recovery
@@ -174,8 +174,8 @@ internal sealed class AirGroup
         if (_cadenceTicks > 0 || _marshal.Count > 0) return;
         var free = FreeSpot();
         if (free is null) return;
-        // Pull: the first pending wing whose type still stocks an airframe — lack waits (docs/004 §8.3) — or
-        // any second-pass launch (its RouteOverride, pc/doc/012 §6.2), which draws no stock: pend order,
+        // Pull: the first pending wing whose type still stocks an airframe — lack waits — or
+        // any second-pass launch (its RouteOverride), which draws no stock: pend order,
         // never abort.
         var idx = _pending.FindIndex(w => w.RouteOverride is not null || _stock[w.Type.Id] > 0);
         if (idx < 0) return;
@@ -206,10 +206,10 @@ internal sealed class AirGroup
             x, y, heading, spot.RouteOverride ?? BuildRoute(spot.Order), carrier.Id, memberCount, true);
         state.Aircraft.Add(aircraft);
         // The airframe is recorded under its wing after counting, so it never counts itself.
-        state.WingMembership[aircraft.Id] = spot.WingId;          // a wing is its sections (docs/004 §11.2)
+        state.WingMembership[aircraft.Id] = spot.WingId;          // a wing is its sections
     }
 
-    /// <summary>The wing's waypoint route for the resolved order (docs/004 §21.9, §23.2): an orbit a rough
+    /// <summary>The wing's waypoint route for the resolved order: an orbit a rough
     /// four-point circle around the order's point, anything else that single point.</summary>
     private static IReadOnlyList<(double X, double Y)> BuildRoute(WingOrder order) => order.Kind switch
     {
@@ -224,7 +224,7 @@ internal sealed class AirGroup
         return null;
     }
 
-    /// <summary>Per-type stock, per-spot roll progress, and the hold reason (docs/004 §20.3).</summary>
+    /// <summary>Per-type stock, per-spot roll progress, and the hold reason.</summary>
     public DeckSnapshot ToSnapshot()
     {
         var spots = ImmutableArray.CreateBuilder<DeckSpotSnapshot>(_spots.Length);
@@ -289,7 +289,7 @@ internal sealed class AirGroup
         }
     }
 
-    /// <summary>One second-pass route, or a presence count (pc/fix/020 — pc/doc/012 §6.2). The count prefix
+    /// <summary>One second-pass route, or a presence count. The count prefix
     /// precedes the coordinates, which follow in route order.</summary>
     private static void AddRoute(ref StateHash hash, IReadOnlyList<(double X, double Y)>? route)
     {
@@ -299,7 +299,7 @@ internal sealed class AirGroup
         foreach (var (x, y) in route) { hash.Add(x); hash.Add(y); }
     }
 
-    /// <summary>A deck position (docs/004 §8.1) — position index from DeckSpots, not Type.</summary>
+    /// <summary>A deck position — position index from DeckSpots, not Type.</summary>
     private sealed class Spot
     {
         /// <summary>
@@ -311,7 +311,7 @@ internal sealed class AirGroup
         public int WingId { get; private set; }
         public int Side { get; private set; }
         public WingOrder Order { get; private set; }
-        /// <summary>A second-pass launch's recovered route (pc/doc/012 §6.2) — null for a first pass, whose
+        /// <summary>A second-pass launch's recovered route — null for a first pass, whose
         /// route is built from the order at <c>Launch</c>.</summary>
         public IReadOnlyList<(double X, double Y)>? RouteOverride { get; private set; }
         public void Occupy(Data.AircraftSpec type, int wingId, int side, WingOrder order, int rollTicks,
@@ -327,8 +327,8 @@ internal sealed class AirGroup
         }
     }
 
-    /// <summary>One rearming airframe (docs/004 §8.6, docs/006 §8.2): its type, remaining ticks, wing identity,
-    /// side, and — for a second pass (pc/doc/012 §6.2) — its recovered route; firing with a route re-pends a
+    /// <summary>One rearming airframe: its type, remaining ticks, wing identity,
+    /// side, and — for a second pass — its recovered route; firing with a route re-pends a
     /// wing rather than returning the airframe to stock.</summary>
     private sealed class RearmEntry(int typeIndex, int ticksLeft)
     {
@@ -339,9 +339,9 @@ internal sealed class AirGroup
         public IReadOnlyList<(double X, double Y)>? ResumeRoute { get; init; }
     }
 
-    /// <summary>An order-resolved wing waiting for stock and a slot (docs/005 §9.1, §21.7): count drains one pull
-    /// per cadence slot (docs/004 §8.3) — or <paramref name="routeOverride"/> marks a second pass (pc/doc/012
-    /// §6.2), launching with the returned route and no new draw from stock (the gate's <c>RouteOverride is not
+    /// <summary>An order-resolved wing waiting for stock and a slot: count drains one pull
+    /// per cadence slot — or <paramref name="routeOverride"/> marks a second pass,
+    /// launching with the returned route and no new draw from stock (the gate's <c>RouteOverride is not
     /// null || Stock &gt; 0</c>).</summary>
     private sealed class WingLaunch(int wingId, Data.AircraftSpec type, int side, int count, WingOrder order,
         IReadOnlyList<(double X, double Y)>? routeOverride = null)

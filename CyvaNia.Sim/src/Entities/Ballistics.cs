@@ -1,22 +1,22 @@
 namespace CyvaNia.Sim.Entities;
 
 /// <summary>
-/// The ballistic model and spawn dispersion (docs/004 §18.3, §18.6): gravity-only arcs, trig-free resolve,
+/// The ballistic model and spawn dispersion: gravity-only arcs, trig-free resolve,
 /// clamped subtractive dispersion. Centralized so rebalancing is a one-file change.
 /// </summary>
 public static class Ballistics
 {
-    /// <summary>The gun dispersion half-width (docs/004 §18.6), radians.</summary>
+    /// <summary>The gun dispersion half-width, radians.</summary>
     public const double GunDispersionRadians = 0.003;
-    /// <summary>The autocannon's range-scaling increment (docs/004 §18.6), radians per metre of range.</summary>
+    /// <summary>The autocannon's range-scaling increment, radians per metre of range.</summary>
     public const double AutoDispersionPerMetre = 0.000001;
 
-    /// <summary>The autocannon's half-width at <paramref name="range"/> (docs/004 §18.6) — level flight at
-    /// the given slant range; the aim line's cone is exactly this half-width (docs/003 §36).</summary>
+    /// <summary>The autocannon's half-width at <paramref name="range"/> — level flight at
+    /// the given slant range; the aim line's cone is exactly this half-width.</summary>
     public static double AutoDispersionHalfWidth(double range) =>
         GunDispersionRadians + AutoDispersionPerMetre * range;
 
-    /// <summary>Spawn velocity from the firing geometry (docs/004 §18.3): components along the bearing and
+    /// <summary>Spawn velocity from the firing geometry: components along the bearing and
     /// elevation, scaled by speed.</summary>
     public static (double Vx, double Vy, double Vz) SpawnVelocity(double bearing, double elevation, double speed)
     {
@@ -28,7 +28,7 @@ public static class Ballistics
         return (vx, vy, vz);
     }
 
-    /// <summary>One ballistic tick (docs/004 §18.3): gravity drag, then semi-implicit position advance
+    /// <summary>One ballistic tick: gravity drag, then semi-implicit position advance
     /// by the updated velocity. Type-independent — the role provides stats, not behavior.</summary>
     public static void Step(ref double x, ref double y, ref double z,
         double vx, double vy, ref double vz)
@@ -42,13 +42,13 @@ public static class Ballistics
         z += vz * dt;
     }
 
-    /// <summary>The level-fire max range for a muzzle velocity (docs/004 §18.3) — the selection input the
+    /// <summary>The level-fire max range for a muzzle velocity — the selection input the
     /// director compares against engagement range.</summary>
     public static double MaxRange(double muzzleVelocity) =>
         muzzleVelocity * muzzleVelocity / 9.81;
 
     /// <summary>The elevation angle (radians) for a level-fire shot at <paramref name="range"/>:
-    /// ½·asin(clamp(range·g / v²)) (docs/004 §18.3), evaluated via Atan2.</summary>
+    /// ½·asin(clamp(range·g / v²)), evaluated via Atan2.</summary>
     public static double ElevationFor(double range, double muzzleVelocity)
     {
         // For v = 300 and range 4500, this gives 4500·9.81/90000 = 0.4905. Any range past MaxRange

@@ -1,5 +1,5 @@
 namespace CyvaNia.Sim.Entities;
 
-/// <summary>Immutable projection of a shell for the renderer (spec.md §2.1/§13).</summary>
+/// <summary>Immutable projection of a shell for the renderer.</summary>
 public sealed record ShellSnapshot(int Id, double X, double Y, double Z,
                                    AmmoKind Ammo = AmmoKind.Default);

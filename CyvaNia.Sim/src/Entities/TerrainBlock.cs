@@ -1,7 +1,6 @@
 namespace CyvaNia.Sim.Entities;
 
-/// <summary>A piece of land terrain — a cylinder standing on the seafloor
-/// (spec.md §2.3, §6.3).</summary>
+/// <summary>A piece of land terrain — a cylinder standing on the seafloor.</summary>
 public readonly record struct TerrainBlock(double X, double Y, double Radius, double Height)
 {
     /// <summary>True if a point is inside this cylinder: within the radius

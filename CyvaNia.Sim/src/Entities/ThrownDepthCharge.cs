@@ -3,11 +3,11 @@ using CyvaNia.Sim.Data;
 namespace CyvaNia.Sim.Entities;
 
 /// <summary>
-/// A depth charge in flight after a deck-gun depth-charge projector throw
-/// (spec.md §6.4). While in the air it's a ballistic projectile with a z floor
+/// A depth charge in flight after a deck-gun depth-charge projector throw.
+/// While in the air it's a ballistic projectile with a z floor
 /// at sea level, not a submerging <see cref="DepthCharge"/>; on reaching
 /// z &lt;= 0 it splashes down and hands over to a sinking
-/// <see cref="DepthCharge"/> with its fuse depth (§7.2).
+/// <see cref="DepthCharge"/> with its fuse depth.
 /// </summary>
 internal sealed class ThrownDepthCharge
 {
@@ -41,7 +41,7 @@ internal sealed class ThrownDepthCharge
 
     /// <summary>Advances the charge one tick; on splashdown, spawns the
     /// armed, sinking <see cref="DepthCharge"/> that takes over from here
-    /// (spec.md §7.2) and marks this charge for removal.</summary>
+    /// and marks this charge for removal.</summary>
     public void Update(SimState state)
     {
         // Properties can't be passed by ref, so the state goes through locals and is written back.
@@ -60,15 +60,14 @@ internal sealed class ThrownDepthCharge
             return;
 
         // Splashed down — the charge takes over as a submerging DepthCharge
-        // with a fresh entity id (spec.md §7.2).
+        // with a fresh entity id.
         state.DepthCharges.Add(new DepthCharge(state.NextEntityId++, Weapon, X, Y, _fuseDepth));
         // Update has no guard on this flag, so the caller must drop the charge now or a second
         // DepthCharge would spawn next tick.
         SplashedDown = true;
     }
 
-    /// <summary>Folds this charge's state into the running tick hash (spec.md
-    /// §3.2).</summary>
+    /// <summary>Folds this charge's state into the running tick hash.</summary>
     public void AddToHash(ref StateHash hash)
     {
         // Field order is part of the hash, so reordering changes every tick hash.

@@ -3,8 +3,8 @@ using CyvaNia.Sim.Data;
 namespace CyvaNia.Sim.Entities;
 
 /// <summary>
-/// A torpedo in flight — straight, waypoint-following or seeking geometry only
-/// (spec.md §6.3). With a <see cref="WeaponSpec.SeekerSpec"/> it swerves toward
+/// A torpedo in flight — straight, waypoint-following or seeking geometry only.
+/// With a <see cref="WeaponSpec.SeekerSpec"/> it swerves toward
 /// the nearest live hostile hull within acquisition range; otherwise it holds
 /// its heading or follows its route. Homes on hulls only, in 2D.
 /// </summary>
@@ -79,8 +79,8 @@ internal sealed class Torpedo
 
     /// <summary>
     /// Turns toward the locked target, or — if there is none or it is gone —
-    /// acquires the nearest live hostile hull within acquisition range
-    /// (spec.md §6.3). Returns false when there is no seeker or nothing to
+    /// acquires the nearest live hostile hull within acquisition range.
+    /// Returns false when there is no seeker or nothing to
     /// track, so the caller keeps its straight/waypoint course.
     /// </summary>
     private bool UpdateSeeker(IReadOnlyList<Vessel> vessels)
@@ -145,7 +145,7 @@ internal sealed class Torpedo
 
     /// <summary>True if this torpedo's current position falls inside a vessel's
     /// length x beam hull rectangle, widened slightly across the beam. Never
-    /// hits its own owner or a land-based participant (spec.md §6.3).</summary>
+    /// hits its own owner or a land-based participant.</summary>
     public bool Hits(Vessel vessel)
     {
         if (vessel.Id == OwnerId || vessel.Spec.IsLandBased)
@@ -166,7 +166,7 @@ internal sealed class Torpedo
     private const double WaypointArrivalTolerance = 20.0;
 
     /// <summary>Folds this torpedo's state and waypoint-following state into
-    /// the running tick hash (spec.md §3.2). The locked target id is only
+    /// the running tick hash. The locked target id is only
     /// added when there is a seeker, so non-seeker torpedoes hash without
     /// it.</summary>
     public void AddToHash(ref StateHash hash)

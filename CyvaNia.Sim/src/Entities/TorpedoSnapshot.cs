@@ -1,4 +1,4 @@
 namespace CyvaNia.Sim.Entities;
 
-/// <summary>Immutable projection of a torpedo for the renderer (spec.md §2.1).</summary>
+/// <summary>Immutable projection of a torpedo for the renderer.</summary>
 public sealed record TorpedoSnapshot(int Id, double X, double Y, double Heading);
