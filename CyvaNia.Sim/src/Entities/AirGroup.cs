@@ -37,8 +37,8 @@ internal sealed class AirGroup
         _deck = spec.Deck; _launchWind = spec.LaunchWind;
         // Seconds become 30 Hz ticks, rounded up so a fraction never shortens the roll. For
         // example, 2.5 s gives 75 ticks and 2.51 s gives 76.
-        _rollTicks = (int)Math.Ceiling(spec.TakeoffRollSeconds * 30);
-        _cadenceInterval = (int)Math.Ceiling(spec.LaunchCadenceSeconds * 30);
+        _rollTicks = (int)Math.Ceiling(spec.TakeoffRollSeconds * Scenario.TicksPerSecond);
+        _cadenceInterval = (int)Math.Ceiling(spec.LaunchCadenceSeconds * Scenario.TicksPerSecond);
         _spots = new Spot[spec.DeckSpots];
         for (var i = 0; i < _spots.Length; i++) _spots[i] = new Spot();
         foreach (var (typeId, count) in spec.Stock)
@@ -49,7 +49,7 @@ internal sealed class AirGroup
             _stock[typeId] = count;
             _specs[typeId] = a;
         }
-        _rearmTicks = (int)Math.Ceiling(spec.RearmSeconds * 30);
+        _rearmTicks = (int)Math.Ceiling(spec.RearmSeconds * Scenario.TicksPerSecond);
         // Ordinal order is fixed across runs and cultures. RearmEntry stores an index into this
         // list, so it must not change after construction.
         _typeOrder = _stock.Keys.OrderBy(k => k, StringComparer.Ordinal).ToList();
@@ -243,7 +243,7 @@ internal sealed class AirGroup
             stock.Add(new AirStockSnapshot(k, _stock[k]));
         var rearm = ImmutableArray.CreateBuilder<AirRearmSnapshot>(_rearm.Count);
         foreach (var entry in _rearm)
-            rearm.Add(new AirRearmSnapshot(_typeOrder[entry.TypeIndex], entry.TicksLeft * (1.0 / 30)));
+            rearm.Add(new AirRearmSnapshot(_typeOrder[entry.TypeIndex], entry.TicksLeft * (1.0 / Scenario.TicksPerSecond)));
         // An occupied spot reports LAUNCHING even when aircraft are also marshalled.
         var deck = _spots.Any(s => s.Occupied) ? "LAUNCHING" : _marshal.Count > 0 ? "RECOVERING" : "READY";
         return new DeckSnapshot(spots.MoveToImmutable(), stock.MoveToImmutable(), _pending.Count,

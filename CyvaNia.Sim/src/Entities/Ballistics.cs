@@ -34,7 +34,7 @@ public static class Ballistics
         double vx, double vy, ref double vz)
     {
         // This is semi-implicit Euler: vz changes first, and z then moves by the new vz.
-        const double dt = 1.0 / 30;
+        const double dt = 1.0 / Scenario.TicksPerSecond;
         // 9.81 m/s² × (1/30) s = 0.327 m/s lost per tick.
         vz -= 0.327;                                     // g·dt at 30 ticks per second
         x += vx * dt;

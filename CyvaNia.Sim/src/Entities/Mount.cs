@@ -69,7 +69,7 @@ internal sealed class Mount
     /// Seconds become ticks at 30 per tick-second, stretched by missing crew. For example, 4 s with
     /// 3 of 4 operators gives 4*30/0.75 = 160 ticks.
     /// </summary>
-    public int EffectiveReloadTicks => (int)Math.Ceiling(Weapon.ReloadSeconds * 30.0 / CrewEfficiency);
+    public int EffectiveReloadTicks => (int)Math.Ceiling(Weapon.ReloadSeconds * Scenario.TicksPerSecond / CrewEfficiency);
     public string HardpointId { get; }
     public WeaponSpec Weapon { get; }
     public int LoadedTubes { get; set; }

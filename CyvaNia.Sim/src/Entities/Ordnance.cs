@@ -21,7 +21,7 @@ internal sealed class DepthCharge {
     public bool Detonated { get; private set; }
 
     public void Update(SimState state) {
-        Depth += Weapon.DepthCharge.SinkRate * (1d / 30d);
+        Depth += Weapon.DepthCharge.SinkRate * (1d / Scenario.TicksPerSecond);
         // Seabed is checked first, so a charge striking bottom above its fuse depth still explodes
         // there.
         if (state.TerrainQuery.Contains(X, Y, -Depth)) {
@@ -90,7 +90,7 @@ internal sealed class Mine {
         Depth = depth;
         // Rounded up to whole ticks, so 2.5 s gives 75 ticks, and any positive time under one tick
         // still gives 1.
-        _ticksUntilArmed = (int)System.Math.Ceiling(weapon.Mine.ArmingSeconds * 30d);
+        _ticksUntilArmed = (int)System.Math.Ceiling(weapon.Mine.ArmingSeconds * Scenario.TicksPerSecond);
     }
 
     public int Id { get; }
@@ -119,7 +119,7 @@ internal sealed class Mine {
                 // drift in.
                 if (dx != 0d || dy != 0d) {
                     double heading = SimMath.Atan2(dy, dx);
-                    double step = spec.DriftSpeed * (1d / 30d);
+                    double step = spec.DriftSpeed * (1d / Scenario.TicksPerSecond);
                     X += step * SimMath.Cos(heading);
                     Y += step * SimMath.Sin(heading);
                 }

@@ -14,7 +14,7 @@ internal sealed class Torpedo
     /// Speed and turn rate are per second and scaled by this fixed 30 Hz tick, e.g. Speed 15 moves
     /// 0.5 per tick.
     /// </summary>
-    private const double TickSeconds = 1.0 / 30.0;
+    private const double TickSeconds = 1.0 / Scenario.TicksPerSecond;
 
     private readonly IReadOnlyList<(double X, double Y)>? _route;
     private int _waypointIndex;

@@ -200,7 +200,7 @@ internal sealed class Vessel
             // This must match the cap in Update, or DeckMountsManned can never become true. At 30
             // ticks per second, 2.5 s gives 75 ticks and 2.51 s gives 76.
             int requiredTicks = (int)System.Math.Ceiling(
-                Spec.Crew.DeckManSeconds * 30.0);
+                Spec.Crew.DeckManSeconds * Scenario.TicksPerSecond);
             return MannedTicks >= requiredTicks;
         }
     }
@@ -229,7 +229,7 @@ internal sealed class Vessel
     public void Update(TerrainQuery? terrain = null)
     {
         // This is a fixed 30 Hz tick, the same rate the manning tick counts assume.
-        double dt = 1.0 / 30.0;
+        double dt = 1.0 / Scenario.TicksPerSecond;
         if (Spec.Dive is { } d)
             Depth = SimMath.MoveToward(Depth, OrderedDepth, d.DiveRate * dt);
 
@@ -237,7 +237,7 @@ internal sealed class Vessel
         if (Depth <= 0.01 && OrderedDepth <= 0.01)
         {
             int maxTicks = (int)System.Math.Ceiling(
-                Spec.Crew.DeckManSeconds * 30.0);
+                Spec.Crew.DeckManSeconds * Scenario.TicksPerSecond);
             MannedTicks = System.Math.Min(MannedTicks + 1, maxTicks);
         }
         else
