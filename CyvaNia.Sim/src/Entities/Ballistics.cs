@@ -74,7 +74,7 @@ public static class Ballistics
             var slope = SimMath.Sin(elevation) / SimMath.Cos(elevation);
             // If the elevation is nearly flat (tan at most 1e-6), refinement stops so the division
             // below stays bounded.
-            if (slope <= AutoDispersionPerMetre) break;
+            if (slope <= 1e-6) break;
             // For example, heightDiff 10 at slope 0.1 adds 100 m to the range. The range is never
             // less than 1 m.
             elevation = ElevationFor(System.Math.Max(range + heightDiff / slope, 1), muzzleVelocity);
