@@ -149,7 +149,7 @@ internal sealed class TorpedoRunAi : VesselAi
             var heading = lead + (i - (spec.SpreadCount - 1) * 0.5) * spec.SpreadAngle;
             state.Torpedoes.Add(new Torpedo(
                 state.NextEntityId++, tubes.Weapon, self.Id,
-                self.X, self.Y, heading, target: null, firerSide: self.Side));
+                self.X, self.Y, heading, route: null, firerSide: self.Side));
             fired++;
         }
 

@@ -24,7 +24,7 @@ internal sealed class Torpedo
     private int _lockedTargetId;
 
     public Torpedo(int id, WeaponSpec weapon, int ownerId, double x, double y, double heading,
-        IReadOnlyList<(double X, double Y)>? target, int firerSide)
+        IReadOnlyList<(double X, double Y)>? route, int firerSide)
     {
         Id = id;
         Weapon = weapon;
@@ -32,7 +32,7 @@ internal sealed class Torpedo
         X = x;
         Y = y;
         Heading = heading;
-        _route = target; // waypoints to follow, or null to run straight
+        _route = route; // waypoints to follow, or null to run straight
         OwnerSide = firerSide;
     }
 
