@@ -294,20 +294,20 @@ internal sealed class EscortAi : VesselAi
         }
 
         var course = SimMath.Atan2(headingY, headingX);
-        var station = 0;
+        var slot = 0;
         foreach (var other in state.Vessels)
         {
             // The slot is the number of same-side escorts with a lower Id. This keeps it stable
             // whatever order the vessel list is in.
             if (other.Ai is EscortAi && OwnFormation(self, other) && other.Id < self.Id)
             {
-                station++;
+                slot++;
             }
         }
 
         // Beyond five escorts the slots wrap, so the sixth shares the dead-ahead slot. With
         // ScreenDistance 1000, slot 0 sits 1200 ahead of the centroid.
-        var (offset, weight) = ScreenSlots[station % ScreenSlots.Length];
+        var (offset, weight) = ScreenSlots[slot % ScreenSlots.Length];
         var distance = escort.ScreenDistance * weight;
         return (x / count + distance * SimMath.Cos(course + offset),
                 y / count + distance * SimMath.Sin(course + offset));
