@@ -125,10 +125,8 @@ internal sealed class Torpedo
         }
 
         // Non-null here: either the lock was found or a vessel was just acquired.
-        double trackedX = target!.X;
-        double trackedY = target.Y;
-        double deltaX = trackedX - X;
-        double deltaY = trackedY - Y;
+        double deltaX = target!.X - X;
+        double deltaY = target.Y - Y;
         if (deltaX != 0.0 || deltaY != 0.0)
             Heading = SimMath.RotateToward(Heading, SimMath.Atan2(deltaY, deltaX),
                                            Weapon.Torpedo.TurnRate * TickSeconds);

@@ -298,8 +298,7 @@ internal sealed class Vessel
         double grade = (h1 - h0) / GradeSampleDistance;          // +grade = uphill ahead
         double gradeFactor = System.Math.Clamp(1.0 - System.Math.Max(0, grade) / Spec.Mobility.MaxGrade, 0, 1);
 
-        double telegraph = Telegraph * EffectiveMaxSpeed;
-        double target = telegraph * gradeFactor;
+        double target = Telegraph * EffectiveMaxSpeed * gradeFactor;
         Speed = SimMath.MoveToward(Speed, target, Spec.Mobility.Acceleration * dt);
 
         double dx = X + Speed * dt * c, dy = Y + Speed * dt * s;
