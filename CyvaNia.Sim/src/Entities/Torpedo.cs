@@ -3,8 +3,8 @@ using CyvaNia.Sim.Data;
 namespace CyvaNia.Sim.Entities;
 
 /// <summary>
-/// A torpedo in flight — straight, waypoint-following or seeking geometry only
-/// (spec.md §6.3). With a <see cref="WeaponSpec.SeekerSpec"/> it swerves toward
+/// A torpedo in flight — straight, waypoint-following or seeking geometry only.
+/// With a <see cref="WeaponSpec.SeekerSpec"/> it swerves toward
 /// the nearest live hostile hull within acquisition range; otherwise it holds
 /// its heading or follows its route. Homes on hulls only, in 2D.
 /// </summary>
@@ -14,7 +14,7 @@ internal sealed class Torpedo
     /// Speed and turn rate are per second and scaled by this fixed 30 Hz tick, e.g. Speed 15 moves
     /// 0.5 per tick.
     /// </summary>
-    private const double TickSeconds = 1.0 / 30.0;
+    private const double TickSeconds = 1.0 / Scenario.TicksPerSecond;
 
     private readonly IReadOnlyList<(double X, double Y)>? _route;
     private int _waypointIndex;
@@ -24,7 +24,7 @@ internal sealed class Torpedo
     private int _lockedTargetId;
 
     public Torpedo(int id, WeaponSpec weapon, int ownerId, double x, double y, double heading,
-        IReadOnlyList<(double X, double Y)>? target, int firerSide)
+        IReadOnlyList<(double X, double Y)>? route, int firerSide)
     {
         Id = id;
         Weapon = weapon;
@@ -32,7 +32,7 @@ internal sealed class Torpedo
         X = x;
         Y = y;
         Heading = heading;
-        _route = target; // waypoints to follow, or null to run straight
+        _route = route; // waypoints to follow, or null to run straight
         OwnerSide = firerSide;
     }
 
@@ -79,8 +79,8 @@ internal sealed class Torpedo
 
     /// <summary>
     /// Turns toward the locked target, or — if there is none or it is gone —
-    /// acquires the nearest live hostile hull within acquisition range
-    /// (spec.md §6.3). Returns false when there is no seeker or nothing to
+    /// acquires the nearest live hostile hull within acquisition range.
+    /// Returns false when there is no seeker or nothing to
     /// track, so the caller keeps its straight/waypoint course.
     /// </summary>
     private bool UpdateSeeker(IReadOnlyList<Vessel> vessels)
@@ -125,10 +125,8 @@ internal sealed class Torpedo
         }
 
         // Non-null here: either the lock was found or a vessel was just acquired.
-        double trackedX = target!.X;
-        double trackedY = target.Y;
-        double deltaX = trackedX - X;
-        double deltaY = trackedY - Y;
+        double deltaX = target!.X - X;
+        double deltaY = target.Y - Y;
         if (deltaX != 0.0 || deltaY != 0.0)
             Heading = SimMath.RotateToward(Heading, SimMath.Atan2(deltaY, deltaX),
                                            Weapon.Torpedo.TurnRate * TickSeconds);
@@ -145,7 +143,7 @@ internal sealed class Torpedo
 
     /// <summary>True if this torpedo's current position falls inside a vessel's
     /// length x beam hull rectangle, widened slightly across the beam. Never
-    /// hits its own owner or a land-based participant (spec.md §6.3).</summary>
+    /// hits its own owner or a land-based participant.</summary>
     public bool Hits(Vessel vessel)
     {
         if (vessel.Id == OwnerId || vessel.Spec.IsLandBased)
@@ -166,7 +164,7 @@ internal sealed class Torpedo
     private const double WaypointArrivalTolerance = 20.0;
 
     /// <summary>Folds this torpedo's state and waypoint-following state into
-    /// the running tick hash (spec.md §3.2). The locked target id is only
+    /// the running tick hash. The locked target id is only
     /// added when there is a seeker, so non-seeker torpedoes hash without
     /// it.</summary>
     public void AddToHash(ref StateHash hash)

@@ -200,7 +200,7 @@ internal sealed class Vessel
             // This must match the cap in Update, or DeckMountsManned can never become true. At 30
             // ticks per second, 2.5 s gives 75 ticks and 2.51 s gives 76.
             int requiredTicks = (int)System.Math.Ceiling(
-                Spec.Crew.DeckManSeconds * 30.0);
+                Spec.Crew.DeckManSeconds * Scenario.TicksPerSecond);
             return MannedTicks >= requiredTicks;
         }
     }
@@ -229,7 +229,7 @@ internal sealed class Vessel
     public void Update(TerrainQuery? terrain = null)
     {
         // This is a fixed 30 Hz tick, the same rate the manning tick counts assume.
-        double dt = 1.0 / 30.0;
+        double dt = 1.0 / Scenario.TicksPerSecond;
         if (Spec.Dive is { } d)
             Depth = SimMath.MoveToward(Depth, OrderedDepth, d.DiveRate * dt);
 
@@ -237,7 +237,7 @@ internal sealed class Vessel
         if (Depth <= 0.01 && OrderedDepth <= 0.01)
         {
             int maxTicks = (int)System.Math.Ceiling(
-                Spec.Crew.DeckManSeconds * 30.0);
+                Spec.Crew.DeckManSeconds * Scenario.TicksPerSecond);
             MannedTicks = System.Math.Min(MannedTicks + 1, maxTicks);
         }
         else
@@ -298,8 +298,7 @@ internal sealed class Vessel
         double grade = (h1 - h0) / GradeSampleDistance;          // +grade = uphill ahead
         double gradeFactor = System.Math.Clamp(1.0 - System.Math.Max(0, grade) / Spec.Mobility.MaxGrade, 0, 1);
 
-        double telegraph = Telegraph * EffectiveMaxSpeed;
-        double target = telegraph * gradeFactor;
+        double target = Telegraph * EffectiveMaxSpeed * gradeFactor;
         Speed = SimMath.MoveToward(Speed, target, Spec.Mobility.Acceleration * dt);
 
         double dx = X + Speed * dt * c, dy = Y + Speed * dt * s;
