@@ -8,7 +8,7 @@ using CyvaNia.Net;
 namespace CyvaNia;
 
 /// <summary>
-/// The in-game developer console (M-DS) — a godot CanvasLayer overlaid on the client scene,
+/// The in-game developer console — a godot CanvasLayer overlaid on the client scene,
 /// toggled with backtick (the `console_toggle` InputMap action).
 ///
 /// Chrome only: it parses lines, Tab-completes, and prints results. Sim commands go through
@@ -26,7 +26,7 @@ public partial class Console : CanvasLayer
     /// </summary>
     private int _historyCursor = -1;
 
-    /// <summary>NTEST.2 client console replay: (sim tick, command line) pairs sorted by tick,
+    /// <summary>Client console replay: (sim tick, command line) pairs sorted by tick,
     /// loaded from $CYVANIA_CONSOLE_SCRIPT at _Ready (see LoadScript). Each line runs once,
     /// on the first frame where the client's current sim tick has caught up to its target.</summary>
     private readonly List<(long Tick, string Line)> _script = new();
@@ -297,7 +297,7 @@ public partial class Console : CanvasLayer
 
     /// <summary>
     /// Runs one console line, then lets NetLoadSignal.ConsoleResult amend the result using the
-    /// host's held-order count before and after the line (M-LOAD2).
+    /// host's held-order count before and after the line.
     /// </summary>
     private string ExecuteReportingHolds(string line)
     {
@@ -342,7 +342,7 @@ public partial class Console : CanvasLayer
     private void Print(string line) => _output.AppendText(line + "\n");
 
     /// <summary>
-    /// NTEST.2 client console replay. When $CYVANIA_CONSOLE_SCRIPT is set and names a readable
+    /// Client console replay. When $CYVANIA_CONSOLE_SCRIPT is set and names a readable
     /// file, parses it into (tick, line) pairs (full-line '#' comments and blank lines skipped):
     /// "@&lt;tick&gt; &lt;line&gt;" names an explicit sim tick, a tickless line gets tick 0 — which
     /// runs on the very first frame. An unreadable file logs an error and no lines run; a

@@ -3,11 +3,11 @@ using CyvaNia.Net;
 namespace CyvaNia;
 
 /// <summary>
-/// B-040 NET.5 — a dropped or frozen session must never look like a live
+/// A dropped or frozen session must never look like a live
 /// one. The relay signals trouble two ways and the old
 /// presenter read only one: the WebSocket closing sets the transport to
 /// Error, but a committed hash DIVERGENCE sets the session to Frozen and
-/// leaves the transport Open — so after a §13 freeze neither the title
+/// leaves the transport Open — so after a freeze neither the title
 /// bar nor the external log mentioned a disconnect, and a watching player
 /// could not tell the world had stopped.
 ///
@@ -39,7 +39,7 @@ public sealed class NetDisconnectNotice
     /// <summary>The title-bar sentence, reason and recourse included.</summary>
     public string Text { get; private set; } = "";
 
-    /// <summary>True when the cut was a §13 freeze and not a closed socket.</summary>
+    /// <summary>True when the cut was a freeze and not a closed socket.</summary>
     public bool Frozen { get; private set; }
 
     /// <summary>
@@ -95,7 +95,7 @@ public sealed class NetDisconnectNotice
     /// Sanitise a raw disconnect reason for a player / guest screen or the
     /// external log: strip control and format characters, bound the length,
     /// collapse to the supplied fallback when nothing printable survives. The
-    /// rule is the shared wire-text contract (QG-1508), not a local copy.
+    /// rule is the shared wire-text contract, not a local copy.
     /// </summary>
     public static string Describe(string? rawReason) => Describe(rawReason, FallbackReason);
 

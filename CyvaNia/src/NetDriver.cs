@@ -6,11 +6,11 @@ using System.Globalization;
 namespace CyvaNia;
 
 /// <summary>
-/// NTEST.2 — the relay driver. Lives only in the client application, one more
+/// The relay driver. Lives only in the client application, one more
 /// seam-consumer beside DesktopNetTransport: it operates the relay the way the
 /// lobby menu will once that is built, and ends by changing scene into the real
 /// mission. Nothing here changes the architecture — the transport, the
-/// plugin-level NetLobby (QG-1093) and the lockstep run all already did the
+/// plugin-level NetLobby and the lockstep run all already did the
 /// work; this is the piece the menu was still missing.
 ///
 /// Lifecycle:
@@ -62,7 +62,7 @@ public partial class NetDriver : Godot.Node
 
     /// <summary>How often a join retries an ABSENT session while its
     /// wait budget runs. LOW on purpose: polling much slower than this is
-    /// what let the arriving host close its own lobby first (LOC-2105).</summary>
+    /// what let the arriving host close its own lobby first.</summary>
     private const double RetryCadence = 2.0;
 
     /// <summary>
@@ -82,7 +82,7 @@ public partial class NetDriver : Godot.Node
 
     /// <summary>Where the host listened and how long a join samples for a host
     /// before giving up. A JOINER's own "not created yet" is an answer–at the
-    /// address the host announced, not a link that was lost (LOC-1529).</summary>
+    /// address the host announced, not a link that was lost.</summary>
     private string _host = "";
     private int _port;
     private double _joinWait = 180.0;
@@ -148,7 +148,7 @@ public partial class NetDriver : Godot.Node
 
         // The endpoint and the join grace are KEPT: a joiner that arrives before
         // the host creates the session gets the relay's honest "not created yet"
-        // and must be able to ask again (LOC-1529). The budget is measured from
+        // and must be able to ask again. The budget is measured from
         // when that first answer lands.
         _host = host;
         _port = port;
@@ -197,7 +197,7 @@ public partial class NetDriver : Godot.Node
         switch (state)
         {
             case StateError:
-                // LOC-2105. A joiner opens before the host creates the session
+                // A joiner opens before the host creates the session
                 // — that is the designed path for showing a code to a friend —
                 // and the relay answers "session not created yet" on the still
                 // OPEN link. That is an answer, not a drop: keep asking at a
@@ -278,7 +278,7 @@ public partial class NetDriver : Godot.Node
 
     /// <summary>A session code in trace output: only its first four
     /// characters, so ordinary debug lines do not carry a joinable code
-    /// (operational security, B-035).</summary>
+    /// (operational security).</summary>
     private static string Masked(string code)
     {
         if (string.IsNullOrEmpty(code))
@@ -297,7 +297,7 @@ public partial class NetDriver : Godot.Node
         {
             return;
         }
-        // Peer rows survive a lost connection (QG-1338), so "fifteen seconds of
+        // Peer rows survive a lost connection, so "fifteen seconds of
         // no peer rows" is not a dead-link test — the transport's own state is.
         // Give a link that was merely slow to announce itself a quick head start
         // before sending a request it would refuse.
@@ -364,7 +364,7 @@ public partial class NetDriver : Godot.Node
         {
             _phase = Phase.Readying;
             // A player whose chosen ship is still loading must read NOT READY,
-            // not as a READY vote (QG-1412) — hence "deck ready", not "taken".
+            // not as a READY vote — hence "deck ready", not "taken".
             var deckReady = 0;
             // The roster is re-read on every lobby frame until enough seats carry a name.
             foreach (Godot.Variant row in _net.Slots())
@@ -377,7 +377,7 @@ public partial class NetDriver : Godot.Node
             // How many named players the LAUNCHER ASKED FOR — the harness sets
             // this, because turning ready does not dim the lobby buttons and a
             // DevCombatDriver at large on a shared relay could occupy the seat
-            // the second player needed (run 9260071). Real players omit it and
+            // the second player needed. Real players omit it and
             // get the server's allowance unchanged.
             int requiredPlayers = Env("CYVANIA_NET_PLAYERS", 2);
             if (deckReady < requiredPlayers)

@@ -10,7 +10,7 @@ using Godot;
 namespace CyvaNia;
 
 /// <summary>
-/// NET.5/NET.6's lobby surface. The session code lives in
+/// The lobby surface. The session code lives in
 /// <c>CyvaNia.Net</c>; this is the part GDScript talks to. It hands the
 /// game the REAL <see cref="StartInfo"/> the simulation runs on — the same
 /// seed and tick window every player receives.

@@ -20,10 +20,10 @@ public static class RelayEndpoint
     // NOT a choice — the relay was ALWAYS the default, and the wizard simply never
     // offered the field for spectate, where an active match chooses the relay anyway —
     // so a spectate-only player's profile accumulated the justification for not having
-    // one, and the wizard now REFUSES spectate with no relay named (#156).
+    // one, and the wizard now REFUSES spectate with no relay named.
     public const string DefaultHost = "relay.cyvania.example";
 
-    // Relay hosts this install has shipped as DEFAULTS, retired since (#156). A save
+    // Relay hosts this install has shipped as DEFAULTS, retired since. A save
     // written while one of them was the default carries the old address; Resolve
     // sends it to the current default instead.
     public static readonly string[] RetiredDefaults = { "relay.retired-host.example" };
@@ -42,7 +42,7 @@ public static class RelayEndpoint
 
     /// Whether a saved host string was one of this install's shipped defaults, retired
     /// since. Trailing dots fold — DNS makes host. and host the same FQDN — and so does
-    /// letter case (#156).
+    /// letter case.
     public static bool IsRetired(string host)
     {
         // Surrounding spaces, trailing dots and letter case are all ignored: "

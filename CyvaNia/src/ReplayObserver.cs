@@ -3,7 +3,7 @@ using CyvaNia.Sim;
 namespace CyvaNia;
 
 /// <summary>
-/// The replay viewer's clock (OBS.3): pacing, the offered speeds and pause. Paced playback steps
+/// The replay viewer's clock: pacing, the offered speeds and pause. Paced playback steps
 /// through the same <see cref="SimTickPump"/> as interactive play, at the chosen speed, and never
 /// past the recording's target tick.
 /// </summary>
