@@ -1,4 +1,5 @@
 using System;
+using CyvaNia.Sim;
 
 namespace CyvaNia;
 
@@ -8,7 +9,7 @@ namespace CyvaNia;
 /// </summary>
 public readonly record struct CatchUpPolicy(int TickWindow, double Speed)
 {
-    private const double TickSeconds = 1d / 30d;
+    private const double TickSeconds = 1d / Scenario.TicksPerSecond;
 
     public const double WallBudgetFraction = 0.25;
     public const double MinWallBudgetSeconds = 0.004;

@@ -43,16 +43,16 @@ public partial class NetDriver : Godot.Node
 
     // The transport state numbers _net.State() reports — the same value
     // CombatScene._UpdateStatus switches on.
-    private const int StateConnecting = 0;
+    private const int StateConnecting = (int)NetState.Connecting;
     /// <summary>
     /// These numbers must match what _net.State() returns. Renumbering them silently changes which
     /// switch arm runs.
     /// </summary>
-    private const int StateLobby = 1;
-    private const int StateStarting = 2;
-    private const int StateRunning = 3;
-    private const int StateFrozen = 4;
-    private const int StateError = 5;
+    private const int StateLobby = (int)NetState.Lobby;
+    private const int StateStarting = (int)NetState.Starting;
+    private const int StateRunning = (int)NetState.Playing;
+    private const int StateFrozen = (int)NetState.Frozen;
+    private const int StateError = (int)NetState.Error;
 
     /// <summary>Does not need the engine to have open()ed before any request
     /// reaches it — the wire queue holds them until the handshake completes.
@@ -140,7 +140,7 @@ public partial class NetDriver : Godot.Node
 
         // Empty is "not supplied", not "use the empty name".
         var host = Environment.GetEnvironmentVariable("CYVANIA_NET_HOST");
-        var port = Env("CYVANIA_NET_PORT", 7777);
+        var port = Env("CYVANIA_NET_PORT", NetLobby.DefaultPort);
         if (string.IsNullOrWhiteSpace(host))
         {
             host = "relay.cyvania.example";

@@ -712,7 +712,7 @@ public sealed partial class NetSession
             var slot = WireText.Clean(pair.Key, MaxDesyncSlotLength) ?? "?";
             // A 64-bit hash is 16 hex digits. The limit of 64 leaves room for longer relay values
             // and still bounds the line.
-            var hash = WireText.Clean(pair.Value, 64) ?? "?";
+            var hash = WireText.Clean(pair.Value, WireText.MaxHashLength) ?? "?";
             slots.Add($"slot {slot}={hash}");
         }
 

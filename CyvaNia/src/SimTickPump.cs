@@ -14,7 +14,7 @@ namespace CyvaNia;
 /// </summary>
 public sealed class SimTickPump
 {
-    private const double TickSeconds = 1d / 30d;
+    private const double TickSeconds = 1d / Scenario.TicksPerSecond;
 
     private readonly List<SimSnapshot> _frameTicks = new();
     private double _accumulator;
