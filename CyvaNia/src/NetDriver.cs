@@ -143,7 +143,7 @@ public partial class NetDriver : Godot.Node
         var port = Env("CYVANIA_NET_PORT", NetLobby.DefaultPort);
         if (string.IsNullOrWhiteSpace(host))
         {
-            host = "relay.cyvania.example";
+            host = RelayEndpoint.DefaultHost;
         }
 
         // The endpoint and the join grace are KEPT: a joiner that arrives before
@@ -240,7 +240,7 @@ public partial class NetDriver : Godot.Node
     {
         // This is an exact ordinal match on the relay's text. Any other wording, or the host role,
         // goes to the terminal failure.
-        if (_role != "join" || !string.Equals(_net.ErrorText(), "session not created yet", StringComparison.Ordinal))
+        if (_role != "join" || !string.Equals(_net.ErrorText(), NetSession.SessionNotCreatedYetReason, StringComparison.Ordinal))
         {
             return false; // Not this machine's case: every other Error is terminal.
         }

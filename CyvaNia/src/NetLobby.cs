@@ -20,7 +20,7 @@ namespace CyvaNia;
 public partial class NetLobby : RefCounted
 {
     /// <summary>Relay address and port used when nothing has been saved.</summary>
-    public const string DefaultHost = "relay.cyvania.example";
+    public const string DefaultHost = RelayEndpoint.DefaultHost;
     public const int DefaultPort = 7777;
 
     private const string ConfigPath = "user://settings.cfg";

@@ -33,8 +33,7 @@ namespace CyvaNia;
 public sealed partial class NetSession
 {
     /// <summary>
-    /// Not used in the code shown here. It is public so that callers can use it as a reason string
-    /// when no session exists yet.
+    /// The relay's error reason when a join code names a session that has not been created yet.
     /// </summary>
     public const string SessionNotCreatedYetReason = "session not created yet";
 
