@@ -133,7 +133,7 @@ public sealed class ReplayPlayer
     /// <summary>
     /// Commands are kept in file order, and DrainInto relies on ticks not decreasing along it.
     /// </summary>
-    private readonly List<(long Tick, SimCommand C)> _commands = new();
+    private readonly List<(long Tick, SimCommand Command)> _commands = new();
     /// <summary>
     /// The index of the next command to enqueue. Only DrainInto moves it, and only forward.
     /// </summary>
@@ -381,7 +381,7 @@ public sealed class ReplayPlayer
         // of a tick the caller skipped arrive with the next drain.
         while (_cursor < _commands.Count && _commands[_cursor].Tick <= currentTick)
         {
-            sim.Enqueue(_commands[_cursor].C);
+            sim.Enqueue(_commands[_cursor].Command);
             _cursor++;
         }
     }
