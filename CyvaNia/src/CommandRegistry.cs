@@ -149,8 +149,7 @@ public sealed class CommandRegistry
 		}
 		// "seed" and "sea" give "se"; never shorter than the typed prefix, since every match
 		// starts with it.
-		string common = LongestCommonPrefix(matches);
-		return new AutocompleteResult(common, matches);
+		return new AutocompleteResult(LongestCommonPrefix(matches), matches);
 	}
 
 	private static string LongestCommonPrefix(IReadOnlyList<string> values)

@@ -240,9 +240,8 @@ public static class NetSpeed
     /// limit the operator believes they set.</summary>
     public static bool WouldClamp(double announced)
     {
-        var applied = Clamp(announced);
         // Written as a negated equality because NaN == NaN is false, so a NaN announcement reports
         // as clamped. Exactly 8.0 or 0.25 reports as not clamped.
-        return !(applied == announced);
+        return !(Clamp(announced) == announced);
     }
 }
