@@ -14,7 +14,7 @@ namespace CyvaNia;
 /// This is the pure half of that fix, testable without Godot: which states
 /// mean "you are cut off", what those ground operators are told, and the
 /// external (CYVANIA_LOG) sentence. The scene owns firing it — see
-/// CombatScene._UpdateStatus.
+/// SimHost.AdvanceLockstep.
 /// </summary>
 public sealed class NetDisconnectNotice
 {
@@ -44,7 +44,7 @@ public sealed class NetDisconnectNotice
 
     /// <summary>
     /// Observe the link state each frame and latch the notice once it has
-    /// gone bad. <paramref name="rawReason"/> is NetLobby.Reason()'s raw
+    /// gone bad. <paramref name="rawReason"/> is NetSession.Error's raw
     /// server text: it has already travelled over the wire behind an
     /// authenticated SESSION — and behind the relay's own buffered
     /// handshake answer when the close happens before the engine's

@@ -41,8 +41,8 @@ public partial class NetDriver : Godot.Node
         Failed,
     }
 
-    // The transport state numbers _net.State() reports — the same value
-    // CombatScene._UpdateStatus switches on.
+    // The transport state numbers _net.State() reports — the values of
+    // NetState.
     private const int StateConnecting = (int)NetState.Connecting;
     /// <summary>
     /// These numbers must match what _net.State() returns. Renumbering them silently changes which
