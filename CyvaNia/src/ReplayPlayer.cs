@@ -356,7 +356,7 @@ public sealed class ReplayPlayer
     /// can. A mission file is a path relative to data/, so an absolute path, a drive, or a `..`
     /// segment names a file outside the data root.
     /// </summary>
-    public static string UnsafeMissionPathReason(string missionPath)
+    public static string? UnsafeMissionPathReason(string missionPath)
     {
         // Examples: "missions/a.json" passes; "/missions/a.json", "C:x" and "missions/../../x" are
         // refused.
