@@ -33,8 +33,7 @@ namespace CyvaNia;
 public sealed partial class NetSession
 {
     /// <summary>
-    /// Not used in the code shown here. It is public so that callers can use it as a reason string
-    /// when no session exists yet.
+    /// The relay's error reason when a join code names a session that has not been created yet.
     /// </summary>
     public const string SessionNotCreatedYetReason = "session not created yet";
 
@@ -712,7 +711,7 @@ public sealed partial class NetSession
             var slot = WireText.Clean(pair.Key, MaxDesyncSlotLength) ?? "?";
             // A 64-bit hash is 16 hex digits. The limit of 64 leaves room for longer relay values
             // and still bounds the line.
-            var hash = WireText.Clean(pair.Value, 64) ?? "?";
+            var hash = WireText.Clean(pair.Value, WireText.MaxHashLength) ?? "?";
             slots.Add($"slot {slot}={hash}");
         }
 
