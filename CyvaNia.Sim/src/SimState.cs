@@ -65,10 +65,10 @@ internal sealed partial class SimState
     /// </summary>
     public Dictionary<int, int> WingMembership { get; } = new();
     /// <summary>
-    /// Per-track detection for every (artifact, watcher) pair, hashed in
-    /// (artifact, watcher) order.
+    /// Per-track detection for every (observer, target) pair, hashed in
+    /// (observer, target) order.
     /// </summary>
-    public Dictionary<(int Artifact, int Watcher), DetectionTrack> DetectionTracks { get; } = new();
+    public Dictionary<(int Observer, int Target), DetectionTrack> DetectionTracks { get; } = new();
     /// <summary>
     /// Per-tick ping scratch; not part of the hash.
     /// </summary>

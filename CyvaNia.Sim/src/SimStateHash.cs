@@ -46,8 +46,8 @@ internal partial class SimState
         foreach (var f in Aircraft)
             f.AddToHash(ref h);
 
-        // DetectionTracks, ordered by (Artifact, Watcher).
-        foreach (var k in DetectionTracks.Keys.OrderBy(k => k.Artifact).ThenBy(k => k.Watcher))
+        // DetectionTracks, ordered by (Observer, Target).
+        foreach (var k in DetectionTracks.Keys.OrderBy(k => k.Observer).ThenBy(k => k.Target))
             DetectionTracks[k].AddToHash(ref h);
 
         // WingMembership, ordered by vessel id.
