@@ -23,7 +23,7 @@ public static class WireText
         ArgumentOutOfRangeException.ThrowIfNegativeOrZero(max);
         if (raw is null) return null;
         var output = new StringBuilder(Math.Min(raw.Length, max));
-        var leading = false;
+        var pastLeading = false;
         var run = 0;
         for (var index = 0; index < raw.Length && output.Length < max; index++)
         {
@@ -37,8 +37,8 @@ public static class WireText
                 index += surrogatePair ? 1 : 0;
                 continue;
             }
-            if (!leading && (char.IsWhiteSpace(raw[index]) || NeedsReplacing(raw[index]))) continue;
-            leading = true;
+            if (!pastLeading && (char.IsWhiteSpace(raw[index]) || NeedsReplacing(raw[index]))) continue;
+            pastLeading = true;
             if (category is UnicodeCategory.NonSpacingMark or UnicodeCategory.EnclosingMark)
             {
                 // Format chars skipped above do not reset the run, so they cannot split a mark

@@ -550,7 +550,7 @@ public sealed class Simulation
     public SimSnapshot Snapshot()
     {
         long tick = _state.Tick;
-        double? incoming = _state.WindFrom;
+        double? windFrom = _state.WindFrom;
         double time = _state.Tick * SecondsPerTick;
 
         List<VesselSnapshot> vesselList = [];
@@ -610,7 +610,7 @@ public sealed class Simulation
         ImmutableArray<AircraftSnapshot> aircraft = ImmutableCollectionsMarshal.AsImmutableArray(aircraftList.ToArray());
         ImmutableArray<AircraftDownSnapshot> aircraftDowns = ImmutableCollectionsMarshal.AsImmutableArray(_state.AircraftDownsThisTick.ToArray());
 
-        return new SimSnapshot(tick, time, vessels, torpedoes, shells, thrownDepthCharges, tracks, pings, depthCharges, mines, detonations, aircraft, aircraftDowns, incoming);
+        return new SimSnapshot(tick, time, vessels, torpedoes, shells, thrownDepthCharges, tracks, pings, depthCharges, mines, detonations, aircraft, aircraftDowns, windFrom);
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ public sealed class SeatingPlan
         }
 
         // Rows left for the unseated. With capacity 4 and 2 seated, 2 are open.
-        var feasible = Capacity - Seated.Count;
+        var openRows = Capacity - Seated.Count;
         var sentence = new StringBuilder()
             .Append(MissionName).Append(" has ").Append(Boats(Capacity))
             .Append(", but ").Append(JoinedPlayers).Append(" players have joined. ")
@@ -67,7 +67,7 @@ public sealed class SeatingPlan
                 : " — those slots are taken or are not player hulls in this mission, so they would attach to vessels that are not theirs. ")
             .Append(Overbooked
                 ? $"Start again on a mission with at least {JoinedPlayers} boats, or one of you sits this one out."
-                : $"Claim BOAT 1–{Capacity} instead — {feasible} of them {(feasible == 1 ? "is" : "are")} still open.");
+                : $"Claim BOAT 1–{Capacity} instead — {openRows} of them {(openRows == 1 ? "is" : "are")} still open.");
         return sentence.ToString();
     }
 
