@@ -49,7 +49,7 @@ public sealed class Simulation
     /// <summary>
     /// The fixed step. Tick 90 is 90 / 30 = 3.0 seconds of simulated time.
     /// </summary>
-    private const double SecondsPerTick = 1.0 / 30.0;
+    private const double SecondsPerTick = 1.0 / Scenario.TicksPerSecond;
 
     public Simulation(ulong seed, DetectionSpec? detection = null, AiSpec? ai = null, double seaState = 1.0)
     {
@@ -635,7 +635,7 @@ public sealed class Simulation
         double[] heightsArray = heights.ToArray();
 
         return new TerrainFieldSnapshot(
-            25.0,
+            TerrainField.CellSize,
             field.OriginX,
             field.OriginY,
             field.CountX,

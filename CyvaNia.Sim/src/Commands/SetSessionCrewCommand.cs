@@ -19,7 +19,7 @@ public sealed class SetSessionCrewCommand : SimCommand
     {
         // Anything outside 1..4 is refused at construction, so Apply never sees an out-of-range
         // crew.
-        if (humanPlayers is < 1 or > 4)
+        if (humanPlayers is < 1 or > MissionLoader.MaxPlayerSlots)
             throw new DataException(Source,
                 $"session crew must be 1..4 humans, got {humanPlayers} " +
                 "(this is attendance off the relay start payload, never lobby capacity)");

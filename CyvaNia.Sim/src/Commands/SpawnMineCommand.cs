@@ -19,7 +19,7 @@ public sealed class SpawnMineCommand(WeaponSpec weapon, double x, double y, int 
 
         var mine = weapon.Mine;
         double depth;
-        if (mine.Kind == "bottom")
+        if (mine.Kind == WeaponSpec.MineSpec.Bottom)
         {
             // Terrain height is negative under water, so negating gives depth: height -40 means 40
             // m of water.

@@ -12,8 +12,7 @@ internal static class DetectionSystem
     public static void Update(SimState state, DetectionSpec spec, double seaState)
     {
         // Assumes Update runs 30 times per second; a rate of 0.6 per second adds 0.02 per call.
-        const int stepsPerSecond = 30;
-        double dt = 1.0 / stepsPerSecond;
+        double dt = 1.0 / Scenario.TicksPerSecond;
 
         foreach (Vessel observer in state.Vessels)
         {
