@@ -626,13 +626,10 @@ public sealed class Simulation
         }
 
         // The samples are copied, so presentation never holds the live field.
-        var heightsRaw = field.Samples;
         List<double> heights = [];
-        foreach (double value in heightsRaw) {
+        foreach (double value in field.Samples) {
             heights.Add(value);
         }
-
-        double[] heightsArray = heights.ToArray();
 
         return new TerrainFieldSnapshot(
             TerrainField.CellSize,
@@ -641,7 +638,7 @@ public sealed class Simulation
             field.CountX,
             field.CountY,
             field.OutsideDepth,
-            [.. heightsArray],
+            [.. heights],
             [.. _state.Flora]);
     }
 

@@ -91,10 +91,9 @@ internal static class DetectionSystem
         }
 
         // Hearing is tried only when sight fails.
-        double speedFraction = observer.SpeedFraction;
         double hydrophoneRange = PassiveHydrophone.ListeningRange(
             observer.Spec.Sensors.Hydrophone,
-            speedFraction,
+            observer.SpeedFraction,
             target.CurrentNoise,
             spec);
         return range <= hydrophoneRange;
