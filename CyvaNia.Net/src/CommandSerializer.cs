@@ -35,7 +35,7 @@ public static class CommandSerializer
     /// which is forward-compatibility — <see cref="SerializeToJson"/> turns that
     /// into <see cref="UnknownCommandException"/> for the caller; the replay
     /// writer uses this overload directly and skips the record per
-    /// docs/ReplayFormat.md "Forward-compatibility" (AP-03-04).
+    /// docs/ReplayFormat.md "Forward-compatibility".
     /// </summary>
     public static Dictionary<string, object>? Serialize(SimCommand command) => command switch
     {

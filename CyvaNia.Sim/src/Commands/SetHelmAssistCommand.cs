@@ -4,7 +4,7 @@ using CyvaNia.Sim.Missions;
 namespace CyvaNia.Sim.Commands;
 
 /// <summary>
-/// Set the player's helm-assist speed factor (HELM.3a/HELM.3b). <paramref name="factor"/> is a
+/// Set the player's helm-assist speed factor. <paramref name="factor"/> is a
 /// <i>multiplier</i> on drive-force acceleration: <see cref="Off"/> (1.0) restores stock
 /// behaviour, and anything above it makes the helm speed easier.
 /// 

@@ -5,7 +5,7 @@ namespace CyvaNia.Sim.Commands;
 /// <summary>
 /// Order a ship to move. By default this <b>replaces</b> any standing brief and starts from
 /// scratch; with <see cref="Append"/> the waypoints extend an already-commanded move instead
-/// (HELM.1b — and only a commanded ship can be extended, so any other ship is simply given a
+/// (and only a commanded ship can be extended, so any other ship is simply given a
 /// new move).
 ///
 /// Telegraph is clamped to [0, 1] by the command, not trusted from the caller.

@@ -4,7 +4,7 @@ using CyvaNia.Sim.Missions;
 namespace CyvaNia.Sim.Commands;
 
 /// <summary>
-/// Open a session-level crew (HELM.3a) — the number of human players in the session. It is
+/// Open a session-level crew — the number of human players in the session. It is
 /// deliberately NOT known from the mission alone: attendance arrives through this command,
 /// never through lobby capacity.
 /// </summary>

@@ -1,7 +1,7 @@
 namespace CyvaNia.Sim.Commands;
 
 /// <summary>
-/// An intent applied between ticks (spec §3.5). Nothing outside the sim pokes
+/// An intent applied between ticks. Nothing outside the sim pokes
 /// vessels directly — the player, a mission script, the autopilot and (later)
 /// the network all arrive as commands, which is what keeps them recordable,
 /// replayable and identical across clients.

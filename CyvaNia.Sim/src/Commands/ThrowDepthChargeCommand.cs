@@ -3,7 +3,7 @@ using CyvaNia.Sim.Entities;
 namespace CyvaNia.Sim.Commands;
 
 /// <summary>
-/// A depth-charge thrower hurling one charge (HELM.1h). Resolves the mount by hardpoint ID,
+/// A depth-charge thrower hurling one charge. Resolves the mount by hardpoint ID,
 /// consumes a single round and spawns one <see cref="ThrownDepthCharge"/> from the vessel's
 /// position along the given absolute bearing and elevation, fused at
 /// <see cref="FuseDepth"/> (never shallower than 1 m). Does nothing if the mount is missing,

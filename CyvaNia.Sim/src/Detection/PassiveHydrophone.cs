@@ -3,7 +3,7 @@ using CyvaNia.Sim.Data;
 namespace CyvaNia.Sim.Detection;
 
 /// <summary>
-/// Passive acoustic detection (DESIGN.md §4). A submarine is detected by noise: its own
+/// Passive acoustic detection. A submarine is detected by noise: its own
 /// noise and its own listening equipment both shrink the listening range. Everything here
 /// is a pure function over plain numbers — no entity graph, no grid access.
 /// </summary>
@@ -17,7 +17,7 @@ public static class PassiveHydrophone
     /// <param name="hydrophoneRating">Listener hydrophone rating, ≥ 0 (the `hydrophone` upgrade).</param>
     /// <param name="ownSpeedFraction">Listener's own speed as a fraction of max, ∈ [0, 1].</param>
     /// <param name="targetNoise">Target noise multiplier in its current state, ≥ 0.</param>
-    /// <param name="spec">The detection tuning (DESIGN.md §11), loaded once at startup.</param>
+    /// <param name="spec">The detection tuning, loaded once at startup.</param>
     /// <returns>Listening range in metres; 0 when hearing is fully lost.</returns>
     public static double ListeningRange(double hydrophoneRating, double ownSpeedFraction, double targetNoise,
         DetectionSpec spec)

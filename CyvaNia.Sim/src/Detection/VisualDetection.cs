@@ -3,7 +3,7 @@ using CyvaNia.Sim.Data;
 namespace CyvaNia.Sim.Detection;
 
 /// <summary>
-/// Line-of-sight and lookout detection (DESIGN.md §4). Visual is the fallback sense:
+/// Line-of-sight and lookout detection. Visual is the fallback sense:
 /// close, unmapped, and indifferent to weather and hydrophone upgrades. Everything here is
 /// a pure function over plain numbers — no entity graph, no Godot types.
 /// </summary>
@@ -53,7 +53,7 @@ public static class VisualDetection
     /// <param name="lookout">Observer lookout rating, ≥ 0.</param>
     /// <param name="signature">Target visual signature, ≥ 0 (from <see cref="Signature"/>).</param>
     /// <param name="seaState">Sea state multiplier, ≥ 1.</param>
-    /// <param name="spec">The detection tuning (DESIGN.md §11), loaded once at startup.</param>
+    /// <param name="spec">The detection tuning, loaded once at startup.</param>
     /// <returns>Visual detection range in metres, ≥ 0.</returns>
     public static double DetectionRange(double lookout, double signature, DetectionSpec spec, double seaState = 1.0)
         => spec.Visual.BaseRange * signature * lookout / (spec.Visual.SeaStateFactor * seaState);
