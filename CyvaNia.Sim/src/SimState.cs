@@ -55,13 +55,13 @@ internal sealed partial class SimState
     public List<Mine> Mines { get; } = new();
 
     /// <summary>
-    /// Sweep progress per mine field, hashed in key order.
+    /// Sweep progress per sweeping vessel, hashed in key order.
     /// </summary>
     public Dictionary<int, int> SweepProgress { get; } = new();
     public List<Aircraft> Aircraft { get; } = new();
     public List<AircraftDownSnapshot> AircraftDownsThisTick { get; } = new();
     /// <summary>
-    /// Vessel id → aircraft id, hashed in vessel id order.
+    /// Aircraft id → wing id, hashed in aircraft id order.
     /// </summary>
     public Dictionary<int, int> WingMembership { get; } = new();
     /// <summary>

@@ -34,7 +34,7 @@ internal partial class SimState
         foreach (var m in Mines)
             m.AddToHash(ref h);
 
-        // SweepProgress, ordered by field key.
+        // SweepProgress, ordered by vessel id.
         foreach (var k in SweepProgress.Keys.OrderBy(k => k))
         {
             // Dictionary enumeration order is not guaranteed, so keys are sorted before folding to
@@ -50,7 +50,7 @@ internal partial class SimState
         foreach (var k in DetectionTracks.Keys.OrderBy(k => k.Observer).ThenBy(k => k.Target))
             DetectionTracks[k].AddToHash(ref h);
 
-        // WingMembership, ordered by vessel id.
+        // WingMembership, ordered by aircraft id.
         foreach (var k in WingMembership.Keys.OrderBy(k => k))
         {
             h.Add((ulong)k);
