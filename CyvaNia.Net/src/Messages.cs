@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Text.Json;
-using JsonSerializer = System.Text.Json.JsonSerializer;
 
 namespace CyvaNia.Net;
 
