@@ -49,7 +49,7 @@ public sealed class Simulation
     /// <summary>
     /// The fixed step. Tick 90 is 90 / 30 = 3.0 seconds of simulated time.
     /// </summary>
-    private const double SecondsPerTick = 1.0 / 30.0;
+    private const double SecondsPerTick = 1.0 / Scenario.TicksPerSecond;
 
     public Simulation(ulong seed, DetectionSpec? detection = null, AiSpec? ai = null, double seaState = 1.0)
     {
@@ -550,7 +550,7 @@ public sealed class Simulation
     public SimSnapshot Snapshot()
     {
         long tick = _state.Tick;
-        double? incoming = _state.WindFrom;
+        double? windFrom = _state.WindFrom;
         double time = _state.Tick * SecondsPerTick;
 
         List<VesselSnapshot> vesselList = [];
@@ -610,7 +610,7 @@ public sealed class Simulation
         ImmutableArray<AircraftSnapshot> aircraft = ImmutableCollectionsMarshal.AsImmutableArray(aircraftList.ToArray());
         ImmutableArray<AircraftDownSnapshot> aircraftDowns = ImmutableCollectionsMarshal.AsImmutableArray(_state.AircraftDownsThisTick.ToArray());
 
-        return new SimSnapshot(tick, time, vessels, torpedoes, shells, thrownDepthCharges, tracks, pings, depthCharges, mines, detonations, aircraft, aircraftDowns, incoming);
+        return new SimSnapshot(tick, time, vessels, torpedoes, shells, thrownDepthCharges, tracks, pings, depthCharges, mines, detonations, aircraft, aircraftDowns, windFrom);
     }
 
     /// <summary>
@@ -626,22 +626,19 @@ public sealed class Simulation
         }
 
         // The samples are copied, so presentation never holds the live field.
-        var heightsRaw = field.Samples;
         List<double> heights = [];
-        foreach (double value in heightsRaw) {
+        foreach (double value in field.Samples) {
             heights.Add(value);
         }
 
-        double[] heightsArray = heights.ToArray();
-
         return new TerrainFieldSnapshot(
-            25.0,
+            TerrainField.CellSize,
             field.OriginX,
             field.OriginY,
             field.CountX,
             field.CountY,
             field.OutsideDepth,
-            [.. heightsArray],
+            [.. heights],
             [.. _state.Flora]);
     }
 
