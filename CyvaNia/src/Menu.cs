@@ -8,7 +8,7 @@ using Godot;
 
 namespace CyvaNia;
 
-/// <summary>Main menu — the game's front door (game-requirements.md § 3.41). Wires up the handwritten
+/// <summary>Main menu — the game's front door. Wires up the handwritten
 /// menu scene: the mission browser lists the shipped missions by category, and a mission button launches
 /// it in this window; Options persists to user://settings.cfg and applies.</summary>
 public partial class Menu : Control
@@ -481,7 +481,7 @@ public partial class Menu : Control
 		}
 	}
 
-	// ─── Round 90: the replay browser ─────────────────────────────────────────────────────────────────
+	// ─── The replay browser ─────────────────────────────────────────────────────────────────
 
 	/// <summary>Where recordings live: `user://replays` under Godot's per-platform user-data
 	/// directory — the same place feedback goes.</summary>
@@ -622,7 +622,7 @@ public partial class Menu : Control
 			: stamp.Length <= 16 ? stamp : stamp[..16];
 	}
 
-	/// <summary>OBS.2: hand the selected file to the simulation host and take the ordinary mission
+	/// <summary>Hand the selected file to the simulation host and take the ordinary mission
 	/// route.</summary>
 	private void LaunchReplay(ReplayHeader replay)
 	{
@@ -693,7 +693,7 @@ public partial class Menu : Control
 		_previewBoat?.RotateY((float)delta * 0.25f);
 	}
 
-	// ─── Round 89: the profile & preview ──────────────────────────────────────────────────────────────
+	// ─── The profile & preview ──────────────────────────────────────────────────────────────
 
 	private string[] _previewVessels = Array.Empty<string>();
 	private Node3D _previewBoat;
@@ -837,7 +837,7 @@ public partial class Menu : Control
 		volume.Value = Settings.MasterVolume;
 		volume.ValueChanged += v => Settings.SetMasterVolume((float)v);
 
-		var sfx = GetNode<HSlider>("Options/Rows/Scroll/List/SfxRow/Sfx"); // audio-design.md § 4
+		var sfx = GetNode<HSlider>("Options/Rows/Scroll/List/SfxRow/Sfx");
 		sfx.Value = Settings.SfxVolume;
 		sfx.ValueChanged += v => Settings.SetSfxVolume((float)v);
 
@@ -945,7 +945,7 @@ public partial class Menu : Control
 	private string _listeningAction;
 	private Button _listeningButton;
 
-	/// <summary>Press-a-key: the next key press becomes the binding, after the conflict check (§5.4).
+	/// <summary>Press-a-key: the next key press becomes the binding, after the conflict check.
 	/// Any listen already pending is ended first.</summary>
 	private void BeginListening(string action, Button button)
 	{
@@ -977,7 +977,7 @@ public partial class Menu : Control
 		// Bind the PHYSICAL key, not the layout's glyph, so the binding sits on the same key on
 		// every keyboard layout.
 		Key typed = key.PhysicalKeycode != Key.None ? key.PhysicalKeycode : key.Keycode;
-		if (typed == Key.Escape) { CancelListening(); return; } // Escape cancels the capture (§5.4)
+		if (typed == Key.Escape) { CancelListening(); return; } // Escape cancels the capture
 
 		string conflict = KeyBindings.FindConflict(typed, _listeningAction);
 		if (conflict != null)

@@ -5,7 +5,7 @@ using CyvaNia.Sim.Data;
 namespace CyvaNia;
 
 /// <summary>
-/// NET.5 — loads packaged mission content. The biome set is parsed from disk
+/// Loads packaged mission content. The biome set is parsed from disk
 /// once per process and shared by every mission load; each mission itself is
 /// read from its file on every call.
 /// </summary>

@@ -4,21 +4,15 @@ using System.Linq;
 namespace CyvaNia;
 
 /// <summary>
-/// The ocean surface. The four waves below are wave SAMPLE #12 — APPENDIX F.7 addendum
-/// `docs/FORMAT.md`, the full line
-/// `sample 12 waves 1.000 0.150 0.140 143.000;0.550 -0.830 0.080 61.000;-0.350 0.920 0.045 29.000;0.820 0.570 0.025 12.500`.
+/// The ocean surface: the four waves below, summed as Gerstner waves.
 ///
-/// A sea state's rendered waves are this envelope scaled by its multiplier on the
-/// AMAZEMENT se[3] as reported by its OWN sim, and an observer shaded with a state it
-/// never ran is a defect to declare (#164). Move ONLY when a new addendum sample
-/// migrates (FORMAT.md's Migration note).
+/// A sea state's rendered waves are this envelope scaled by the mission's sea-state multiplier.
 /// </summary>
 public static class Ocean
 {
     // x, y = step direction (normalized in use); z = steepness; w = wavelength (metres).
-    // The designed swell; the applied set is this scaled by the sea-state multiplier
-    // (IDoc_NetTransport.md B-12) — SetSeaState rewrites _activeWaves, and every shader
-    // grant afterwards reads THAT, never this.
+    // The designed swell; the applied set is this scaled by the sea-state multiplier:
+    // SetSeaState rewrites _activeWaves, and every shader grant afterwards reads THAT, never this.
     public static readonly Vector4[] Waves =
     {
         new(1.0f, 0.15f, 0.14f, 143.0f),
@@ -34,10 +28,8 @@ public static class Ocean
     // announce.
     private static Vector4[] _activeWaves = Waves;
 
-    /// <summary>Scales the service swell by this vessel's authored sea-state multiplier
-    /// and grants it to the shader. Called from SimHost.ApplyAnnouncement once the
-    /// AMAZEMENT se[3] has been read from the announce's own sim — an observer never
-    /// models sea state itself (B-12 option 3, #164).</summary>
+    /// <summary>Scales the designed swell by the mission's sea-state multiplier and grants it
+    /// to the shader. Called from SimHost._Ready once the mission's sea state has been read.</summary>
     public static void SetSeaState(ShaderMaterial material, float seaState)
     {
         // Scale the AMPLITUDE band only — the wavelengths stay tuned, and the multiplier
@@ -56,7 +48,7 @@ public static class Ocean
 
     /// <summary>Hands the currently designated swell to a freshly restyled material. The swell is
     /// session-stable, but on-site materials outlive the ocean's FIRST designation — a reload
-    /// stamping a new designation into every plane would MIX states across planes (#164).</summary>
+    /// stamping a new designation into every plane would MIX states across planes.</summary>
     public static void ApplyTo(ShaderMaterial material)
         => material.SetShaderParameter("waves", _activeWaves);
 

@@ -20,7 +20,7 @@ public static class Profile
     public static int PatternId { get; set; } = 0;
     public static float PatternAngle { get; set; } = 0f;
 
-    // The livery scale (#60); a loaded value is clamped to 0.25x–4x.
+    // The livery scale; a loaded value is clamped to 0.25x–4x.
     public static float PatternScale { get; set; } = 1.0f;
     public static Color PrimaryColor { get; set; } = new Color(0.45f, 0.47f, 0.5f, 1f);
     public static Color SecondaryColor { get; set; } = new Color(0.85f, 0.45f, 0.1f, 1f);
@@ -67,7 +67,7 @@ public static class Profile
 
     public static void ApplyTo(Node3D vessel)
     {
-        // Through the vessel's published methods (B-4): palette, then pattern, then insignia.
+        // Through the vessel's published methods: palette, then pattern, then insignia.
         vessel.Call("set_palette", PrimaryColor, SecondaryColor);
         vessel.Call("set_pattern", PatternId, PatternAngle, PatternScale);
         ApplyInsignia(vessel);
