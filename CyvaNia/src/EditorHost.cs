@@ -508,10 +508,10 @@ public partial class EditorHost : Node3D {
         MissionSpec.SpawnSpec spawn = _mission.Spawns[_selected!.Index];
         // A spawn whose vessel id has no loaded spec is not settled here.
         if (!_vessels.TryGetValue(spawn.Vessel, out VesselSpec? spec)) return;
-        var world = (X: (double)_selected.Node.Position.X, Z: (double)-_selected.Node.Position.Z);
+        var world = (X: (double)_selected.Node.Position.X, Y: (double)-_selected.Node.Position.Z);
         // The positional pattern matches only a non-null result. Null means the drop was refused
         // and the spawn spec was not changed.
-        if (ApplySpawnPlacement(spawn, spec, world.X, world.Z) is var (px, py)) {
+        if (ApplySpawnPlacement(spawn, spec, world.X, world.Y) is var (px, py)) {
             _selected.Node.Position = new Vector3((float)px, 0, (float)-py);
         } else {
             // The spawn was not changed on refusal, so this is the position it had before the
@@ -963,11 +963,11 @@ public partial class EditorHost : Node3D {
         }
         // The samples are cell corners, so the plane spans from the first to the last sample.
         // Example: 401 columns at 20 m give 8000 m.
-        float w = (float)((field.CountX - 1) * field.CellSize), dpth = (float)((field.CountY - 1) * field.CellSize);
+        float w = (float)((field.CountX - 1) * field.CellSize), depth = (float)((field.CountY - 1) * field.CellSize);
         _previewMesh = new MeshInstance3D {
-            Mesh = new PlaneMesh { Size = new Vector2(w, dpth) },
+            Mesh = new PlaneMesh { Size = new Vector2(w, depth) },
             // The field's centre in sim (OriginX + w/2, OriginY + d/2), with y = -z.
-            Position = new Vector3((float)field.OriginX + w / 2, 0.5f, -((float)field.OriginY + dpth / 2)),
+            Position = new Vector3((float)field.OriginX + w / 2, 0.5f, -((float)field.OriginY + depth / 2)),
             MaterialOverride = new StandardMaterial3D {
                 ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
                 AlbedoTexture = ImageTexture.CreateFromImage(img),
@@ -1040,8 +1040,8 @@ public partial class EditorHost : Node3D {
             // Land-based types never anchor to a pad at or below sea level. Such a pad is not even
             // a candidate, so the next pad out may win instead.
             if (spec.IsLandBased && pads[i].Height <= 0) continue;
-            double dd = wx - pads[i].X, ddy = wy - pads[i].Y;
-            double d = Math.Sqrt(dd * dd + ddy * ddy);
+            double dx = wx - pads[i].X, dy = wy - pads[i].Y;
+            double d = Math.Sqrt(dx * dx + dy * dy);
             if (d < bestDist) { bestPad = i; bestDist = d; }
         }
         // Example: a pad of radius 60 catches a land-based drop within 150 m and any other type

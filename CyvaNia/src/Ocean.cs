@@ -90,15 +90,15 @@ public static float SampleSurfaceHeight(Vector2 worldXz, double time)
         {
             // Wavenumber 2π/L. For L = 143 m this is about 0.0439 rad/m, and the deep-water speed
             // sqrt(9.8/k) comes to about 14.9 m/s.
-            var wave = 2.0f * Mathf.Pi / w.W;
-            var speed = Mathf.Sqrt(9.8f / wave);
+            var waveNumber = 2.0f * Mathf.Pi / w.W;
+            var speed = Mathf.Sqrt(9.8f / waveNumber);
             // Normalised, so X and Y only set the heading and never the size of the wave.
             var dir = new Vector2(w.X, w.Y).Normalized();
-            var phase = wave * (dir.Dot(xz) - speed * (float)time);
-            // k holds the amplitude, steepness / wavenumber: 0.14 / 0.0439 ≈ 3.19 m for the
+            var phase = waveNumber * (dir.Dot(xz) - speed * (float)time);
+            // The amplitude is steepness / wavenumber: 0.14 / 0.0439 ≈ 3.19 m for the
             // longest wave.
-            var k = w.Z / wave;
-            disp += new Vector3(dir.X * k * Mathf.Cos(phase), k * Mathf.Sin(phase), dir.Y * k * Mathf.Cos(phase));
+            var amplitude = w.Z / waveNumber;
+            disp += new Vector3(dir.X * amplitude * Mathf.Cos(phase), amplitude * Mathf.Sin(phase), dir.Y * amplitude * Mathf.Cos(phase));
         }
         return disp;
     }
@@ -111,11 +111,11 @@ public static float SampleSurfaceHeight(Vector2 worldXz, double time)
         var height = 0.0f;
         foreach (var w in _activeWaves)
         {
-            var wave = 2.0f * Mathf.Pi / w.W;
-            var speed = Mathf.Sqrt(9.8f / wave);
+            var waveNumber = 2.0f * Mathf.Pi / w.W;
+            var speed = Mathf.Sqrt(9.8f / waveNumber);
             var dir = new Vector2(w.X, w.Y).Normalized();
-            var phase = wave * (dir.Dot(worldXz) - speed * (float)time);
-            height += (w.Z / wave) * Mathf.Sin(phase);
+            var phase = waveNumber * (dir.Dot(worldXz) - speed * (float)time);
+            height += (w.Z / waveNumber) * Mathf.Sin(phase);
         }
         return height;
     }
