@@ -98,13 +98,12 @@ public static class Profile
             mat.SetShaderParameter("emblem_id", InsigniaId);
             mat.SetShaderParameter("color_a", SecondaryColor);
             mat.SetShaderParameter("color_b", new Color(0.92f, 0.92f, 0.9f, 1f)); // chalk-white field
-            var parent = glyphSlot;
             var emblem = new MeshInstance3D { Name = "Emblem" };
             // A 3 × 3 quad, placed 0.06 along the slot's local Z.
             emblem.Mesh = new QuadMesh { Size = new Vector2(3, 3) };
             emblem.MaterialOverride = mat;
             emblem.Position = new Vector3(0f, 0f, 0.06f);
-            parent.AddChild(emblem);
+            glyphSlot.AddChild(emblem);
         }
     }
 }

@@ -125,7 +125,7 @@ public static class SettingsSchema
     /// whole number.
     /// </summary>
     public static string UiScaleLabel(float scale) =>
-        $"{((int)Math.Round((double)(scale * 100.0f))).ToString(CultureInfo.InvariantCulture)}%";
+        $"{((int)Math.Round(scale * 100.0f)).ToString(CultureInfo.InvariantCulture)}%";
 
     /// <summary>
     /// Null, unknown and differently cased strings all become windowed.

@@ -26,8 +26,7 @@ public partial class Turntable : Node
 
     public override void _Ready()
     {
-        var win = GetWindow();
-        win.Size = new Vector2I(480, 320);
+        GetWindow().Size = new Vector2I(480, 320);
         _dir = System.Environment.GetEnvironmentVariable("CYVANIA_SHOT_DIR") ??
                "/tmp/sw_shot";
         System.IO.Directory.CreateDirectory(_dir);
@@ -130,10 +129,9 @@ public partial class Turntable : Node
         var list = string.IsNullOrWhiteSpace(angles)
             ? new[] { "broadside", "bow_q", "stern_q", "head_on", "top" }
             : angles.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        foreach (var raw in list)
+        foreach (var angle in list)
         {
-            var a = raw;
-            _jobs.Add(("shot_" + a + ".png", () => PlaceCamera(a)));
+            _jobs.Add(("shot_" + angle + ".png", () => PlaceCamera(angle)));
         }
     }
 

@@ -63,7 +63,7 @@ public static class UiAudit
             && int.TryParse(size[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out int h)
             && w > 0 && h > 0)
             return new Vector2(w, h);
-        return (Vector2)DisplayServer.WindowGetSize();
+        return DisplayServer.WindowGetSize();
     }
 
     /// <summary>The <c>@scale</c> of a request, or null when it asks for none.</summary>
