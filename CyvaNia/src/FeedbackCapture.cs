@@ -72,20 +72,20 @@ public partial class FeedbackCapture : Node
 
         // The host's feedback state (mission, tick, player spec) plus the screenshot name and
         // the empty note the player fills in.
-        var origin = GetParent() is SimHost host ? host.GetFeedbackState()  : new Godot.Collections.Dictionary();
+        var hostState = GetParent() is SimHost host ? host.GetFeedbackState()  : new Godot.Collections.Dictionary();
         // Missing host fields get defaults ("" or 0), so these keys are always present in the
         // sidecar.
         var sidecar = new Godot.Collections.Dictionary
         {
             ["version"] = BuildInfo.Version,
-            ["mission_id"] = origin.ContainsKey("mission_id") ? origin["mission_id"] : "", ["mission_name"] = origin.ContainsKey("mission_name") ? origin["mission_name"] : "",
-            ["tick"] = origin.ContainsKey("tick") ? origin["tick"] : 0, ["captured_at"] = stamp.ToString("yyyy-MM-dd HH:mm:ss"),
+            ["mission_id"] = hostState.ContainsKey("mission_id") ? hostState["mission_id"] : "", ["mission_name"] = hostState.ContainsKey("mission_name") ? hostState["mission_name"] : "",
+            ["tick"] = hostState.ContainsKey("tick") ? hostState["tick"] : 0, ["captured_at"] = stamp.ToString("yyyy-MM-dd HH:mm:ss"),
             ["screenshot"] = pngSaved ? System.IO.Path.GetFileName(basePath) + ".png" : "",
             ["note"] = "",
         };
         // Player fields are optional: each is copied only when the host supplies it.
         foreach (var key in new[] { "player_spec", "player_x", "player_y", "player_depth", "player_hp" })
-            if (origin.ContainsKey(key)) sidecar[key] = origin[key];
+            if (hostState.ContainsKey(key)) sidecar[key] = hostState[key];
         System.IO.File.WriteAllText(basePath + ".json", Json.Stringify(sidecar, "  ") + "\n");
 
         Log.Info($"feedback captured → {basePath}.json"
