@@ -20,7 +20,7 @@ public static class Profile
     public static int PatternId { get; set; } = 0;
     public static float PatternAngle { get; set; } = 0f;
 
-    // The livery scale (#60); a loaded value is clamped to 0.25x–4x.
+    // The livery scale; a loaded value is clamped to 0.25x–4x.
     public static float PatternScale { get; set; } = 1.0f;
     public static Color PrimaryColor { get; set; } = new Color(0.45f, 0.47f, 0.5f, 1f);
     public static Color SecondaryColor { get; set; } = new Color(0.85f, 0.45f, 0.1f, 1f);
@@ -67,7 +67,7 @@ public static class Profile
 
     public static void ApplyTo(Node3D vessel)
     {
-        // Through the vessel's published methods (B-4): palette, then pattern, then insignia.
+        // Through the vessel's published methods: palette, then pattern, then insignia.
         vessel.Call("set_palette", PrimaryColor, SecondaryColor);
         vessel.Call("set_pattern", PatternId, PatternAngle, PatternScale);
         ApplyInsignia(vessel);
@@ -98,13 +98,12 @@ public static class Profile
             mat.SetShaderParameter("emblem_id", InsigniaId);
             mat.SetShaderParameter("color_a", SecondaryColor);
             mat.SetShaderParameter("color_b", new Color(0.92f, 0.92f, 0.9f, 1f)); // chalk-white field
-            var parent = glyphSlot;
             var emblem = new MeshInstance3D { Name = "Emblem" };
             // A 3 × 3 quad, placed 0.06 along the slot's local Z.
             emblem.Mesh = new QuadMesh { Size = new Vector2(3, 3) };
             emblem.MaterialOverride = mat;
             emblem.Position = new Vector3(0f, 0f, 0.06f);
-            parent.AddChild(emblem);
+            glyphSlot.AddChild(emblem);
         }
     }
 }

@@ -4,21 +4,15 @@ using System.Linq;
 namespace CyvaNia;
 
 /// <summary>
-/// The ocean surface. The four waves below are wave SAMPLE #12 — APPENDIX F.7 addendum
-/// `docs/FORMAT.md`, the full line
-/// `sample 12 waves 1.000 0.150 0.140 143.000;0.550 -0.830 0.080 61.000;-0.350 0.920 0.045 29.000;0.820 0.570 0.025 12.500`.
+/// The ocean surface: the four waves below, summed as Gerstner waves.
 ///
-/// A sea state's rendered waves are this envelope scaled by its multiplier on the
-/// AMAZEMENT se[3] as reported by its OWN sim, and an observer shaded with a state it
-/// never ran is a defect to declare (#164). Move ONLY when a new addendum sample
-/// migrates (FORMAT.md's Migration note).
+/// A sea state's rendered waves are this envelope scaled by the mission's sea-state multiplier.
 /// </summary>
 public static class Ocean
 {
     // x, y = step direction (normalized in use); z = steepness; w = wavelength (metres).
-    // The designed swell; the applied set is this scaled by the sea-state multiplier
-    // (IDoc_NetTransport.md B-12) — SetSeaState rewrites _activeWaves, and every shader
-    // grant afterwards reads THAT, never this.
+    // The designed swell; the applied set is this scaled by the sea-state multiplier:
+    // SetSeaState rewrites _activeWaves, and every shader grant afterwards reads THAT, never this.
     public static readonly Vector4[] Waves =
     {
         new(1.0f, 0.15f, 0.14f, 143.0f),
@@ -34,10 +28,8 @@ public static class Ocean
     // announce.
     private static Vector4[] _activeWaves = Waves;
 
-    /// <summary>Scales the service swell by this vessel's authored sea-state multiplier
-    /// and grants it to the shader. Called from SimHost.ApplyAnnouncement once the
-    /// AMAZEMENT se[3] has been read from the announce's own sim — an observer never
-    /// models sea state itself (B-12 option 3, #164).</summary>
+    /// <summary>Scales the designed swell by the mission's sea-state multiplier and grants it
+    /// to the shader. Called from SimHost._Ready once the mission's sea state has been read.</summary>
     public static void SetSeaState(ShaderMaterial material, float seaState)
     {
         // Scale the AMPLITUDE band only — the wavelengths stay tuned, and the multiplier
@@ -56,7 +48,7 @@ public static class Ocean
 
     /// <summary>Hands the currently designated swell to a freshly restyled material. The swell is
     /// session-stable, but on-site materials outlive the ocean's FIRST designation — a reload
-    /// stamping a new designation into every plane would MIX states across planes (#164).</summary>
+    /// stamping a new designation into every plane would MIX states across planes.</summary>
     public static void ApplyTo(ShaderMaterial material)
         => material.SetShaderParameter("waves", _activeWaves);
 
@@ -98,15 +90,15 @@ public static float SampleSurfaceHeight(Vector2 worldXz, double time)
         {
             // Wavenumber 2π/L. For L = 143 m this is about 0.0439 rad/m, and the deep-water speed
             // sqrt(9.8/k) comes to about 14.9 m/s.
-            var wave = 2.0f * Mathf.Pi / w.W;
-            var speed = Mathf.Sqrt(9.8f / wave);
+            var waveNumber = 2.0f * Mathf.Pi / w.W;
+            var speed = Mathf.Sqrt(9.8f / waveNumber);
             // Normalised, so X and Y only set the heading and never the size of the wave.
             var dir = new Vector2(w.X, w.Y).Normalized();
-            var phase = wave * (dir.Dot(xz) - speed * (float)time);
-            // k holds the amplitude, steepness / wavenumber: 0.14 / 0.0439 ≈ 3.19 m for the
+            var phase = waveNumber * (dir.Dot(xz) - speed * (float)time);
+            // The amplitude is steepness / wavenumber: 0.14 / 0.0439 ≈ 3.19 m for the
             // longest wave.
-            var k = w.Z / wave;
-            disp += new Vector3(dir.X * k * Mathf.Cos(phase), k * Mathf.Sin(phase), dir.Y * k * Mathf.Cos(phase));
+            var amplitude = w.Z / waveNumber;
+            disp += new Vector3(dir.X * amplitude * Mathf.Cos(phase), amplitude * Mathf.Sin(phase), dir.Y * amplitude * Mathf.Cos(phase));
         }
         return disp;
     }
@@ -119,11 +111,11 @@ public static float SampleSurfaceHeight(Vector2 worldXz, double time)
         var height = 0.0f;
         foreach (var w in _activeWaves)
         {
-            var wave = 2.0f * Mathf.Pi / w.W;
-            var speed = Mathf.Sqrt(9.8f / wave);
+            var waveNumber = 2.0f * Mathf.Pi / w.W;
+            var speed = Mathf.Sqrt(9.8f / waveNumber);
             var dir = new Vector2(w.X, w.Y).Normalized();
-            var phase = wave * (dir.Dot(worldXz) - speed * (float)time);
-            height += (w.Z / wave) * Mathf.Sin(phase);
+            var phase = waveNumber * (dir.Dot(worldXz) - speed * (float)time);
+            height += (w.Z / waveNumber) * Mathf.Sin(phase);
         }
         return height;
     }
