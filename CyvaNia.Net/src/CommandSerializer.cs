@@ -199,7 +199,7 @@ public static class CommandSerializer
     /// <summary>
     /// Deserializes JSON produced by <see cref="SerializeToJson"/> back into the
     /// matching command instance — exact round trip, including enum members and
-    /// doubles (see CLAUDE.md "Determinism in the sim" — doubles only, never
+    /// doubles (the simulation's determinism takes doubles only, never
     /// floats). Throws <see cref="UnknownCommandException"/> for an unrecognized
     /// <c>cmd</c>.
     /// </summary>
