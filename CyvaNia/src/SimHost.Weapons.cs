@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using context = Godot;
+using Godot;
 using CyvaNia.Sim;
 using CyvaNia.Sim.Commands;
 using CyvaNia.Sim.Data;
@@ -11,22 +11,22 @@ using CyvaNia.Sim.Missions;
 
 namespace CyvaNia;
 
-public partial class SimHost : context.Node3D
+public partial class SimHost : Node3D
 {
-    private void UpdateDetectionRing(VesselSnapshot observer, context.Vector3 observerPosition)
+    private void UpdateDetectionRing(VesselSnapshot observer, Vector3 observerPosition)
     {
         var target = _current!.Vessels.FirstOrDefault(v => v.Id == PlayerVesselId);
         if (!_detectionRings.TryGetValue(observer.Id, out var ring))
         {
             // Outer radius 1 makes Scale equal the range in world units. The band width (0.015)
             // scales too: a 2000-unit range gives a band about 30 units wide.
-            ring = new context.MeshInstance3D
+            ring = new MeshInstance3D
             {
-                Mesh = new context.TorusMesh { InnerRadius = 0.985f, OuterRadius = 1f },
+                Mesh = new TorusMesh { InnerRadius = 0.985f, OuterRadius = 1f },
             };
-            var mat = new context.StandardMaterial3D();
-            mat.ShadingMode = context.BaseMaterial3D.ShadingModeEnum.Unshaded;
-            mat.Transparency = context.BaseMaterial3D.TransparencyEnum.Alpha;
+            var mat = new StandardMaterial3D();
+            mat.ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded;
+            mat.Transparency = BaseMaterial3D.TransparencyEnum.Alpha;
             ring.MaterialOverride = mat;
             AddChild(ring);
             _detectionRings[observer.Id] = ring;
@@ -66,21 +66,21 @@ public partial class SimHost : context.Node3D
 
         // Y = 1 lifts the ring just above sea level.
         ring.Position = observerPosition with { Y = 1.0f };
-        ring.Scale = new context.Vector3(range, 1f, range);
+        ring.Scale = new Vector3(range, 1f, range);
         var track = _current.Tracks.FirstOrDefault(
             t => t.ObserverId == observer.Id && t.TargetId == PlayerVesselId);
-        var mat2 = (context.StandardMaterial3D)ring.MaterialOverride!;
+        var mat2 = (StandardMaterial3D)ring.MaterialOverride!;
         // The colour follows this observer's track on the player. With no track at all, the last
         // arm applies.
         mat2.AlbedoColor = track?.State switch
         {
-            DetectionState.Confirmed => new context.Color(1.0f, 0.2f, 0.15f, 0.60f),
-            DetectionState.Suspected => new context.Color(1.0f, 0.8f, 0.2f, 0.55f),
-            _ => new context.Color(0.9f, 0.95f, 1.0f, 0.25f),
+            DetectionState.Confirmed => new Color(1.0f, 0.2f, 0.15f, 0.60f),
+            DetectionState.Suspected => new Color(1.0f, 0.8f, 0.2f, 0.55f),
+            _ => new Color(0.9f, 0.95f, 1.0f, 0.25f),
         };
     }
 
-    public context.Collections.Dictionary GetStealthStatus()
+    public Godot.Collections.Dictionary GetStealthStatus()
     {
         var maxSuspicion = 0.0;
         var state = "HIDDEN";
@@ -98,7 +98,7 @@ public partial class SimHost : context.Node3D
             state = track.State.ToString().ToUpperInvariant();
         }
 
-        return new context.Collections.Dictionary
+        return new Godot.Collections.Dictionary
         {
             ["state"] = state,
             ["suspicion"] = maxSuspicion,
@@ -117,11 +117,11 @@ public partial class SimHost : context.Node3D
             return;
         }
 
-        var label = GetNode<context.Label>("MissionOver/Panel/Layout/Result");
+        var label = GetNode<Label>("MissionOver/Panel/Layout/Result");
         label.Text = OutcomeText();
         label.Modulate = _outcome == MissionOutcome.Won
-            ? new context.Color(0.5f, 1f, 0.5f, 1.0f)
-            : new context.Color(1f, DeckPrepFraction, 0.3f, 1f);
+            ? new Color(0.5f, 1f, 0.5f, 1.0f)
+            : new Color(1f, DeckPrepFraction, 0.3f, 1f);
 
         // M13.3: in a network session the panel is a waiting room — the server
         // tears the session down when the LAST boat's mission ends, and this
@@ -132,7 +132,7 @@ public partial class SimHost : context.Node3D
             Log.Info($"M13.3 mission over in multiplayer: {_outcome} for slot {_netSlot} @tick {_current!.Tick}");
         }
 
-        GetNode<context.CanvasItem>("MissionOver/Panel").Visible = true;
+        GetNode<CanvasItem>("MissionOver/Panel").Visible = true;
     }
 
     private string OutcomeText()
@@ -149,9 +149,9 @@ public partial class SimHost : context.Node3D
     }
 
     private void SetMissionOverHint(string text)
-        => GetNode<context.Label>("MissionOver/Panel/Layout/Hint").Text = text;
+        => GetNode<Label>("MissionOver/Panel/Layout/Hint").Text = text;
 
-    public override void _UnhandledInput(context.InputEvent @event)
+    public override void _UnhandledInput(InputEvent @event)
     {
         // Input is ignored until the mission has ended.
         if (_outcome == MissionOutcome.InProgress)
@@ -228,15 +228,15 @@ public partial class SimHost : context.Node3D
         return false;
     }
 
-    public context.Collections.Dictionary GetDebugCounts()
+    public Godot.Collections.Dictionary GetDebugCounts()
     {
         // Before the first snapshot, the result is an empty dictionary.
         if (_current is null)
         {
-            return new context.Collections.Dictionary();
+            return new Godot.Collections.Dictionary();
         }
 
-        return new context.Collections.Dictionary
+        return new Godot.Collections.Dictionary
         {
             ["vessels"] = _current.Vessels.Length,
             ["torpedoes"] = _current.Torpedoes.Length,
@@ -310,7 +310,7 @@ public partial class SimHost : context.Node3D
         }
     }
 
-    public void OrderFireTorpedoRoute(double bearing, context.Collections.Array points)
+    public void OrderFireTorpedoRoute(double bearing, Godot.Collections.Array points)
     {
         // An empty route falls back to a straight shot on the bearing.
         if (points.Count == 0)
@@ -431,7 +431,7 @@ public partial class SimHost : context.Node3D
         var turret = AnchorTurret(hardpointId);
         var muzzle = turret is null
             ? GunMuzzleWorld(node, player)
-            : turret.GlobalPosition + node.GlobalTransform.Basis.X.Normalized() * 6f + context.Vector3.Up * 1.5f;
+            : turret.GlobalPosition + node.GlobalTransform.Basis.X.Normalized() * 6f + Vector3.Up * 1.5f;
         SpawnGunMuzzleFlash(muzzle, node.Rotation.Y);
     }
 
@@ -453,7 +453,7 @@ public partial class SimHost : context.Node3D
         return player is not null && _vesselSpecs[player.SpecId].Dive is not null;
     }
 
-    private void DrawArcPreview(bool show, context.Vector3 muzzle, double bearing, double elevation, double launchSpeed)
+    private void DrawArcPreview(bool show, Vector3 muzzle, double bearing, double elevation, double launchSpeed)
     {
         // Nodes are created first so the hide path works even before anything has been drawn.
         EnsureArcNodes();
@@ -469,14 +469,14 @@ public partial class SimHost : context.Node3D
         var speed = (float)launchSpeed;
         // Bearing 0 points along +X, and positive bearings turn toward −Z, so the sim's
         // counter-clockwise angles map onto Godot's ground plane.
-        var heading = new context.Vector3(context.Mathf.Cos(yaw), 0f, -context.Mathf.Sin(yaw));
-        var horizontal = speed * context.Mathf.Cos(pitch);
-        var vertical = speed * context.Mathf.Sin(pitch);
+        var heading = new Vector3(Mathf.Cos(yaw), 0f, -Mathf.Sin(yaw));
+        var horizontal = speed * Mathf.Cos(pitch);
+        var vertical = speed * Mathf.Sin(pitch);
         // Flight time is the positive root of muzzle.Y + vertical·t − 4.905·t² = 0, where 19.62 is
         // 2g and 9.81 is g. For example, vertical = 0 and muzzle.Y = 4.905 give sqrt(96.24)/9.81 =
         // 1 s. Max(…, 0) keeps a muzzle below the surface from taking the square root of a
         // negative number.
-        var flightTime = (vertical + context.Mathf.Sqrt(context.Mathf.Max(vertical * vertical + 19.62f * muzzle.Y, 0f))) / 9.81f;
+        var flightTime = (vertical + Mathf.Sqrt(Mathf.Max(vertical * vertical + 19.62f * muzzle.Y, 0f))) / 9.81f;
 
         var multimesh = _arcDashes!.Multimesh;
         var count = 0;
@@ -491,8 +491,8 @@ public partial class SimHost : context.Node3D
             }
 
             var t = flightTime * i / ArcSamples;
-            var point = muzzle + heading * (horizontal * t) + context.Vector3.Up * (vertical * t - 4.905f * t * t);
-            multimesh.SetInstanceTransform(count, new context.Transform3D(context.Basis.Identity, point));
+            var point = muzzle + heading * (horizontal * t) + Vector3.Up * (vertical * t - 4.905f * t * t);
+            multimesh.SetInstanceTransform(count, new Transform3D(Basis.Identity, point));
             count++;
         }
 
@@ -502,12 +502,12 @@ public partial class SimHost : context.Node3D
         _arcDashes.Visible = true;
 
         var landing = muzzle + heading * (horizontal * flightTime);
-        var landingFlat = new context.Vector2(landing.X, landing.Z);
+        var landingFlat = new Vector2(landing.X, landing.Z);
         _arcReticle!.Visible = true;
         // The landing point is where the arc crosses Y = 0, but the reticle follows the live wave
         // height there and sits 1.5 above it.
-        _arcReticle.Position = new context.Vector3(landing.X, Ocean.SampleHeight(landingFlat, _renderTime) + 1.5f, landing.Z);
-        _arcReticle.Rotation = new context.Vector3((float)(Math.PI / 2.0), 0f, 0f);
+        _arcReticle.Position = new Vector3(landing.X, Ocean.SampleHeight(landingFlat, _renderTime) + 1.5f, landing.Z);
+        _arcReticle.Rotation = new Vector3((float)(Math.PI / 2.0), 0f, 0f);
     }
 
     private void EnsureArcNodes()
@@ -518,20 +518,20 @@ public partial class SimHost : context.Node3D
             return;
         }
 
-        var material = new context.StandardMaterial3D
+        var material = new StandardMaterial3D
         {
-            ShadingMode = context.BaseMaterial3D.ShadingModeEnum.Unshaded,
-            Transparency = context.BaseMaterial3D.TransparencyEnum.Alpha,
-            AlbedoColor = new context.Color(1f, 0.85f, 0.4f, 0.85f),
+            ShadingMode = BaseMaterial3D.ShadingModeEnum.Unshaded,
+            Transparency = BaseMaterial3D.TransparencyEnum.Alpha,
+            AlbedoColor = new Color(1f, 0.85f, 0.4f, 0.85f),
         };
-        var dashes = new context.MultiMesh
+        var dashes = new MultiMesh
         {
-            TransformFormat = context.MultiMesh.TransformFormatEnum.Transform3D,
-            Mesh = new context.SphereMesh { Radius = 2.2f, Height = 4.4f, RadialSegments = 6, Rings = 3 },
+            TransformFormat = MultiMesh.TransformFormatEnum.Transform3D,
+            Mesh = new SphereMesh { Radius = 2.2f, Height = 4.4f, RadialSegments = 6, Rings = 3 },
             InstanceCount = ArcSamples,
         };
 
-        _arcDashes = new context.MultiMeshInstance3D
+        _arcDashes = new MultiMeshInstance3D
         {
             Multimesh = dashes,
             MaterialOverride = material,
@@ -540,9 +540,9 @@ public partial class SimHost : context.Node3D
         };
         AddChild(_arcDashes);
 
-        _arcReticle = new context.MeshInstance3D
+        _arcReticle = new MeshInstance3D
         {
-            Mesh = new context.TorusMesh { InnerRadius = 16f, OuterRadius = 22f },
+            Mesh = new TorusMesh { InnerRadius = 16f, OuterRadius = 22f },
             MaterialOverride = material,
             Visible = false,
             TopLevel = true,
@@ -554,7 +554,7 @@ public partial class SimHost : context.Node3D
     {
         if (!show || _current is null || !_vesselNodes.TryGetValue(PlayerVesselId, out var node))
         {
-            DrawArcPreview(false, context.Vector3.Zero, 0.0, 0.0, 0.0);
+            DrawArcPreview(false, Vector3.Zero, 0.0, 0.0, 0.0);
             return;
         }
 
@@ -565,7 +565,7 @@ public partial class SimHost : context.Node3D
             : weapon.Gun?.MuzzleVelocity ?? 0.0;
         if (player is null || muzzleVelocity <= 0.0)
         {
-            DrawArcPreview(false, context.Vector3.Zero, 0.0, 0.0, 0.0);
+            DrawArcPreview(false, Vector3.Zero, 0.0, 0.0, 0.0);
             return;
         }
 
@@ -584,7 +584,7 @@ public partial class SimHost : context.Node3D
         var turret = AnchorTurret(hardpointId);
         var muzzle = turret is null
             ? GunMuzzleWorld(node, player)
-            : turret.GlobalPosition + node.GlobalTransform.Basis.X.Normalized() * 6f + context.Vector3.Up * 1.5f;
+            : turret.GlobalPosition + node.GlobalTransform.Basis.X.Normalized() * 6f + Vector3.Up * 1.5f;
         DrawArcPreview(true, muzzle, bearing, elevation, muzzleVelocity);
     }
 
@@ -592,7 +592,7 @@ public partial class SimHost : context.Node3D
     {
         if (!show || _current is null || !_vesselNodes.TryGetValue(PlayerVesselId, out var node))
         {
-            DrawArcPreview(false, context.Vector3.Zero, 0.0, 0.0, 0.0);
+            DrawArcPreview(false, Vector3.Zero, 0.0, 0.0, 0.0);
             return;
         }
 
@@ -603,12 +603,12 @@ public partial class SimHost : context.Node3D
             : weapon.DepthCharge?.ThrowVelocity ?? 0.0;
         if (throwVelocity <= 0.0)
         {
-            DrawArcPreview(false, context.Vector3.Zero, 0.0, 0.0, 0.0);
+            DrawArcPreview(false, Vector3.Zero, 0.0, 0.0, 0.0);
             return;
         }
 
         // Charges are thrown from 3 units above the boat's origin.
-        var launch = node.GlobalPosition + context.Vector3.Up * 3f;
+        var launch = node.GlobalPosition + Vector3.Up * 3f;
         DrawArcPreview(true, launch, bearing, elevation, throwVelocity);
     }
 }
