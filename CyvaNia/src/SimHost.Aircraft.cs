@@ -396,7 +396,7 @@ public partial class SimHost
             if (_climbOut.TryGetValue(aircraft.Id, out var climb))
             {
                 // Elapsed is a 0..1 fraction, so the climb takes 3.5 s of process time.
-                float t = climb.Elapsed + (float)GetProcessDeltaTime() / 3.5f;
+                float t = climb.Elapsed + (float)GetProcessDeltaTime() / ClimbOutSeconds;
                 if (t >= 1f) _climbOut.Remove(aircraft.Id);
                 else
                 {

@@ -40,7 +40,7 @@ public partial class SimHost : Node3D
     /// </summary>
     private readonly Dictionary<(int, string), int> _gunLastFiring = new();
     private readonly Dictionary<int, AudioStreamPlayer3D> _engineSounds = new();
-    private ulong _seed = 1;
+    private ulong _seed = SimSeed;
     private int _humanPlayers = 1;
     // Network play: _slotMap pairs each player seat with its vessel;
     // _netSlot is this machine's seat.
@@ -138,8 +138,8 @@ public partial class SimHost : Node3D
         public float EmitTimer;
         public int NextSlot;
         public int ColourStep;
-        public float Speed = 115f;
-        public float Spacing = 40f;
+        public float Speed = TracerFlowSpeed;
+        public float Spacing = TracerRoundSpacing;
     }
 
     private sealed class TurretRig

@@ -516,7 +516,7 @@ public partial class SimHost : Node3D
             // The player's own vessel is always a candidate. Any other vessel qualifies only when
             // the player has a side and the vessel shares it.
             if (!playerOwned && (playerSide == 0 || vessel.Side != playerSide)) continue;
-            float vesselRadius = 40f * scale;
+            float vesselRadius = VesselPickRadiusPx * scale;
             if (!_vesselNodes.TryGetValue(vessel.Id, out var node)
                 || !TryScreenDistSq(node.GlobalPosition, out var distSq, screenPos)
                 || distSq > vesselRadius * vesselRadius)

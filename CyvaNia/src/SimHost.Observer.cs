@@ -147,7 +147,7 @@ public partial class SimHost : Node3D
             // those must be skipped first.
             if (camera.IsPositionBehind(node.GlobalPosition)) continue;
             float d = camera.UnprojectPosition(node.GlobalPosition).DistanceTo(screenPos);
-            float radius = 40f * PickRadiusScale(camera);
+            float radius = VesselPickRadiusPx * PickRadiusScale(camera);
             // Strict less-than keeps the first vessel found when two are equally close. Only hulls
             // within 40 px, scaled by zoom, can win.
             if (d <= radius && d < best)

@@ -359,7 +359,7 @@ public partial class SimHost : Godot.Node3D
 		trail.Item1.Rotation = new Vector3(0f, heading, 0f);
 		// For example, a 60-unit segment gives a 60 x 9 plane whose centre sits 30 units behind
 		// the torpedo.
-		trail.Item1.Scale = new Vector3(segmentLength, 1f, 9f);
+		trail.Item1.Scale = new Vector3(segmentLength, 1f, TorpedoTrailWidth);
 	}
 
 	static Node3D CreateTorpedoNode()

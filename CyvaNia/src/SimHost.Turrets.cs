@@ -432,7 +432,7 @@ namespace CyvaNia
                 float u = round.Dist / round.MaxDist;
                 // OffA and OffB lie in [-1, 1). The drift therefore grows linearly from nothing at
                 // the muzzle to at most 3.5 units on each perpendicular axis at MaxDist.
-                Vector3 wobble = (round.PerpA * round.OffA + round.PerpB * round.OffB) * 3.5f * u;
+                Vector3 wobble = (round.PerpA * round.OffA + round.PerpB * round.OffB) * TracerSpreadRadius * u;
                 // The mesh is a unit box, so the basis columns size it as thickness × thickness ×
                 // dashLength, with the long edge along the flight direction.
                 round.Mesh.GlobalTransform = new Transform3D(round.Orient, round.Origin + round.Dir * round.Dist + wobble);

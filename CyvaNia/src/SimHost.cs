@@ -34,7 +34,7 @@ public partial class SimHost : Node3D
     private DetectionSpec _detection = null!;
 
     /// <summary>
-    /// Also printed as the low end of the usable net speed range in the relay clamp warning.
+    /// The time scale while command slow-mo is active.
     /// </summary>
     private const double CommandSlowMoScale = 0.25;
     private bool _commandSlowMo;
@@ -328,7 +328,7 @@ public partial class SimHost : Node3D
                 if (NetSpeed.WouldClamp(start.Speed))
                 {
                     Log.Warn($"NET.5: relay announced speed {start.Speed}×, which is outside the usable range " +
-                        $"[{CommandSlowMoScale}, {8.0}] — pacing this session at {NetSpeed.Clamp(start.Speed)}× instead. " +
+                        $"[{NetSpeed.Min}, {NetSpeed.Max}] — pacing this session at {NetSpeed.Clamp(start.Speed)}× instead. " +
                         "A relay that validates its own limits cannot announce this, so the session is misconfigured or the frame was tampered with.");
                 }
 
@@ -887,7 +887,7 @@ public partial class SimHost : Node3D
 
         // A pause held while a window is closed must not pile up into a dump
         // when the next tick is finally released.
-        _pump.CapDebt(1.0 / 30.0 * _netTickWindow * 2.0 * _netSpeed);
+        _pump.CapDebt(1.0 / Scenario.TicksPerSecond * _netTickWindow * 2.0 * _netSpeed);
 
         // A budget end reached during this frame's pumping is reported here. Other end reasons are
         // handled at the top of the next frame.
