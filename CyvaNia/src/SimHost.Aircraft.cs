@@ -414,9 +414,9 @@ public partial class SimHost
 
             var marker = _aircraftMarkers[aircraft.Id];
             float camHeight = GetViewport().GetCamera3D()?.GlobalPosition.Y ?? 0f;
-            // The same range constant doubles as the camera height threshold; at height 1000 the
-            // marker scale is 12.
-            marker.Visible = camHeight > RecoveryWatchRange;
+            // The marker shows above a camera height of 400; at height 1000 the marker scale is
+            // 12.
+            marker.Visible = camHeight > 400f;
             if (marker.Visible)
             {
                 float s = camHeight * 0.012f;

@@ -29,7 +29,7 @@ public partial class SimHost : Node3D
     {
         var cam = GetViewport().GetCamera3D();
         // Seaside view uses CombatDesignateAt (cursor screen anchors + mast-plane ray); beach does not designate.
-        if (cam == null || cam.GlobalPosition.Y <= RecoveryWatchRange)
+        if (cam == null || cam.GlobalPosition.Y <= 400f)
             return 0;
         var hit = PickHostile(screenPos);
         // A result without an id key means no hostile was within the pick radius, which is the
@@ -409,15 +409,15 @@ public partial class SimHost : Node3D
     /// <summary>
     /// Project the cursor ray onto the y=0 sea plane (ADR-0010): returns sentry coordinates
     /// in the sim frame (Vector2(x, -z)) — the placement-orb preview + scout-order destination
-    /// (map_spec §4.1). At or below the recovery watch range there is no meaningful click target.
+    /// (map_spec §4.1). At a camera height of 400 or below there is no meaningful click target.
     /// </summary>
     public Godot.Collections.Dictionary ScreenToSea(Vector2 screenPos)
     {
         var invalid = new Godot.Collections.Dictionary
             { ["valid"] = false, ["x"] = 0.0, ["y"] = 0.0 };
         var cam = GetViewport().GetCamera3D();
-        // Only the chart camera above the recovery watch range projects onto the sea plane here.
-        if (cam == null || cam.GlobalPosition.Y <= RecoveryWatchRange)
+        // Only the chart camera above a height of 400 projects onto the sea plane here.
+        if (cam == null || cam.GlobalPosition.Y <= 400f)
             return invalid;
         var from = cam.ProjectRayOrigin(screenPos);
         var dir = cam.ProjectRayNormal(screenPos);

@@ -371,7 +371,7 @@ public partial class SimHost : Node3D
             var engine = new AudioStreamPlayer3D
             {
                 Stream = loop,
-                MaxDistance = OceanZoneRadius,
+                MaxDistance = 1500f,
                 Autoplay = true,
                 VolumeDb = -60f,
                 Bus = "SFX",

@@ -438,8 +438,8 @@ public partial class SimHost : Godot.Node3D
 			var node = _shellNodes[stale];
 			_shellNodes.Remove(stale);
 			var landing = node.Position;
-			// The near-vessel radius for shells reuses RouteDashSpacing.
-			if (_current.Vessels.Any(v => new Vector2(landing.X - (float)v.X, landing.Z + (float)v.Y).Length() < RouteDashSpacing))
+			// A shell that lands within 60 units of a vessel counts as near it.
+			if (_current.Vessels.Any(v => new Vector2(landing.X - (float)v.X, landing.Z + (float)v.Y).Length() < 60f))
 			{
 				landing.Y = 2f;
 				SpawnImpactFlash(landing);

@@ -124,7 +124,7 @@ namespace CyvaNia
                     if (_renderTime - _lastAaReport > 0.4)
                     {
                         _lastAaReport = _renderTime;
-                        PlayAt(_splashSound, muzzle, OceanZoneRadius, -6f);
+                        PlayAt(_splashSound, muzzle, 1500f, -6f);
                     }
                 }
 

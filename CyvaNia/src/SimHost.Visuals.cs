@@ -459,7 +459,7 @@ public partial class SimHost : Node3D
         // ballooning — sized as a fraction of the view height.
         var camY = GetViewport().GetCamera3D()?.GlobalPosition.Y ?? 0.0f;
         // Hidden at close range, where the hull itself is in view.
-        marker.Visible = camY > RecoveryWatchRange;
+        marker.Visible = camY > 400f;
         if (!marker.Visible) return;
         const float FractionOfViewHeight = 0.012f;
         var designated = vessel.Id != PlayerVesselId && vessel.Id == PlayerDesignatedTargetId();
@@ -536,7 +536,7 @@ public partial class SimHost : Node3D
         var want = vessel.Id != PlayerVesselId && !HostileToPlayer(vessel)
             && vessel.AiMode == "Move";
         var camY = GetViewport().GetCamera3D()?.GlobalPosition.Y ?? 0.0f;
-        var visible = want && camY > RecoveryWatchRange && Settings.HudEnhanced;
+        var visible = want && camY > 400f && Settings.HudEnhanced;
         if (!_headingChevrons.TryGetValue(vessel.Id, out var chevron))
         {
             if (!visible)

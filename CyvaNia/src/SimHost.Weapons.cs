@@ -121,7 +121,7 @@ public partial class SimHost : Node3D
         label.Text = OutcomeText();
         label.Modulate = _outcome == MissionOutcome.Won
             ? new Color(0.5f, 1f, 0.5f, 1.0f)
-            : new Color(1f, DeckPrepFraction, 0.3f, 1f);
+            : new Color(1f, 0.35f, 0.3f, 1f);
 
         // M13.3: in a network session the panel is a waiting room — the server
         // tears the session down when the LAST boat's mission ends, and this
