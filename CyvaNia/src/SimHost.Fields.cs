@@ -20,11 +20,11 @@ public partial class SimHost : Node3D
     private int _timeScale = 1;
     private readonly List<Node3D> _buoyNodes = new();
     private readonly Dictionary<int, MeshInstance3D> _wakes = new();
-    private readonly Dictionary<int, (MeshInstance3D tail, Vector2 lastXY)> _torpedoTrails = new();
+    private readonly Dictionary<int, (MeshInstance3D Streak, Vector2 Tail)> _torpedoTrails = new();
     private readonly Dictionary<int, MeshInstance3D> _contactMarkers = new();
     private readonly Dictionary<int, MeshInstance3D> _headingChevrons = new();
-    /// <summary>Nav points shown to the player: kind, sea position and node.</summary>
-    private readonly List<(string Kind, double X, double Y, Node3D Node)> _navPoints = new();
+    /// <summary>Nav points shown to the player: name, sea position and node.</summary>
+    private readonly List<(string Name, double X, double Y, Node3D Node)> _navPoints = new();
     private Dictionary<string, AircraftSpec> _aircraftSpecs = new();
     private readonly Dictionary<int, Node3D> _aircraftNodes = new();
     private readonly Dictionary<int, MeshInstance3D> _aircraftMarkers = new();
@@ -77,7 +77,7 @@ public partial class SimHost : Node3D
     private readonly Dictionary<int, (float Elapsed, float LaunchY)> _climbOut = new();
     private readonly HashSet<string> _reportedMissingMarkers = new();
 
-    private readonly Dictionary<int, (int CarrierId, string AircraftId, int Remaining, Vector3 LastPos)> _recoveryWatch = new();
+    private readonly Dictionary<int, (int CarrierId, string SpecId, int Side, Vector3 EntryLocal)> _recoveryWatch = new();
     /// <summary>Recoveries being shown on a carrier's deck.</summary>
     private readonly List<RecoveryShow> _recoveryShows = new();
     private readonly Dictionary<int, Dictionary<int, Node3D>> _parkedPlanes = new();

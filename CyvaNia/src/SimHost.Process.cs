@@ -294,12 +294,12 @@ public partial class SimHost : Godot.Node3D
 			// Fade the trail's strength to zero before freeing the streak.
 			if (_torpedoTrails.Remove(stale, out var trail))
 			{
-				var mat = (ShaderMaterial)trail.Item1.MaterialOverride;
+				var mat = (ShaderMaterial)trail.Streak.MaterialOverride;
 				// The tween runs on the trail node itself, and the free is chained after the fade,
 				// so the streak outlives the torpedo by 2.5 s.
-				var t = trail.Item1.CreateTween();
+				var t = trail.Streak.CreateTween();
 				t.TweenProperty(mat, "shader_parameter/strength", 0f, 2.5f);
-				t.Chain().TweenCallback(Callable.From(trail.Item1.QueueFree));
+				t.Chain().TweenCallback(Callable.From(trail.Streak.QueueFree));
 			}
 			node.QueueFree();
 		}
@@ -334,19 +334,19 @@ public partial class SimHost : Godot.Node3D
 			_torpedoTrails[id] = trail;
 		}
 
-		ShaderMaterial material = (ShaderMaterial)trail.Item1.MaterialOverride;
+		ShaderMaterial material = (ShaderMaterial)trail.Streak.MaterialOverride;
 		material.SetShaderParameter("wave_time", (float)_renderTime);
 		var head = new Vector2(node.Position.X, node.Position.Z);
 		// A streak shorter than 1.5 units stays hidden, which also covers the first frame, where
 		// head and tail coincide.
-		var segmentLength = Mathf.Min((head - trail.Item2).Length(), TorpedoTrailMaxLength);
+		var segmentLength = Mathf.Min((head - trail.Tail).Length(), TorpedoTrailMaxLength);
 		if (segmentLength < 1.5f)
 		{
-			trail.Item1.Visible = false;
+			trail.Streak.Visible = false;
 			return;
 		}
 
-		trail.Item1.Visible = true;
+		trail.Streak.Visible = true;
 		// Unit vector along the heading in the XZ plane; the streak's centre
 		// sits half its length behind the head.
 		float heading = node.Rotation.Y;
@@ -355,11 +355,11 @@ public partial class SimHost : Godot.Node3D
 		// tail to head.
 		var astern = new Vector2(Mathf.Cos(heading), -Mathf.Sin(heading));
 		var mid = head - astern * (segmentLength * 0.5f);
-		trail.Item1.Position = new Vector3(mid.X, 0f, mid.Y);
-		trail.Item1.Rotation = new Vector3(0f, heading, 0f);
+		trail.Streak.Position = new Vector3(mid.X, 0f, mid.Y);
+		trail.Streak.Rotation = new Vector3(0f, heading, 0f);
 		// For example, a 60-unit segment gives a 60 x 9 plane whose centre sits 30 units behind
 		// the torpedo.
-		trail.Item1.Scale = new Vector3(segmentLength, 1f, TorpedoTrailWidth);
+		trail.Streak.Scale = new Vector3(segmentLength, 1f, TorpedoTrailWidth);
 	}
 
 	static Node3D CreateTorpedoNode()
