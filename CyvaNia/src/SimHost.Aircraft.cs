@@ -358,7 +358,7 @@ public partial class SimHost
                         ? carrierNode.GetNodeOrNull<Node3D>("DeckSpots/LaunchPoint") : null;
                     // Elapsed starts at 0; without a carrier node or launch marker the climb
                     // starts from height 15.
-                    _climbOut[aircraft.Id] = (0f, (float)(launchPoint?.GlobalPosition.Y ?? 15f));
+                    _climbOut[aircraft.Id] = (0f, launchPoint?.GlobalPosition.Y ?? 15f);
                 }
                 // Altitude marker, shown only from high camera positions.
                 var altitudeMarker = new MeshInstance3D

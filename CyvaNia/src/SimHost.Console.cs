@@ -457,7 +457,7 @@ public partial class SimHost
 		return ids.Count;
 	}
 
-	private CyvaNia.Sim.Entities.VesselSnapshot? VesselById(int id) =>
+	private VesselSnapshot? VesselById(int id) =>
 		_current?.Vessels.FirstOrDefault(v => v.Id == id);
 
 	private static string UnknownVessel(int id) => $"no vessel with id #{id} (try 'ents' to list entities)";

@@ -467,7 +467,7 @@ public partial class SimHost : Godot.Node3D
 	{
 		// The random offset spans ±2.25 units on each axis, and the splash is lifted to the
 		// sampled wave height.
-		var offset = new Vector2((float)GD.Randf() - 0.5f, (float)GD.Randf() - 0.5f) * 4.5f;
+		var offset = new Vector2(GD.Randf() - 0.5f, GD.Randf() - 0.5f) * 4.5f;
 		var pos = new Vector2(near.X + offset.X, near.Z + offset.Y);
 		float y = Ocean.SampleSurfaceHeight(pos, _renderTime);
 		var spawn = new Vector3(pos.X, y, pos.Y);
@@ -479,7 +479,7 @@ public partial class SimHost : Godot.Node3D
 	{
 		// Tiny localized burst right above the water's surface for a shell
 		// landing near a vessel — short pop, no plume.
-		var offset = new Vector2((float)GD.Randf() - 0.5f, (float)GD.Randf() - 0.5f) * 2.5f;
+		var offset = new Vector2(GD.Randf() - 0.5f, GD.Randf() - 0.5f) * 2.5f;
 		var spawn = new Vector3(near.X + offset.X, near.Y, near.Z + offset.Y);
 		FxLib.Spawn(this, "impact_flash", spawn);
 		PlayAt(_splashSound, spawn, 4000f, -6f);

@@ -306,8 +306,7 @@ public partial class SimHost : Node3D
                 NetSession.Diagnostics = Log.Info;
             }
             // A Verbose sink already installed by the caller is left alone.
-            NetSession net = pendingSession;
-            net.Verbose ??= Log.Debug;
+            pendingSession.Verbose ??= Log.Debug;
             // The value is parsed with the invariant culture. An absent, unparsable, zero or
             // negative value leaves the budget at 0.
             if (long.TryParse(System.Environment.GetEnvironmentVariable("CYVANIA_NET_TICKS"), NumberStyles.Integer, CultureInfo.InvariantCulture, out long budget) && budget > 0)
