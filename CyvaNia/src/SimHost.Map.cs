@@ -11,17 +11,17 @@ using System.Linq;
 namespace CyvaNia;
 
 /// <summary>
-/// The simulation seam. Implemented in C# because the simulation is C#
-/// (ADR-0005); called from GDScript. Owns the ECS world, the tick-rate
+/// The simulation seam. Implemented in C# because the simulation is C#;
+/// called from GDScript. Owns the ECS world, the tick-rate
 /// accumulator (two loops, same world, decoupled), and hands immutable
 /// snapshots to the read-only render layer.
 /// </summary>
 public partial class SimHost : Node3D
 {
     /// <summary>
-    /// Left-click soft-select pick (docs/domains/controls.md §5.7). Returns the id of the nearest hostile
+    /// Left-click soft-select pick. Returns the id of the nearest hostile
     /// vessel within the click-pick radius of <paramref name="screenPos"/>, projected from its
-    /// 3D node (vessels live in the render node — ADR-0005) at chart altitude. 0 = empty-sea
+    /// 3D node (vessels live in the render node) at chart altitude. 0 = empty-sea
     /// deselect. Presentation interface, like GetMapData; the target itself still goes through
     /// the command queue.
     /// </summary>
@@ -36,8 +36,8 @@ public partial class SimHost : Node3D
         // empty-sea deselect.
         if (!hit.ContainsKey("id")) return 0;
         int vesselId = hit["id"].AsInt32();
-        // Chart T3 / controls §5.8: cursor-over-hostile auto-assigns every own gun on CanEngageSurface
-        // that is still Targeted with no target (ADR-0032).
+        // Cursor-over-hostile auto-assigns every own gun on CanEngageSurface
+        // that is still Targeted with no target.
         var player = _current?.Vessels.FirstOrDefault(v => v.Id == PlayerVesselId);
         // The hostile is still returned for selection when there is no player vessel or it has no
         // mounts. Only the auto-assign is skipped.
@@ -53,7 +53,7 @@ public partial class SimHost : Node3D
         return vesselId;
     }
 
-    /// <summary>Player mount rows for the mast Mounts diagram (DEV-PLAN §14.3); shape pinned in SimBridge.</summary>
+    /// <summary>Player mount rows for the mast Mounts diagram; shape pinned in SimBridge.</summary>
     public Godot.Collections.Array GetPlayerMounts()
     {
         var mounts = new Godot.Collections.Array();
@@ -92,7 +92,7 @@ public partial class SimHost : Node3D
     public void SetCommandedVessel(int id) => _commandedVesselId = id;
 
     /// <summary>
-    /// Damage + station status for the labeled damage diagram (DEV-PLAN §14.3). Exported here, not SimBridge — the snapshot is a
+    /// Damage + station status for the labeled damage diagram. Exported here, not SimBridge — the snapshot is a
     /// C# type (see the GetMapData rationale). Shape pinned there too.
     /// </summary>
     public Godot.Collections.Dictionary GetPlayerDamage() => VesselDamage(PlayerVesselId);
@@ -178,7 +178,7 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// M16: the generated island. The heightfield becomes chunk meshes coloured by the biome's
+    /// The generated island. The heightfield becomes chunk meshes coloured by the biome's
     /// palette bands (plain rock without a biome), each flora point a placeholder billboard
     /// sharing the one flora material, and the land mask goes to the map. Nothing without a field.
     /// </summary>
@@ -268,9 +268,9 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// World-view minimap data (per-mission scope, docs/domains/map.md §9.2 / ADR-0016): contacts
+    /// World-view minimap data (per-mission scope): contacts
     /// with hostile/designated/submerged flags, MoveOrder nav points, terrain, wind, map size and
-    /// player pose. Presentation interface — sim studies must not depend on it (ADR-0009 boundary;
+    /// player pose. Presentation interface — sim studies must not depend on it (this is
     /// also why the dict is built here, not in SimBridge: SimSnapshot is a C# type).
     /// </summary>
     public Godot.Collections.Dictionary GetMapData()
@@ -332,10 +332,10 @@ public partial class SimHost : Node3D
         return wind;
     }
 
-    /// <summary>Player carrier deck occupancy + stock board (ADR-0023); {} unless the player vessel carries a Deck.</summary>
+    /// <summary>Player carrier deck occupancy + stock board; {} unless the player vessel carries a Deck.</summary>
     public Godot.Collections.Dictionary GetPlayerAirGroup() => GetCarrierAirGroup(PlayerVesselId);
 
-    /// <summary>Commanded vessel carrier deck (soft-select 2, ADR-0027); {} unless that vessel carries a Deck.</summary>
+    /// <summary>Commanded vessel carrier deck (soft-select 2); {} unless that vessel carries a Deck.</summary>
     public Godot.Collections.Dictionary GetCarrierAirGroup(int vesselId)
     {
         // Non-carriers return only is_carrier = false, so callers can test that one key before
@@ -375,7 +375,7 @@ public partial class SimHost : Node3D
                 });
 
         // Wings in the air on this carrier's side — one row per (wing, aircraft spec) group.
-        // Wing 0 = ownerless: a wrecked carrier's wingmates (ADR-0031) are not backed by it.
+        // Wing 0 = ownerless: a wrecked carrier's wingmates are not backed by it.
         var airborne = new Godot.Collections.Array();
         // Deck was non-null above, so _current is non-null here.
         foreach (var group in _current!.Aircraft
@@ -407,9 +407,9 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// Project the cursor ray onto the y=0 sea plane (ADR-0010): returns sentry coordinates
-    /// in the sim frame (Vector2(x, -z)) — the placement-orb preview + scout-order destination
-    /// (map_spec §4.1). At a camera height of 400 or below there is no meaningful click target.
+    /// Project the cursor ray onto the y=0 sea plane: returns sentry coordinates
+    /// in the sim frame (Vector2(x, -z)) — the placement-orb preview + scout-order
+    /// destination. At a camera height of 400 or below there is no meaningful click target.
     /// </summary>
     public Godot.Collections.Dictionary ScreenToSea(Vector2 screenPos)
     {
@@ -442,7 +442,7 @@ public partial class SimHost : Node3D
     private static float PickRadiusScale(Camera3D camera) =>
         Mathf.Clamp(1f + camera.GlobalPosition.Y / 900f, 1f, 3f);
 
-    // Result keys sx/sy/radius are the hovered marker's SCREEN frame (ADR-0010) for the combat HUD anchor.
+    // Result keys sx/sy/radius are the hovered marker's SCREEN frame for the combat HUD anchor.
     private static void SetHoverAnchor(Godot.Collections.Dictionary result, Vector2 screen, float radius)
     {
         result["sx"] = screen.X;
@@ -451,7 +451,7 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// Non-destructive combat-view hover pick (ADR-0010): own gun mounts, own and friendly vessel
+    /// Non-destructive combat-view hover pick: own gun mounts, own and friendly vessel
     /// nodes, and friendly airborne wings by WingId. No selection side effects — Enter/LMB replays the
     /// exact same NEAREST sequence to commit. Outputs the hovered marker's SCREEN anchor + pick radius.
     /// </summary>
@@ -479,7 +479,7 @@ public partial class SimHost : Node3D
             apply();
         }
 
-        // Own mount anchors (ADR-0032): a sea weapon's hover body is the pivot mid-hull, so the
+        // Own mount anchors: a sea weapon's hover body is the pivot mid-hull, so the
         // silhouette test lands ON the ship, not on a +12 m dome. Compared against vessels and
         // wings by the same screen rule; ties go to the mount (player-owned priority).
         var playerVessel = _current.Vessels.FirstOrDefault(v => v.Id == PlayerVesselId);
@@ -574,9 +574,9 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// Live screen position + validity for a pinned hover target (ADR-0010): the HUD board
-    /// follows the body through camera orbit/zoom. "mount" anchors the GUN SIGHT pixel
-    /// (ADR-0032); <paramref name="hardpointId"/> carries the pinned mount.
+    /// Live screen position + validity for a pinned hover target: the HUD board
+    /// follows the body through camera orbit/zoom. "mount" anchors the GUN SIGHT
+    /// pixel; <paramref name="hardpointId"/> carries the pinned mount.
     /// </summary>
     public Godot.Collections.Dictionary GetScreenAnchor(string kind, int id, string hardpointId)
     {
@@ -633,14 +633,14 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// Local 1:N slow-mo command channel (docs/domains/time-control.md §4.3 / Q-tc3): scales ONLY
+    /// Local 1:N slow-mo command channel: scales ONLY
     /// the interpolation alpha — the sim advances at normal cadence. Presentation state, not sim
-    /// state. Non-host/MP-client and cadet clients get the lock (ADR-0026 / ADR-0001).
+    /// state. Non-host/MP-client and cadet clients get the lock.
     /// </summary>
     public void SetCommandSlowMo(bool active) => _commandSlowMo = active && !TimeControlLocked;
 
     /// <summary>
-    /// Nav-tool MoveOrder (docs/domains/nav-tool.md §3 / map_spec §4.2): replaces, or appends
+    /// Nav-tool MoveOrder: replaces, or appends
     /// to, the vessel's waypoint route. Geometry validates the click (own side, raycast hit);
     /// route legality is sim-side — Options + non-destroyer only — so all clients see the same
     /// rejection. Travel itself is the existing PlayerMovement controller, unchanged by this path.

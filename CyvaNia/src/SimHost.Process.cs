@@ -71,7 +71,7 @@ public partial class SimHost : Godot.Node3D
 			node.Call("set_submergence", Mathf.Clamp((float)v.Depth / 40f, 0f, 1f));
 
 			// Engine hum tracks the throttle: lower pitch + rumble when
-			// drifting, a higher whine under load (FT11).
+			// drifting, a higher whine under load.
 			if (_engineSounds.TryGetValue(v.Id, out var engineHum))
 			{
 				float speed = (float)(v.Speed / spec.Mobility.MaxSpeed);
@@ -90,7 +90,7 @@ public partial class SimHost : Godot.Node3D
 			// Detection effort ring for every vessel except the player's own.
 			if (v.Id != PlayerVesselId) UpdateDetectionRing(v, pos);
 		}
-		// Comm buoys ride the sea: visual-only vertical bob (BUG-66).
+		// Comm buoys ride the sea: visual-only vertical bob.
 		foreach (var buoy in _buoyNodes)
 		{
 			var p = new Vector2(buoy.Position.X, buoy.Position.Z);
@@ -414,7 +414,7 @@ public partial class SimHost : Godot.Node3D
 		FxLib.Spawn(this, "muzzle_flash", muzzle, 1f, yaw);
 	}
 
-	// In-flight shells (FT45); a shell ending near a vessel gets an impact
+	// In-flight shells; a shell ending near a vessel gets an impact
 	// flash, mirroring the torpedo impact-FX pattern above.
 	void SyncShells(float alpha)
 	{

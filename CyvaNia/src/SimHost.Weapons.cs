@@ -123,7 +123,7 @@ public partial class SimHost : Node3D
             ? new Color(0.5f, 1f, 0.5f, 1.0f)
             : new Color(1f, 0.35f, 0.3f, 1f);
 
-        // M13.3: in a network session the panel is a waiting room — the server
+        // In a network session the panel is a waiting room — the server
         // tears the session down when the LAST boat's mission ends, and this
         // boat's exit then waits for State == Lobby (TryHandBackToLobby).
         if (_net is not null)
@@ -184,7 +184,7 @@ public partial class SimHost : Node3D
         }
     }
 
-    // M13.3: this boat finished its mission. Report the result to the server and
+    // This boat finished its mission. Report the result to the server and
     // wait — keep stepping (the other human may still be fighting), show a
     // waiting room, and auto-return to the lobby when the server sends State.
     private void RequestReturnToLobby()
@@ -249,7 +249,7 @@ public partial class SimHost : Node3D
         };
     }
 
-    // --- M8b: real weapon views ------------------------------------------
+    // --- Real weapon views ---------------------------------------------
     //
     // The player torpedo tube's hardpoint id is read from the live snapshot,
     // so the actions fire whichever tube the boat actually carries.

@@ -118,7 +118,7 @@ public partial class SimHost : Node3D
     private bool _playbackFast;
     private bool _playbackDone;
 
-    // Lockstep networking (NET.5). Set only by a session the client opened
+    // Lockstep networking. Set only by a session the client opened
     // itself. While connected, simulation ticks come from the runner's tick
     // window instead of the local clock and the local pump is bypassed.
     private NetSession? _net;
@@ -128,18 +128,18 @@ public partial class SimHost : Node3D
     private ulong _lockstepFrameUsec;
     private bool _catchingUp;
     private bool _netFrozenLogged;
-    // OPS.4: a full-state digest every 30 fixed ticks, sent to the relay for comparison.
+    // A full-state digest every 30 fixed ticks, sent to the relay for comparison.
     private const int HashIntervalTicks = 30;
     private ulong _lastSentHash;
-    private long _netTickBudget; // NTEST.2: 0 = play until someone wins; > 0 = run to this absolute tick, then report
+    private long _netTickBudget; // 0 = play until someone wins; > 0 = run to this absolute tick, then report
 
     private bool _netRunFinished;
-    private NetRunStop? _netRun; // OPS.4a: the tick budget the run stops at, fixed before its first tick
+    private NetRunStop? _netRun; // the tick budget the run stops at, fixed before its first tick
 
     // Mission state: script spawns and objective polling.
     private MissionSpec _mission = null!;
 
-    // M16: the mission's AO biome + its loaded flora pieces (null when the
+    // The mission's AO biome + its loaded flora pieces (null when the
     // mission declares no terrain_gen). The material is shared + static so
     // the stylized-flora pass cost is paid once across every spawned piece.
     private BiomeSpec? _biome;
@@ -161,7 +161,7 @@ public partial class SimHost : Node3D
     public const double ScopeMaxDepth = 14.0;
     private bool _netReturning;
 
-    // OPS.2: default depth-charge fuse depth, in metres.
+    // Default depth-charge fuse depth, in metres.
     private const double DefaultDcFuseDepth = 30.0;
 
     // Legibility graticule: the dashed aim arc and its reticle.
@@ -172,7 +172,7 @@ public partial class SimHost : Node3D
     private int _commandedVesselId;
     private Godot.Collections.Dictionary _terrainFieldMap = null!;
 
-    // OPS.5 contact designation: screen-space pick radii.
+    // Contact designation: screen-space pick radii.
     private const float MountPickRadiusPx = 28f;
     private const float WingPickRadiusPx = 44f;
     private const float VesselPickRadiusPx = 40f;
@@ -188,7 +188,7 @@ public partial class SimHost : Node3D
     private bool _observerHeadless;
     private long _refusedObserverInput;
 
-    // OBS.1: the headless pause harness's progress, counted in rendered frames.
+    // The headless pause harness's progress, counted in rendered frames.
     private int _pauseHarnessFrames;
     private int _pauseHarnessHeld;
     private bool _pauseHarnessDone;
@@ -259,7 +259,7 @@ public partial class SimHost : Node3D
                     $"target tick {_playback.TargetTick}");
             }
         }
-        // OBS.2: the same replay brought in from the main menu, whose PLAY
+        // The same replay brought in from the main menu, whose PLAY
         // REPLAY button sends the chosen file through here (PendingReplay).
         string? guiReplay = PendingReplay;
         if (guiReplay != null)
@@ -296,7 +296,7 @@ public partial class SimHost : Node3D
         NetSession? pendingSession = PendingSession;
         if (pendingSession != null)
         {
-            // NET.5 lockstep: the relay hands this client its mission and
+            // Lockstep: the relay hands this client its mission and
             // seed, and from then on every sim tick comes from the relay's
             // release, everywhere. A network session's client always records
             // its own released commands (meta, tagged commands as the sim
@@ -321,7 +321,7 @@ public partial class SimHost : Node3D
             {
                 _net = pendingSession;
                 _netSlot = pendingSession.MySlot;
-                // COV.5: a relay that clamps a value has quietly run a session
+                // A relay that clamps a value has quietly run a session
                 // at something other than what its creator asked for. Reported
                 // here, where this client still has a channel to the human.
                 if (NetSpeed.WouldClamp(start.Speed))
@@ -398,7 +398,7 @@ public partial class SimHost : Node3D
             Log.Error($"variant registry unavailable: {ex.Message}");
             _variants = null;
         }
-        // M13.2b: spawn the whole roster, apply the picks, and resolve every
+        // Spawn the whole roster, apply the picks, and resolve every
         // mission player slot to the entity it captains. Without this map a
         // net client drives hull 0 while the relay's ids are slot numbers.
         _humanPlayers = _playback?.NetHumans
@@ -419,7 +419,7 @@ public partial class SimHost : Node3D
         if (_net != null)
         {
             Log.Info($"M13.2b slot→entity map: {_slotMap}; this client (slot {_netSlot}) drives vessel id {PlayerVesselId}");
-            // M13.2c: each player slot now carries its chosen hull (guide §5.2)
+            // Each player slot now carries its chosen hull
             // — say which, so the boot line shows the per-slot lineup.
             Log.Info("M13.2c hulls: " + string.Join(", ", mission.PlayerSlots.Select((slot, i) =>
                 $"slot {i} → {(_slotMap.HasHull(i) ? MissionSetup.SlotVessel(slot, _vesselPicks?.GetValueOrDefault(i)) : "none")}")));
@@ -450,7 +450,7 @@ public partial class SimHost : Node3D
             // right after sending, so each command is recorded once, at the tick it applied.
             _net.CommandApplied = (tick, slot, command) => recorder.Record(tick, command, slot);
         }
-        // PT.10: a replay's meta line carries the slot count of the session it
+        // A replay's meta line carries the slot count of the session it
         // was captured in. When the mission now declares a different count, the
         // seats it recorded no longer mean the vessels they meant. Say so,
         // rather than reporting a desync nobody can explain.
@@ -461,7 +461,7 @@ public partial class SimHost : Node3D
                 "re-run is NOT comparable to the recorded session");
         }
 
-        // M13.2b: prove the co-op spawn scaling direction — how many spawns
+        // Prove the co-op spawn scaling direction — how many spawns
         // actually field at this human count of this mission.
         if (mission.Spawns.Any(s => s.MinPlayers > 1))
         {
@@ -479,7 +479,7 @@ public partial class SimHost : Node3D
                 "dive order from this client can take effect");
         }
 
-        // HELM.3b: apply the player's helm-assist difficulty to this
+        // Apply the player's helm-assist difficulty to this
         // single-player session's own hull before the run begins. Multiplayer
         // sessions keep the stock hull.
         ApplyHelmAssist(mission);
@@ -487,7 +487,7 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// HELM.3b: install the player's helm-assist factor on this single-player
+    /// Install the player's helm-assist factor on this single-player
     /// session's own hull (in playback, the recording's factor). No-op at the "Off" setting (factor 1), in a
     /// multiplayer session (logged), or when there is no player vessel.
     /// </summary>
@@ -575,7 +575,7 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// NET.5: a relayed command applies only when its slot owns what it names: the hull (or the
+    /// A relayed command applies only when its slot owns what it names: the hull (or the
     /// launching carrier) must be the slot's own, and a wing must fly on that hull's side. Decided
     /// from the shared sim state alone, so every client drops the same commands.
     /// </summary>
@@ -716,7 +716,7 @@ public partial class SimHost : Node3D
     /// <summary>The failure text for the log reader, empty otherwise.</summary>
     public string NetError() => _net?.Error ?? "";
 
-    /// <summary>OPS.1a label text for the disconnect notice.</summary>
+    /// <summary>Label text for the disconnect notice.</summary>
     public string NetDisconnectNoticeText() => _netDisconnect.Text;
 
     /// <summary>True once the session's disconnect notice has fired.</summary>
@@ -740,7 +740,7 @@ public partial class SimHost : Node3D
         // traffic.
         net.Poll();
 
-        // NET.11: the mission has finished setting up AND a frame has been
+        // The mission has finished setting up AND a frame has been
         // drawn over it. Reported once, on the main thread.
         if (_netLoadSignal.OnFrame())
         {
@@ -748,7 +748,7 @@ public partial class SimHost : Node3D
             net.SendLoaded();
         }
 
-        // OPS.6a: held helm input is flushed as one heading order per open window.
+        // Held helm input is flushed as one heading order per open window.
         if (_headingOrders.TryFlush(net.OpenWindow, out double sentHeading))
         {
             // At most one heading order is sent per open window, however many helm inputs were
@@ -764,7 +764,7 @@ public partial class SimHost : Node3D
             : (nowUsec - _lockstepFrameUsec) / 1_000_000.0;
         _lockstepFrameUsec = nowUsec;
 
-        // OPS.1a: report a dropped connection once; Frozen keeps its own message.
+        // Report a dropped connection once; Frozen keeps its own message.
         if (_netDisconnect.Observe(net.State, net.Error) && !_netDisconnect.Frozen)
         {
             Log.Error(_netDisconnect.LogLine(_current.Tick, _netSlot));
@@ -796,7 +796,7 @@ public partial class SimHost : Node3D
             return;
         }
 
-        // OPS.4a: a tick-driven run ends where its budget says; an undriven
+        // A tick-driven run ends where its budget says; an undriven
         // run stops advancing once the mission has an outcome.
         if (run.Driven)
         {
@@ -826,7 +826,7 @@ public partial class SimHost : Node3D
                 $"the tick budget was already spent before lockstep produced a tick");
         }
 
-        // OPS.4a: the per-tick release gate AND the run's stop, decided once.
+        // The per-tick release gate AND the run's stop, decided once.
         bool Advance() => net.CanAdvance(_current.Tick + 1) && run.MayAdvanceTo(_current.Tick + 1);
 
         // Commands stamped for the next tick are drained into the sim before it ticks, so every
@@ -862,7 +862,7 @@ public partial class SimHost : Node3D
         // timer, so a slow client waits instead of diverging.
         _pump.Drain(delta * _netSpeed, Advance, StepNetworkTick);
 
-        // COV.2: a client that fell behind converges at CatchUpPolicy's
+        // A client that fell behind converges at CatchUpPolicy's
         // ceiling rather than stalling — still tick by tick, still inside
         // released windows. Determinism forbids skipping a tick, so
         // convergence is a ceiling on how quickly an existing loop runs.
@@ -870,7 +870,7 @@ public partial class SimHost : Node3D
         // Returns how many extra ticks it ran. That count only feeds the log line below.
         int caught = _pump.CatchUp(catchUp, elapsed, () => net.ReleasedThroughTick - _current.Tick, Advance, StepNetworkTick, null);
 
-        // COV.1: say when, and whether, the client is behind and how far
+        // Say when, and whether, the client is behind and how far
         // behind — only on a change, never per frame.
         long behindBy = net.ReleasedThroughTick - _current.Tick;
         // Logs a transition only. It stays quiet once the run has ended, finished, or the session
@@ -897,7 +897,7 @@ public partial class SimHost : Node3D
     }
 
     /// <summary>
-    /// NTEST.2: a budgeted net run is over. Its result line goes to the file CYVANIA_NET_RESULT
+    /// A budgeted net run is over. Its result line goes to the file CYVANIA_NET_RESULT
     /// names (when set and not empty), once, and the game quits: 0 for a completed run, 1 otherwise.
     /// </summary>
     private void FinishNetRun(string outcome, string status = "ended", string? reason = null)
