@@ -81,7 +81,7 @@ public partial class SimHost
                 byIndex = [];
                 _deckPlanes[vessel.Id] = byIndex;
             }
-            var launchPoint = ResolveDeckMarker(carrierNode, vessel.SpecId, "DeckSpots/LaunchPoint");
+            var launchPoint = ResolveDeckMarker(carrierNode, vessel.SpecId, DeckMarkers.LaunchPoint);
             foreach (var seat in vessel.Deck.Spots)
             {
                 if (!seat.Occupied || seat.AircraftSpecId is null)
@@ -138,7 +138,7 @@ public partial class SimHost
                 byIndex.Remove(index);
             }
 
-            var touchdown = ResolveDeckMarker(carrierNode, vessel.SpecId, "DeckSpots/TouchdownPoint");
+            var touchdown = ResolveDeckMarker(carrierNode, vessel.SpecId, DeckMarkers.TouchdownPoint);
             if (touchdown is not null && launchPoint is not null)
             {
                 AdvanceRecoveryShows(vessel, carrierNode, touchdown, launchPoint);
@@ -230,7 +230,7 @@ public partial class SimHost
     }
 
     private static int ParkSpotCount(Node3D carrierNode) =>
-        carrierNode.GetNodeOrNull<Node3D>("DeckSpots/ParkSpots")?.GetChildCount() ?? 0;
+        carrierNode.GetNodeOrNull<Node3D>(DeckMarkers.ParkSpotsRoot)?.GetChildCount() ?? 0;
 
     private void AdvanceRecoveryShows(VesselSnapshot vessel, Node3D carrierNode, Node3D touchdown, Node3D launchPoint)
     {
@@ -355,7 +355,7 @@ public partial class SimHost
                         is { } carrier)
                 {
                     var launchPoint = _vesselNodes.TryGetValue(carrier.Id, out var carrierNode)
-                        ? carrierNode.GetNodeOrNull<Node3D>("DeckSpots/LaunchPoint") : null;
+                        ? carrierNode.GetNodeOrNull<Node3D>(DeckMarkers.LaunchPoint) : null;
                     // Elapsed starts at 0; without a carrier node or launch marker the climb
                     // starts from height 15.
                     _climbOut[aircraft.Id] = (0f, launchPoint?.GlobalPosition.Y ?? 15f);
