@@ -427,12 +427,12 @@ public partial class SimHost
 
         // Downed aircraft: a splash sound, then the plane sinks to the water
         // and rolls over before a splash effect replaces it.
-        foreach (var downs in _pump.AircraftDowns)
+        foreach (var down in _pump.AircraftDowns)
         {
             // Removing the node here gives the tween sole control of it, and the cleanup loop
             // below no longer sees it.
-            if (!_aircraftNodes.Remove(downs.Id, out var node)) continue;
-            if (_aircraftMarkers.Remove(downs.Id, out var downMarker)) downMarker.QueueFree();
+            if (!_aircraftNodes.Remove(down.Id, out var node)) continue;
+            if (_aircraftMarkers.Remove(down.Id, out var downMarker)) downMarker.QueueFree();
 
             PlayAt(_splashSound, node.Position with { Y = 0f }, 3000f, 2f);
             var tween = node.CreateTween().SetParallel();

@@ -577,9 +577,9 @@ namespace CyvaNia
                     }
                     else if (hasTarget)
                     {
-                        Vector3 delta2 = target - turret.GlobalPosition;
-                        targetYaw = Mathf.Atan2(-delta2.Z, delta2.X) - node.Rotation.Y;
-                        float horizDist = new Vector2(delta2.X, delta2.Z).Length();
+                        Vector3 toTarget = target - turret.GlobalPosition;
+                        targetYaw = Mathf.Atan2(-toTarget.Z, toTarget.X) - node.Rotation.Y;
+                        float horizDist = new Vector2(toTarget.X, toTarget.Z).Length();
                         targetPitch = muzzleVelocity > 0
                             // Lead elevation: where the round must actually be
                             // aimed at this range, by the same solution that
@@ -589,7 +589,7 @@ namespace CyvaNia
                                               muzzleVelocity),
                                           TurretMaxDepression,
                                           TurretMaxElevation)
-                            : Mathf.Clamp(Mathf.Atan2(delta2.Y, horizDist),
+                            : Mathf.Clamp(Mathf.Atan2(toTarget.Y, horizDist),
                                           TurretMaxDepression,
                                           TurretMaxElevation);
                     }

@@ -233,12 +233,12 @@ public partial class SimHost : Node3D
         var heading = new Vector2(Mathf.Cos(yaw), -Mathf.Sin(yaw));
         var heel = new Vector2(-heading.Y, heading.X);
         var horiz = new Vector2(position.X, position.Z);
-        const float stern = 20f;
+        const float halfLength = 20f;
         const float beam = 4f;
         var center = Ocean.SampleHeight(horiz, _renderTime);
-        var sternUp = Ocean.SampleHeight(horiz + heading * stern, _renderTime);
-        var sternDown = Ocean.SampleHeight(horiz - heading * stern, _renderTime);
-        var beamPort = Ocean.SampleHeight(horiz + heel * beam, _renderTime);
+        var bowHeight = Ocean.SampleHeight(horiz + heading * halfLength, _renderTime);
+        var sternHeight = Ocean.SampleHeight(horiz - heading * halfLength, _renderTime);
+        var beamHeight = Ocean.SampleHeight(horiz + heel * beam, _renderTime);
         // The node's Y is offset by the local wave height, so the caller's position is a height
         // relative to the sea.
         position.Y += center;
@@ -248,8 +248,8 @@ public partial class SimHost : Node3D
         var riding = Mathf.Clamp(0.15f * (float)_seaState, 0f, 1.0f) * (1.0f - 0.45f * speedFraction);
         // Godot yaw is clockwise about +Y and the heading vector points
         // along -sin: positive roll = starboard down, positive pitch = bow up.
-        var roll = Mathf.Atan2(sternUp - sternDown, 2.0f * stern) * riding;
-        var pitch = -Mathf.Atan2(beamPort - center, 2.0f * beam) * riding;
+        var roll = Mathf.Atan2(bowHeight - sternHeight, 2.0f * halfLength) * riding;
+        var pitch = -Mathf.Atan2(beamHeight - center, 2.0f * beam) * riding;
         node.Basis = Basis.FromEuler(new Vector3(pitch, yaw, roll)); // YXZ, Godot default
     }
 

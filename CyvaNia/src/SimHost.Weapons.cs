@@ -69,10 +69,10 @@ public partial class SimHost : Node3D
         ring.Scale = new Vector3(range, 1f, range);
         var track = _current.Tracks.FirstOrDefault(
             t => t.ObserverId == observer.Id && t.TargetId == PlayerVesselId);
-        var mat2 = (StandardMaterial3D)ring.MaterialOverride!;
+        var ringMat = (StandardMaterial3D)ring.MaterialOverride!;
         // The colour follows this observer's track on the player. With no track at all, the last
         // arm applies.
-        mat2.AlbedoColor = track?.State switch
+        ringMat.AlbedoColor = track?.State switch
         {
             DetectionState.Confirmed => new Color(1.0f, 0.2f, 0.15f, 0.60f),
             DetectionState.Suspected => new Color(1.0f, 0.8f, 0.2f, 0.55f),
