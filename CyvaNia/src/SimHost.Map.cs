@@ -341,8 +341,8 @@ public partial class SimHost : Node3D
         // Non-carriers return only is_carrier = false, so callers can test that one key before
         // reading any others.
         var none = new Godot.Collections.Dictionary { ["is_carrier"] = false };
-        var player = _current?.Vessels.FirstOrDefault(v => v.Id == vesselId);
-        var deck = player?.Deck;
+        var carrier = _current?.Vessels.FirstOrDefault(v => v.Id == vesselId);
+        var deck = carrier?.Deck;
         if (deck == null)
             return none;
 
@@ -379,7 +379,7 @@ public partial class SimHost : Node3D
         var airborne = new Godot.Collections.Array();
         // Deck was non-null above, so _current is non-null here.
         foreach (var group in _current!.Aircraft
-                     .Where(a => a.WingId != 0 && a.Side == player.Side)
+                     .Where(a => a.WingId != 0 && a.Side == carrier.Side)
                      .GroupBy(a => (a.WingId, a.SpecId))
                      .OrderBy(g => g.Key))
             airborne.Add(new Godot.Collections.Dictionary
