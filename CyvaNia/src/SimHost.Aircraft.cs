@@ -81,7 +81,7 @@ public partial class SimHost
                 byIndex = [];
                 _deckPlanes[vessel.Id] = byIndex;
             }
-            var launchPoint = ResolveDeckMarker(carrierNode, vessel.SpecId, "DeckSpots/LaunchPoint");
+            var launchPoint = ResolveDeckMarker(carrierNode, vessel.SpecId, DeckMarkers.LaunchPoint);
             foreach (var seat in vessel.Deck.Spots)
             {
                 if (!seat.Occupied || seat.AircraftSpecId is null)
@@ -138,7 +138,7 @@ public partial class SimHost
                 byIndex.Remove(index);
             }
 
-            var touchdown = ResolveDeckMarker(carrierNode, vessel.SpecId, "DeckSpots/TouchdownPoint");
+            var touchdown = ResolveDeckMarker(carrierNode, vessel.SpecId, DeckMarkers.TouchdownPoint);
             if (touchdown is not null && launchPoint is not null)
             {
                 AdvanceRecoveryShows(vessel, carrierNode, touchdown, launchPoint);
@@ -230,7 +230,7 @@ public partial class SimHost
     }
 
     private static int ParkSpotCount(Node3D carrierNode) =>
-        carrierNode.GetNodeOrNull<Node3D>("DeckSpots/ParkSpots")?.GetChildCount() ?? 0;
+        carrierNode.GetNodeOrNull<Node3D>(DeckMarkers.ParkSpotsRoot)?.GetChildCount() ?? 0;
 
     private void AdvanceRecoveryShows(VesselSnapshot vessel, Node3D carrierNode, Node3D touchdown, Node3D launchPoint)
     {
@@ -355,10 +355,10 @@ public partial class SimHost
                         is { } carrier)
                 {
                     var launchPoint = _vesselNodes.TryGetValue(carrier.Id, out var carrierNode)
-                        ? carrierNode.GetNodeOrNull<Node3D>("DeckSpots/LaunchPoint") : null;
+                        ? carrierNode.GetNodeOrNull<Node3D>(DeckMarkers.LaunchPoint) : null;
                     // Elapsed starts at 0; without a carrier node or launch marker the climb
                     // starts from height 15.
-                    _climbOut[aircraft.Id] = (0f, (float)(launchPoint?.GlobalPosition.Y ?? 15f));
+                    _climbOut[aircraft.Id] = (0f, launchPoint?.GlobalPosition.Y ?? 15f);
                 }
                 // Altitude marker, shown only from high camera positions.
                 var altitudeMarker = new MeshInstance3D
@@ -396,7 +396,7 @@ public partial class SimHost
             if (_climbOut.TryGetValue(aircraft.Id, out var climb))
             {
                 // Elapsed is a 0..1 fraction, so the climb takes 3.5 s of process time.
-                float t = climb.Elapsed + (float)GetProcessDeltaTime() / 3.5f;
+                float t = climb.Elapsed + (float)GetProcessDeltaTime() / ClimbOutSeconds;
                 if (t >= 1f) _climbOut.Remove(aircraft.Id);
                 else
                 {
@@ -414,9 +414,9 @@ public partial class SimHost
 
             var marker = _aircraftMarkers[aircraft.Id];
             float camHeight = GetViewport().GetCamera3D()?.GlobalPosition.Y ?? 0f;
-            // The same range constant doubles as the camera height threshold; at height 1000 the
-            // marker scale is 12.
-            marker.Visible = camHeight > RecoveryWatchRange;
+            // The marker shows above a camera height of 400; at height 1000 the marker scale is
+            // 12.
+            marker.Visible = camHeight > 400f;
             if (marker.Visible)
             {
                 float s = camHeight * 0.012f;
@@ -427,12 +427,12 @@ public partial class SimHost
 
         // Downed aircraft: a splash sound, then the plane sinks to the water
         // and rolls over before a splash effect replaces it.
-        foreach (var downs in _pump.AircraftDowns)
+        foreach (var down in _pump.AircraftDowns)
         {
             // Removing the node here gives the tween sole control of it, and the cleanup loop
             // below no longer sees it.
-            if (!_aircraftNodes.Remove(downs.Id, out var node)) continue;
-            if (_aircraftMarkers.Remove(downs.Id, out var downMarker)) downMarker.QueueFree();
+            if (!_aircraftNodes.Remove(down.Id, out var node)) continue;
+            if (_aircraftMarkers.Remove(down.Id, out var downMarker)) downMarker.QueueFree();
 
             PlayAt(_splashSound, node.Position with { Y = 0f }, 3000f, 2f);
             var tween = node.CreateTween().SetParallel();

@@ -71,7 +71,7 @@ public partial class SimHost : Godot.Node3D
 			node.Call("set_submergence", Mathf.Clamp((float)v.Depth / 40f, 0f, 1f));
 
 			// Engine hum tracks the throttle: lower pitch + rumble when
-			// drifting, a higher whine under load (FT11).
+			// drifting, a higher whine under load.
 			if (_engineSounds.TryGetValue(v.Id, out var engineHum))
 			{
 				float speed = (float)(v.Speed / spec.Mobility.MaxSpeed);
@@ -90,7 +90,7 @@ public partial class SimHost : Godot.Node3D
 			// Detection effort ring for every vessel except the player's own.
 			if (v.Id != PlayerVesselId) UpdateDetectionRing(v, pos);
 		}
-		// Comm buoys ride the sea: visual-only vertical bob (BUG-66).
+		// Comm buoys ride the sea: visual-only vertical bob.
 		foreach (var buoy in _buoyNodes)
 		{
 			var p = new Vector2(buoy.Position.X, buoy.Position.Z);
@@ -294,12 +294,12 @@ public partial class SimHost : Godot.Node3D
 			// Fade the trail's strength to zero before freeing the streak.
 			if (_torpedoTrails.Remove(stale, out var trail))
 			{
-				var mat = (ShaderMaterial)trail.Item1.MaterialOverride;
+				var mat = (ShaderMaterial)trail.Streak.MaterialOverride;
 				// The tween runs on the trail node itself, and the free is chained after the fade,
 				// so the streak outlives the torpedo by 2.5 s.
-				var t = trail.Item1.CreateTween();
+				var t = trail.Streak.CreateTween();
 				t.TweenProperty(mat, "shader_parameter/strength", 0f, 2.5f);
-				t.Chain().TweenCallback(Callable.From(trail.Item1.QueueFree));
+				t.Chain().TweenCallback(Callable.From(trail.Streak.QueueFree));
 			}
 			node.QueueFree();
 		}
@@ -334,19 +334,19 @@ public partial class SimHost : Godot.Node3D
 			_torpedoTrails[id] = trail;
 		}
 
-		ShaderMaterial material = (ShaderMaterial)trail.Item1.MaterialOverride;
+		ShaderMaterial material = (ShaderMaterial)trail.Streak.MaterialOverride;
 		material.SetShaderParameter("wave_time", (float)_renderTime);
 		var head = new Vector2(node.Position.X, node.Position.Z);
 		// A streak shorter than 1.5 units stays hidden, which also covers the first frame, where
 		// head and tail coincide.
-		var segmentLength = Mathf.Min((head - trail.Item2).Length(), TorpedoTrailMaxLength);
+		var segmentLength = Mathf.Min((head - trail.Tail).Length(), TorpedoTrailMaxLength);
 		if (segmentLength < 1.5f)
 		{
-			trail.Item1.Visible = false;
+			trail.Streak.Visible = false;
 			return;
 		}
 
-		trail.Item1.Visible = true;
+		trail.Streak.Visible = true;
 		// Unit vector along the heading in the XZ plane; the streak's centre
 		// sits half its length behind the head.
 		float heading = node.Rotation.Y;
@@ -355,11 +355,11 @@ public partial class SimHost : Godot.Node3D
 		// tail to head.
 		var astern = new Vector2(Mathf.Cos(heading), -Mathf.Sin(heading));
 		var mid = head - astern * (segmentLength * 0.5f);
-		trail.Item1.Position = new Vector3(mid.X, 0f, mid.Y);
-		trail.Item1.Rotation = new Vector3(0f, heading, 0f);
+		trail.Streak.Position = new Vector3(mid.X, 0f, mid.Y);
+		trail.Streak.Rotation = new Vector3(0f, heading, 0f);
 		// For example, a 60-unit segment gives a 60 x 9 plane whose centre sits 30 units behind
 		// the torpedo.
-		trail.Item1.Scale = new Vector3(segmentLength, 1f, 9f);
+		trail.Streak.Scale = new Vector3(segmentLength, 1f, TorpedoTrailWidth);
 	}
 
 	static Node3D CreateTorpedoNode()
@@ -414,7 +414,7 @@ public partial class SimHost : Godot.Node3D
 		FxLib.Spawn(this, "muzzle_flash", muzzle, 1f, yaw);
 	}
 
-	// In-flight shells (FT45); a shell ending near a vessel gets an impact
+	// In-flight shells; a shell ending near a vessel gets an impact
 	// flash, mirroring the torpedo impact-FX pattern above.
 	void SyncShells(float alpha)
 	{
@@ -438,8 +438,8 @@ public partial class SimHost : Godot.Node3D
 			var node = _shellNodes[stale];
 			_shellNodes.Remove(stale);
 			var landing = node.Position;
-			// The near-vessel radius for shells reuses RouteDashSpacing.
-			if (_current.Vessels.Any(v => new Vector2(landing.X - (float)v.X, landing.Z + (float)v.Y).Length() < RouteDashSpacing))
+			// A shell that lands within 60 units of a vessel counts as near it.
+			if (_current.Vessels.Any(v => new Vector2(landing.X - (float)v.X, landing.Z + (float)v.Y).Length() < 60f))
 			{
 				landing.Y = 2f;
 				SpawnImpactFlash(landing);
@@ -467,7 +467,7 @@ public partial class SimHost : Godot.Node3D
 	{
 		// The random offset spans ±2.25 units on each axis, and the splash is lifted to the
 		// sampled wave height.
-		var offset = new Vector2((float)GD.Randf() - 0.5f, (float)GD.Randf() - 0.5f) * 4.5f;
+		var offset = new Vector2(GD.Randf() - 0.5f, GD.Randf() - 0.5f) * 4.5f;
 		var pos = new Vector2(near.X + offset.X, near.Z + offset.Y);
 		float y = Ocean.SampleSurfaceHeight(pos, _renderTime);
 		var spawn = new Vector3(pos.X, y, pos.Y);
@@ -479,7 +479,7 @@ public partial class SimHost : Godot.Node3D
 	{
 		// Tiny localized burst right above the water's surface for a shell
 		// landing near a vessel — short pop, no plume.
-		var offset = new Vector2((float)GD.Randf() - 0.5f, (float)GD.Randf() - 0.5f) * 2.5f;
+		var offset = new Vector2(GD.Randf() - 0.5f, GD.Randf() - 0.5f) * 2.5f;
 		var spawn = new Vector3(near.X + offset.X, near.Y, near.Z + offset.Y);
 		FxLib.Spawn(this, "impact_flash", spawn);
 		PlayAt(_splashSound, spawn, 4000f, -6f);

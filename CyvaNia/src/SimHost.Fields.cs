@@ -20,11 +20,11 @@ public partial class SimHost : Node3D
     private int _timeScale = 1;
     private readonly List<Node3D> _buoyNodes = new();
     private readonly Dictionary<int, MeshInstance3D> _wakes = new();
-    private readonly Dictionary<int, (MeshInstance3D tail, Vector2 lastXY)> _torpedoTrails = new();
+    private readonly Dictionary<int, (MeshInstance3D Streak, Vector2 Tail)> _torpedoTrails = new();
     private readonly Dictionary<int, MeshInstance3D> _contactMarkers = new();
     private readonly Dictionary<int, MeshInstance3D> _headingChevrons = new();
-    /// <summary>Nav points shown to the player: kind, sea position and node.</summary>
-    private readonly List<(string Kind, double X, double Y, Node3D Node)> _navPoints = new();
+    /// <summary>Nav points shown to the player: name, sea position and node.</summary>
+    private readonly List<(string Name, double X, double Y, Node3D Node)> _navPoints = new();
     private Dictionary<string, AircraftSpec> _aircraftSpecs = new();
     private readonly Dictionary<int, Node3D> _aircraftNodes = new();
     private readonly Dictionary<int, MeshInstance3D> _aircraftMarkers = new();
@@ -40,7 +40,7 @@ public partial class SimHost : Node3D
     /// </summary>
     private readonly Dictionary<(int, string), int> _gunLastFiring = new();
     private readonly Dictionary<int, AudioStreamPlayer3D> _engineSounds = new();
-    private ulong _seed = 1;
+    private ulong _seed = SimSeed;
     private int _humanPlayers = 1;
     // Network play: _slotMap pairs each player seat with its vessel;
     // _netSlot is this machine's seat.
@@ -77,7 +77,7 @@ public partial class SimHost : Node3D
     private readonly Dictionary<int, (float Elapsed, float LaunchY)> _climbOut = new();
     private readonly HashSet<string> _reportedMissingMarkers = new();
 
-    private readonly Dictionary<int, (int CarrierId, string AircraftId, int Remaining, Vector3 LastPos)> _recoveryWatch = new();
+    private readonly Dictionary<int, (int CarrierId, string SpecId, int Side, Vector3 EntryLocal)> _recoveryWatch = new();
     /// <summary>Recoveries being shown on a carrier's deck.</summary>
     private readonly List<RecoveryShow> _recoveryShows = new();
     private readonly Dictionary<int, Dictionary<int, Node3D>> _parkedPlanes = new();
@@ -138,8 +138,8 @@ public partial class SimHost : Node3D
         public float EmitTimer;
         public int NextSlot;
         public int ColourStep;
-        public float Speed = 115f;
-        public float Spacing = 40f;
+        public float Speed = TracerFlowSpeed;
+        public float Spacing = TracerRoundSpacing;
     }
 
     private sealed class TurretRig

@@ -124,7 +124,7 @@ namespace CyvaNia
                     if (_renderTime - _lastAaReport > 0.4)
                     {
                         _lastAaReport = _renderTime;
-                        PlayAt(_splashSound, muzzle, OceanZoneRadius, -6f);
+                        PlayAt(_splashSound, muzzle, 1500f, -6f);
                     }
                 }
 
@@ -432,7 +432,7 @@ namespace CyvaNia
                 float u = round.Dist / round.MaxDist;
                 // OffA and OffB lie in [-1, 1). The drift therefore grows linearly from nothing at
                 // the muzzle to at most 3.5 units on each perpendicular axis at MaxDist.
-                Vector3 wobble = (round.PerpA * round.OffA + round.PerpB * round.OffB) * 3.5f * u;
+                Vector3 wobble = (round.PerpA * round.OffA + round.PerpB * round.OffB) * TracerSpreadRadius * u;
                 // The mesh is a unit box, so the basis columns size it as thickness × thickness ×
                 // dashLength, with the long edge along the flight direction.
                 round.Mesh.GlobalTransform = new Transform3D(round.Orient, round.Origin + round.Dir * round.Dist + wobble);
@@ -577,9 +577,9 @@ namespace CyvaNia
                     }
                     else if (hasTarget)
                     {
-                        Vector3 delta2 = target - turret.GlobalPosition;
-                        targetYaw = Mathf.Atan2(-delta2.Z, delta2.X) - node.Rotation.Y;
-                        float horizDist = new Vector2(delta2.X, delta2.Z).Length();
+                        Vector3 toTarget = target - turret.GlobalPosition;
+                        targetYaw = Mathf.Atan2(-toTarget.Z, toTarget.X) - node.Rotation.Y;
+                        float horizDist = new Vector2(toTarget.X, toTarget.Z).Length();
                         targetPitch = muzzleVelocity > 0
                             // Lead elevation: where the round must actually be
                             // aimed at this range, by the same solution that
@@ -589,7 +589,7 @@ namespace CyvaNia
                                               muzzleVelocity),
                                           TurretMaxDepression,
                                           TurretMaxElevation)
-                            : Mathf.Clamp(Mathf.Atan2(delta2.Y, horizDist),
+                            : Mathf.Clamp(Mathf.Atan2(toTarget.Y, horizDist),
                                           TurretMaxDepression,
                                           TurretMaxElevation);
                     }
