@@ -72,7 +72,7 @@ public sealed class AiSpec
         public double ScatterSeconds { get; set; }
     }
 
-    /// <summary>Torpedo-run submarine personality (DESIGN §2): stalk a surface contact,
+    /// <summary>Torpedo-run submarine personality: stalk a surface contact,
     /// sprint to range, launch a spread oriented along the heading, then break off. Every
     /// field has a default at the property; AiLoader.Load still rejects out-of-range
     /// values.</summary>
@@ -93,7 +93,7 @@ public sealed class AiSpec
         public double LaunchArc { get; set; } = 0.6;
         /// <summary>Metres — a standoff inside <see cref="LaunchRange"/>; must not exceed it.</summary>
         public double PointBlankRange { get; set; } = 350.0;
-        /// <summary>Torpedoes fired per launch (DESIGN §2.1 — two per launch).</summary>
+        /// <summary>Torpedoes fired per launch (two per launch).</summary>
         public int SpreadCount { get; set; } = 2;
         /// <summary>Radians — lateral angle between adjacent spread torpedoes.</summary>
         public double SpreadAngle { get; set; } = 0.035;

@@ -3,8 +3,7 @@ using YamlDotNet.Serialization;
 namespace CyvaNia.Sim.Data;
 
 /// <summary>
-/// Manual-mapping loader for <c>data/vessels/*.yaml</c> (SCHEMA.md §11 — the v2 reshape declared
-/// <c>data/SCHEMA.md</c> the authority; v1 cutover fails loud). Parses YAML into
+/// Manual-mapping loader for <c>data/vessels/*.yaml</c> (schema v2; a v1 file fails loud). Parses YAML into
 /// <see cref="VesselSpec"/> and runs structural
 /// validation (throws DataException — load phase, fix and re-run). Does NOT bind names to
 /// the loaded content set — that is <c>ContentServices</c>' labelled startup pass.
