@@ -106,7 +106,7 @@ public sealed class ReplayPlayer
     public IReadOnlyDictionary<int, string>? NetSlotVessels { get; private set; }
 
     /// <summary>The helm assist factor the run was played with; 1 (off) when the header has none.</summary>
-    public double HelmAssist { get; private set; } = 1.0;
+    public double HelmAssist { get; private set; } = SetHelmAssistCommand.Off;
 
     /// <summary>The footer's tick — the run's end; null on an interrupted recording.</summary>
     public long? EndTick { get; private set; }

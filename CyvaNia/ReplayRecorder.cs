@@ -41,7 +41,7 @@ public sealed class ReplayRecorder : IDisposable
                           IReadOnlyList<int>? netHumanSlots = null,
                           // The joining player's chosen class per slot.
                           IReadOnlyDictionary<int, string>? netSlotVessels = null,
-                          double helmAssist = 1.0)
+                          double helmAssist = SetHelmAssistCommand.Off)
     {
         // Pruned before the new file exists, so this run's own file is never deleted.
         Directory.CreateDirectory(directory);
@@ -79,7 +79,7 @@ public sealed class ReplayRecorder : IDisposable
         // The joining players' chosen classes per slot; omitted on single-player replays.
         if (netSlotVessels is { Count: > 0 }) header["net_slot_vessels"] = netSlotVessels;
         // The helm assist factor the run was played with; omitted when off.
-        if (helmAssist != 1.0) header["helm_assist"] = helmAssist;
+        if (helmAssist != SetHelmAssistCommand.Off) header["helm_assist"] = helmAssist;
         // The header goes first. If it fails to write, WriteLine disposes and the recording stays
         // off.
         WriteLine(header);
