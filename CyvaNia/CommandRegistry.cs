@@ -27,7 +27,7 @@ public sealed class CommandRegistry
 	private sealed record Command(string Name, string Help, CommandHandler Handler);
 
 	private readonly SortedDictionary<string, Command> _commands =
-		new(System.StringComparer.Ordinal);
+		new(StringComparer.Ordinal);
 	private readonly List<string> _history = [];
 
 	public CommandRegistry()
@@ -75,7 +75,7 @@ public sealed class CommandRegistry
 		_history.Add(line);
 		// A null separator splits on any whitespace, and empty entries are dropped, so "seed   42"
 		// gives args ["42"]. parts[0] exists because the line is non-blank.
-		var parts = line.Trim().Split((char[])null, System.StringSplitOptions.RemoveEmptyEntries);
+		var parts = line.Trim().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 		string name = parts[0].ToLowerInvariant();
 		string[] args = parts.Skip(1).ToArray();
 
@@ -88,7 +88,7 @@ public sealed class CommandRegistry
 		{
 			return c.Handler(args);
 		}
-		catch (System.Exception e)
+		catch (Exception e)
 		{
 			// A handler that throws must not kill the console or the player's game — it's a debug
 			// tool, and a half-built command's stack trace belongs in the status line, not the log
@@ -104,7 +104,7 @@ public sealed class CommandRegistry
 	public IReadOnlyList<string> Matching(string prefix)
 	{
 		string p = (prefix ?? "").Trim().ToLowerInvariant();
-		return _commands.Keys.Where(k => k.StartsWith(p, System.StringComparison.Ordinal)).ToArray();
+		return _commands.Keys.Where(k => k.StartsWith(p, StringComparison.Ordinal)).ToArray();
 	}
 
 	/// <summary>The result of completing a line.</summary>
@@ -134,7 +134,7 @@ public sealed class CommandRegistry
 		if (text.Contains(' '))
 		{
 			// Past the first word there's nothing sensible to match against — see the remarks.
-			return new AutocompleteResult(text, System.Array.Empty<string>());
+			return new AutocompleteResult(text, Array.Empty<string>());
 		}
 
 		var matches = Matching(text);

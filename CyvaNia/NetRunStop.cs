@@ -231,7 +231,7 @@ public static class NetSpeed
         // NaN, zero and negative rates fall back to 1.0, not to Min. Infinity clamps to 8. 0.01
         // gives 0.25 and 9.9 gives 8.
         if (double.IsNaN(announced) || announced <= 0) return Fallback;
-        return System.Math.Clamp(announced, Min, Max);
+        return Math.Clamp(announced, Min, Max);
     }
 
     /// <summary>True when the announcement is not the rate this observer will run at —
