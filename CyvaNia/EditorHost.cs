@@ -89,7 +89,7 @@ public partial class EditorHost : Node3D {
 
     private void NewMission() {
         _mission = new MissionSpec {
-            Id = "new_mission", Schema = 1, DisplayName = "New Mission",
+            Id = "new_mission", Schema = MissionLoader.SupportedSchema, DisplayName = "New Mission",
             Map = new MissionSpec.MapSpec { Size = 8000, SeaState = 1 },
             Player = new MissionSpec.PlayerSpec { Vessel = "uboat_type7", Heading = Mathf.Pi / 2 },
             Objectives = new MissionSpec.ObjectivesSpec { Win = "sink_all_targets", Lose = "player_sunk" },

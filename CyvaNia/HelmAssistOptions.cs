@@ -33,13 +33,13 @@ public static class HelmAssistOptions
             // CurrentFactor resolvable.
             return new HelmSpec
             {
-                Schema = 1,
+                Schema = HelmLoader.SupportedSchema,
                 Assist = new HelmSpec.AssistSpec
                 {
                     Default = "off",
                     Presets = new List<HelmSpec.PresetSpec>
                     {
-                        new HelmSpec.PresetSpec { Id = "off", Label = "Off", Factor = 1.0 },
+                        new HelmSpec.PresetSpec { Id = "off", Label = "Off", Factor = HelmLoader.OffFactor },
                     },
                 },
             };
