@@ -931,8 +931,7 @@ public partial class Menu : Control
 					Text = KeyBindings.KeyLabel(KeyBindings.ReadKey(def.Action)),
 					CustomMinimumSize = new Vector2(140, 0),
 				};
-				string action = def.Action;
-				button.Pressed += () => BeginListening(action, button);
+				button.Pressed += () => BeginListening(def.Action, button);
 				row.AddChild(button);
 				list.AddChild(row);
 			}
