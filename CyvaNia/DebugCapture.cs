@@ -147,11 +147,11 @@ public partial class DebugCapture : Node
             // The fps sidecar is written even when the PNG grab is skipped or has been disabled.
             File.WriteAllText($"{_dir}/fps_{_captures}.txt", Engine.GetFramesPerSecond().ToString());
             // Flagship state sidecar: position, yaw and the parent's debug counts.
-            if (GetTree().GetFirstNodeInGroup("flagship") is Node3D fs)
+            if (GetTree().GetFirstNodeInGroup("flagship") is Node3D flagship)
             {
                 var counts = (Godot.Collections.Dictionary)GetParent().Call("GetDebugCounts");
                 File.WriteAllText($"{_dir}/flagship_{_captures}.txt",
-                    $"pos={fs.Position} yaw={fs.Rotation.Y:F3} vessels={counts["vessels"]} "
+                    $"pos={flagship.Position} yaw={flagship.Rotation.Y:F3} vessels={counts["vessels"]} "
                     + $"torpedoes={counts["torpedoes"]} aircraft={counts["aircraft"]} "
                     + $"plane={counts["aircraft_pos"]} player_hp={counts["player_hp"]} aa_firing={counts["aa_firing"]}");
             }

@@ -156,18 +156,18 @@ namespace CyvaNia
             // The last rollingOut ranks get no seat. A negative rollingOut counts as 0, and a
             // rollingOut at or above the count leaves no seats.
             int rowCapacity = Math.Max(0, order.Count - Math.Max(0, rollingOut));
-            int grid = 0;
+            int spot = 0;
             for (int rank = 0; rank < order.Count; rank++)
             {
                 int index = order[rank];
-                // Reserved spots are skipped here. grid only advances past a spot once it is
+                // Reserved spots are skipped here. The spot index only advances past a spot once it is
                 // reserved or handed out, so no spot is given twice.
-                while (grid < parkSpots.Count && (reserved?.Contains(grid) ?? false))
+                while (spot < parkSpots.Count && (reserved?.Contains(spot) ?? false))
                 {
-                    grid++;
+                    spot++;
                 }
 
-                if (rank >= rowCapacity || grid >= parkSpots.Count)
+                if (rank >= rowCapacity || spot >= parkSpots.Count)
                 {
                     // Seatless airframes are still emitted, so the result has one entry per
                     // rearming airframe. Entries are in rank order, not input order, and index
@@ -176,8 +176,8 @@ namespace CyvaNia
                     continue;
                 }
 
-                builder.Add(new DeckParkSeat(index, rearming[index].AircraftSpecId, grid, new DeckPose(parkSpots[grid], deckYaw, 0d, 0d)));
-                grid++;
+                builder.Add(new DeckParkSeat(index, rearming[index].AircraftSpecId, spot, new DeckPose(parkSpots[spot], deckYaw, 0d, 0d)));
+                spot++;
             }
 
             return builder.ToImmutable();

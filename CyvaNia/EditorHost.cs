@@ -955,9 +955,9 @@ public partial class EditorHost : Node3D {
         foreach (TerrainPreview.RockPreview rock in _previewRocks) {
             // World metres to texel, truncated. Example: OriginX -4000, CellSize 20 and rock X 100
             // give column 205. Dot pixels outside the image are skipped below.
-            int ppx = (int)((rock.X - field.OriginX) / field.CellSize), ppy = (int)((rock.Y - field.OriginY) / field.CellSize);
-            for (int y = ppy - 1; y <= ppy + 1; y++)
-                for (int x = ppx - 1; x <= ppx + 1; x++)
+            int dotX = (int)((rock.X - field.OriginX) / field.CellSize), dotY = (int)((rock.Y - field.OriginY) / field.CellSize);
+            for (int y = dotY - 1; y <= dotY + 1; y++)
+                for (int x = dotX - 1; x <= dotX + 1; x++)
                     if (x >= 0 && y >= 0 && x < field.CountX && y < field.CountY)
                         img.SetPixel(x, field.CountY - 1 - y, rockDot);
         }
