@@ -10,9 +10,9 @@ namespace CyvaNia;
 /// </summary>
 public static class Ocean
 {
-    // x, y = step direction (normalized in use); z = steepness; w = wavelength (metres).
+    // x, y = travel direction (normalized in use); z = steepness; w = wavelength (metres).
     // The designed swell; the applied set is this scaled by the sea-state multiplier:
-    // SetSeaState rewrites _activeWaves, and every shader grant afterwards reads THAT, never this.
+    // SetSeaState rewrites _activeWaves, and ApplyTo and the samplers read THAT, never this.
     public static readonly Vector4[] Waves =
     {
         new(1.0f, 0.15f, 0.14f, 143.0f),
@@ -21,14 +21,12 @@ public static class Ocean
         new(0.82f, 0.57f, 0.025f, 12.5f),
     };
 
-    // What the surface shader and both samplers are GRANTED. Defaults to the designed
-    // swell so a match that never announces a sea state — every record-mode run,
-    // every observer finding —
-    // renders exactly what it always did; SetSeaState scales it once, from the
-    // announce.
+    // What the surface shader and both samplers are given. Defaults to the designed
+    // swell, so a run that never calls SetSeaState renders exactly the designed swell;
+    // SetSeaState scales it once, from the mission's sea state.
     private static Vector4[] _activeWaves = Waves;
 
-    /// <summary>Scales the designed swell by the mission's sea-state multiplier and grants it
+    /// <summary>Scales the designed swell by the mission's sea-state multiplier and hands it
     /// to the shader. Called from SimHost._Ready once the mission's sea state has been read.</summary>
     public static void SetSeaState(ShaderMaterial material, float seaState)
     {
@@ -46,9 +44,9 @@ public static class Ocean
         material.SetShaderParameter("waves", _activeWaves);
     }
 
-    /// <summary>Hands the currently designated swell to a freshly restyled material. The swell is
-    /// session-stable, but on-site materials outlive the ocean's FIRST designation — a reload
-    /// stamping a new designation into every plane would MIX states across planes.</summary>
+    /// <summary>Hands the current wave set to a newly created material. The set is fixed for the
+    /// session, and a material keeps the set it was handed: SetSeaState updates only its own
+    /// material, so a second call mid-session would MIX wave sets across materials.</summary>
     public static void ApplyTo(ShaderMaterial material)
         => material.SetShaderParameter("waves", _activeWaves);
 
