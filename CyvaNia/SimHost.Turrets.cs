@@ -520,14 +520,14 @@ namespace CyvaNia
         private void UpdateTurretTraverse(VesselSnapshot vessel, Node3D node, double delta)
         {
             // Specs absent from TurretNodeMap never traverse their surface turrets.
-            if (vessel.Mounts.IsDefaultOrEmpty || !TurretNodeMap.TryGetValue(vessel.SpecId, out Dictionary<string, string[]> spec))
+            if (vessel.Mounts.IsDefaultOrEmpty || !TurretNodeMap.TryGetValue(vessel.SpecId, out Dictionary<string, string[]> turrets))
             {
                 return;
             }
 
             foreach (MountSnapshot mount in vessel.Mounts)
             {
-                if (!mount.CanEngageSurface || !spec.TryGetValue(mount.HardpointId, out string[] turretNames))
+                if (!mount.CanEngageSurface || !turrets.TryGetValue(mount.HardpointId, out string[] turretNames))
                 {
                     continue;
                 }
