@@ -356,7 +356,7 @@ public partial class SimHost
                 {
                     var launchPoint = _vesselNodes.TryGetValue(carrier.Id, out var carrierNode)
                         ? carrierNode.GetNodeOrNull<Node3D>(DeckMarkers.LaunchPoint) : null;
-                    // Elapsed starts at 0; without a carrier node or launch marker the climb
+                    // Progress starts at 0; without a carrier node or launch marker the climb
                     // starts from height 15.
                     _climbOut[aircraft.Id] = (0f, launchPoint?.GlobalPosition.Y ?? 15f);
                 }
@@ -395,8 +395,8 @@ public partial class SimHost
             // to its sim altitude, nose tilted up at first.
             if (_climbOut.TryGetValue(aircraft.Id, out var climb))
             {
-                // Elapsed is a 0..1 fraction, so the climb takes 3.5 s of process time.
-                float t = climb.Elapsed + (float)GetProcessDeltaTime() / ClimbOutSeconds;
+                // Progress is a 0..1 fraction, so the climb takes 3.5 s of process time.
+                float t = climb.Progress + (float)GetProcessDeltaTime() / ClimbOutSeconds;
                 if (t >= 1f) _climbOut.Remove(aircraft.Id);
                 else
                 {

@@ -74,7 +74,7 @@ public partial class SimHost : Node3D
     private readonly Dictionary<int, Node3D> _thrownDcNodes = new();
     private readonly Dictionary<int, Dictionary<int, Node3D>> _deckPlanes =
         new();
-    private readonly Dictionary<int, (float Elapsed, float LaunchY)> _climbOut = new();
+    private readonly Dictionary<int, (float Progress, float LaunchY)> _climbOut = new();
     private readonly HashSet<string> _reportedMissingMarkers = new();
 
     private readonly Dictionary<int, (int CarrierId, string SpecId, int Side, Vector3 EntryLocal)> _recoveryWatch = new();
