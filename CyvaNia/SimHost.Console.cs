@@ -30,7 +30,7 @@ public partial class SimHost
 		// v²/g is the no-drag range at 45° elevation on flat ground. For example, 300 m/s gives
 		// 90000 / 9.81 ≈ 9174 m. The reported range is the smaller of this and the spec's Range.
 		double ballisticRange = weapon.Gun.MuzzleVelocity * weapon.Gun.MuzzleVelocity / 9.81;
-		dict["effective_range"] = System.Math.Min(weapon.Gun.Range, ballisticRange);
+		dict["effective_range"] = Math.Min(weapon.Gun.Range, ballisticRange);
 		// This includes any other vessel, whatever its side, that is no deeper than ScopeMaxDepth.
 		// Ordering by squared distance avoids a square root per vessel; only the chosen one is
 		// rooted below.
@@ -39,7 +39,7 @@ public partial class SimHost
 			.OrderBy(v => Sq(v.X - player.X) + Sq(v.Y - player.Y)).FirstOrDefault();
 		// target_range is absent when no vessel passes the depth filter.
 		if (nearest != null)
-			dict["target_range"] = System.Math.Sqrt(Sq(nearest.X - player.X) + Sq(nearest.Y - player.Y));
+			dict["target_range"] = Math.Sqrt(Sq(nearest.X - player.X) + Sq(nearest.Y - player.Y));
 		return dict;
 	}
 

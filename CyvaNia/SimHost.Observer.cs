@@ -18,7 +18,7 @@ public partial class SimHost : Node3D
     /// Where the sea view is anchored: the camera rig while observing, otherwise the
     /// player's own vessel (null when neither exists).
     /// </summary>
-    private Godot.Vector3? SeaAnchor()
+    private Vector3? SeaAnchor()
     {
         // While observing, the camera rig wins over the player's vessel, even if that vessel has a
         // node.
@@ -107,7 +107,7 @@ public partial class SimHost : Node3D
 
     /// <summary>The pointer ray projected onto the sea plane, in simulation coordinates
     /// (x = east, y = north); <c>valid</c> is false when the ray never reaches the sea.</summary>
-    public Godot.Collections.Dictionary ScreenToSeaAnyZoom(Godot.Vector2 screenPos)
+    public Godot.Collections.Dictionary ScreenToSeaAnyZoom(Vector2 screenPos)
     {
         var hit = new Godot.Collections.Dictionary { ["valid"] = false, ["x"] = 0.0, ["y"] = 0.0 };
         var camera = GetViewport().GetCamera3D();
@@ -130,7 +130,7 @@ public partial class SimHost : Node3D
     /// <summary>What a click lands on: the nearest hostile hull's id within a zoom-scaled screen
     /// radius of the pointer, or empty. Hostile means "not the player's side"; with side 0
     /// anything but the player's own vessel counts.</summary>
-    public Godot.Collections.Dictionary PickHostile(Godot.Vector2 screenPos)
+    public Godot.Collections.Dictionary PickHostile(Vector2 screenPos)
     {
         var result = new Godot.Collections.Dictionary();
         var camera = GetViewport().GetCamera3D();
@@ -281,7 +281,7 @@ public partial class SimHost : Node3D
 
     public Node3D? GetPlayerVesselNode() => _vesselNodes.GetValueOrDefault(PlayerVesselId);
 
-    public float SampleWaveHeight(Godot.Vector2 xz) => Ocean.SampleHeight(xz, _renderTime);
+    public float SampleWaveHeight(Vector2 xz) => Ocean.SampleHeight(xz, _renderTime);
 
     /// <summary>Bearing and range from the player's vessel to the nearest hostile vessel, plus the
     /// bearing that intercepts it at the player's torpedo speed (the plain bearing when no

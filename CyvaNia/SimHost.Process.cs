@@ -11,7 +11,7 @@ using System.Linq;
 
 namespace CyvaNia;
 
-public partial class SimHost : Godot.Node3D
+public partial class SimHost : Node3D
 {
 	public override void _Process(double delta)
 	{
