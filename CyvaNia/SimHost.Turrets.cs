@@ -793,8 +793,8 @@ namespace CyvaNia
         /// <summary>The active compression for the clock readout.</summary>
         public int GetTimeScale() => IsObserving ? _observer.Speed : _timeScale;
 
-        /// <summary>The room clock's simulated-seconds-per-wall-second, zero until
-        /// the first step lands.</summary>
+        /// <summary>The room clock's simulated-seconds-per-wall-second, 1 until
+        /// a relay start sets it.</summary>
         public double GetNetSpeed() => _netSpeed;
 
         /// <summary>Turn rate of the player's hull, from its vessel spec. Zero, with a

@@ -480,8 +480,8 @@ public partial class SimHost : Node3D
 
         var multimesh = _arcDashes!.Multimesh;
         var count = 0;
-        // Only even samples are placed, so the gaps read as dashes. With ArcSamples = 40 there are
-        // 21 dashes at t = 0, 2/40, … 40/40 of the flight. The count guard keeps writes inside the
+        // Only even samples are placed, so the gaps read as dashes. With ArcSamples = 64 there are
+        // 33 dashes at t = 0, 2/64, … 64/64 of the flight. The count guard keeps writes inside the
         // multimesh's instance buffer.
         for (var i = 0; i <= ArcSamples && count < multimesh.InstanceCount; i++)
         {
