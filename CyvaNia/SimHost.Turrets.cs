@@ -520,14 +520,14 @@ namespace CyvaNia
         private void UpdateTurretTraverse(VesselSnapshot vessel, Node3D node, double delta)
         {
             // Specs absent from TurretNodeMap never traverse their surface turrets.
-            if (vessel.Mounts.IsDefaultOrEmpty || !TurretNodeMap.TryGetValue(vessel.SpecId, out Dictionary<string, string[]> spec))
+            if (vessel.Mounts.IsDefaultOrEmpty || !TurretNodeMap.TryGetValue(vessel.SpecId, out Dictionary<string, string[]> turrets))
             {
                 return;
             }
 
             foreach (MountSnapshot mount in vessel.Mounts)
             {
-                if (!mount.CanEngageSurface || !spec.TryGetValue(mount.HardpointId, out string[] turretNames))
+                if (!mount.CanEngageSurface || !turrets.TryGetValue(mount.HardpointId, out string[] turretNames))
                 {
                     continue;
                 }
@@ -793,8 +793,8 @@ namespace CyvaNia
         /// <summary>The active compression for the clock readout.</summary>
         public int GetTimeScale() => IsObserving ? _observer.Speed : _timeScale;
 
-        /// <summary>The room clock's simulated-seconds-per-wall-second, zero until
-        /// the first step lands.</summary>
+        /// <summary>The room clock's simulated-seconds-per-wall-second, 1 until
+        /// a relay start sets it.</summary>
         public double GetNetSpeed() => _netSpeed;
 
         /// <summary>Turn rate of the player's hull, from its vessel spec. Zero, with a
