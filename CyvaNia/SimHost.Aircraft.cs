@@ -245,14 +245,14 @@ public partial class SimHost
             // A show only advances while its carrier is being processed here, so it freezes if the
             // carrier's deck markers are missing.
             show.Elapsed += dt;
-            if (show.Elapsed < 4.5)
+            if (show.Elapsed < DeckCycle.ApproachSeconds)
             {
-                ApplyDeckPose(show.Node, DeckCycle.ApproachPose(show.Entry, touchdownV, show.Elapsed / 4.5));
+                ApplyDeckPose(show.Node, DeckCycle.ApproachPose(show.Entry, touchdownV, show.Elapsed / DeckCycle.ApproachSeconds));
                 continue;
             }
             // The approach lasts 4.5 s and the rollout 3.5 s; Elapsed 6.25 gives rollout 0.5. The
             // show ends at 8 s.
-            double rollout = (show.Elapsed - 4.5) / 3.5;
+            double rollout = (show.Elapsed - DeckCycle.ApproachSeconds) / DeckCycle.RollOutSeconds;
             var park = show.ParkIndex >= 0 ? carrierNode.GetNodeOrNull<Node3D>(DeckMarkers.ParkSpot(show.ParkIndex)) : null;
             // Without a park cell the rollout ends at the launch point.
             ApplyDeckPose(show.Node, DeckCycle.RollOutPose(touchdownV, launchV, park is null ? launchV : ToDeckVec(park.Position), rollout));
