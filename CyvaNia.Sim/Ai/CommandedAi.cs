@@ -187,7 +187,7 @@ internal sealed class CommandedAi : VesselAi
         state.Torpedoes.Add(new Torpedo(
             state.NextEntityId++, mount.Weapon, self.Id, self.X, self.Y,
             LeadHeading(self, nearestHostile, torpedo.Speed), null, self.Side));
-        TorpedoCooldownTicks = 600;
+        TorpedoCooldownTicks = (int)(TorpedoCooldownSeconds * Scenario.TicksPerSecond);
     }
 
     private static double LeadHeading(Vessel self, Vessel target, double torpedoSpeed)
