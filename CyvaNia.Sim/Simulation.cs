@@ -575,7 +575,7 @@ public sealed class Simulation
         // Dictionary enumeration order is not a stable contract. Sorting by key makes the order of
         // the track table reproducible.
         var trackKeys = from key in _state.DetectionTracks.Keys
-                        orderby key.Item1, key.Item2
+                        orderby key.Observer, key.Target
                         select key;
 
         trackList.AddRange(
