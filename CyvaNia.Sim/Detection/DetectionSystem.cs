@@ -109,14 +109,13 @@ internal static class DetectionSystem
         // than sea level.
         double fromElevation = Math.Max(PeriscopeHeadHeight, observer.Spec.MastHeight - observer.Depth);
         double toElevation = Math.Max(0.0, target.Spec.ProfileHeight - target.Depth);
-        bool blocked = query.SegmentCast(
+        return !query.SegmentCast(
             observer.X,
             observer.Y,
             fromElevation,
             target.X,
             target.Y,
             toElevation);
-        return !blocked;
     }
 }
 

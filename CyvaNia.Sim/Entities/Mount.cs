@@ -95,8 +95,7 @@ internal sealed class Mount
         }
         // Reached when DefaultMode is absent or matches none of the exact, case-sensitive strings
         // above.
-        var isAimedOrGuided = weapon.Type is "torpedo" or "depth_charge";
-        if (isAimedOrGuided) return FireMode.Direct;
+        if (weapon.Type is "torpedo" or "depth_charge") return FireMode.Direct;
         if (weapon.Aa is not null) return FireMode.Auto;
         return FireMode.Targeted; // guns default targeted unless they also declare AA
     }

@@ -432,10 +432,9 @@ internal sealed class Vessel
                 torpLoaded = m.LoadedTubes;
                 torpTubes = m.Weapon.Tubes;
                 torpReserve = m.AvailableReserve;
-                int selTicks = m.EffectiveReloadTicks;
                 // With 90 reload ticks and 30 left, progress is about 0.667. It is 0 when not
                 // reloading.
-                torpSelProgress = m.ReloadTicksLeft > 0 ? 1.0 - (double)m.ReloadTicksLeft / selTicks : 0;
+                torpSelProgress = m.ReloadTicksLeft > 0 ? 1.0 - (double)m.ReloadTicksLeft / m.EffectiveReloadTicks : 0;
                 break;
             }
         }
@@ -445,8 +444,7 @@ internal sealed class Vessel
         var builder = System.Collections.Immutable.ImmutableArray.CreateBuilder<MountSnapshot>(Mounts.Count);
         foreach (var m in Mounts)
         {
-            int mountReload = m.EffectiveReloadTicks;
-            double mountProgress = m.ReloadTicksLeft > 0 ? 1.0 - (double)m.ReloadTicksLeft / mountReload : 0;
+            double mountProgress = m.ReloadTicksLeft > 0 ? 1.0 - (double)m.ReloadTicksLeft / m.EffectiveReloadTicks : 0;
             builder.Add(new MountSnapshot(
                 m.HardpointId,
                 m.Weapon.Id,
