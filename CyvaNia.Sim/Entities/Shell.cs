@@ -50,7 +50,7 @@ internal sealed class Shell
         Vz = vz;
     }
 
-    // depth <1 (or below water) + within target hull AABB (unrotated approx)
+    // depth ≤ 1 + within the target's hull rectangle, turned to its heading
     public bool Hits(Vessel vessel)
     {
         // A shell never hits the vessel that fired it.

@@ -51,7 +51,7 @@ internal sealed class Vessel
     // ---- identity / data ----
     public int Id { get; }
     public VesselSpec Spec { get; }
-    /// <summary>0 or 1 — force membership for per-side/per-group metrics.</summary>
+    /// <summary>Force membership for per-side/per-group metrics; side 0 is hostile to every side.</summary>
     public int Side { get; }
     /// <summary>Shared reserve ammo (item code → count), aliased by same-ammo Mounts.</summary>
     public Dictionary<string, int> AmmoPool { get; }
