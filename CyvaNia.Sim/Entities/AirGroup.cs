@@ -17,12 +17,12 @@ internal sealed class AirGroup
     // human expresses intent (the original geometry, back when the orbit was the wing's base behaviour).
     private const double OrbitRadius = 1200;
 
-    private readonly Data.VesselSpec.AirGroupSpec.DeckSpec _deck;
+    private readonly VesselSpec.AirGroupSpec.DeckSpec _deck;
     private readonly Spot[] _spots;
     private readonly int _rollTicks, _cadenceInterval, _rearmTicks;
-    private readonly Data.VesselSpec.AirGroupSpec.LaunchWindSpec _launchWind;
+    private readonly VesselSpec.AirGroupSpec.LaunchWindSpec _launchWind;
     private readonly Dictionary<string, int> _stock = new();
-    private readonly Dictionary<string, Data.AircraftSpec> _specs = new();
+    private readonly Dictionary<string, AircraftSpec> _specs = new();
     private readonly List<WingLaunch> _pending = new();
     private readonly List<RearmEntry> _rearm = new();
     private readonly List<int> _marshal = new();
@@ -31,7 +31,7 @@ internal sealed class AirGroup
     private int _waveOffs;
     private string _holdReason = "";
 
-    public AirGroup(Data.VesselSpec.AirGroupSpec spec, IReadOnlyDictionary<string, Data.AircraftSpec> aircraft,
+    public AirGroup(VesselSpec.AirGroupSpec spec, IReadOnlyDictionary<string, AircraftSpec> aircraft,
         string vesselId)
     {
         _deck = spec.Deck; _launchWind = spec.LaunchWind;
@@ -44,7 +44,7 @@ internal sealed class AirGroup
         foreach (var (typeId, count) in spec.Stock)
         {
             if (!aircraft.TryGetValue(typeId, out var a))
-                throw new Data.DataException(vesselId,
+                throw new DataException(vesselId,
                     $"air_group stocks unknown aircraft '{typeId}' — not in the provided aircraft specs");
             _stock[typeId] = count;
             _specs[typeId] = a;
@@ -307,14 +307,14 @@ internal sealed class AirGroup
         /// </summary>
         public int RollTicksLeft;
         public bool Occupied { get; private set; }
-        public Data.AircraftSpec Type { get; private set; } = null!;
+        public AircraftSpec Type { get; private set; } = null!;
         public int WingId { get; private set; }
         public int Side { get; private set; }
         public WingOrder Order { get; private set; }
         /// <summary>A second-pass launch's recovered route — null for a first pass, whose
         /// route is built from the order at <c>Launch</c>.</summary>
         public IReadOnlyList<(double X, double Y)>? RouteOverride { get; private set; }
-        public void Occupy(Data.AircraftSpec type, int wingId, int side, WingOrder order, int rollTicks,
+        public void Occupy(AircraftSpec type, int wingId, int side, WingOrder order, int rollTicks,
             IReadOnlyList<(double X, double Y)>? routeOverride = null)
         {
             Occupied = true; Type = type; WingId = wingId; Side = side; Order = order; RouteOverride = routeOverride;
@@ -343,11 +343,11 @@ internal sealed class AirGroup
     /// per cadence slot — or <paramref name="routeOverride"/> marks a second pass,
     /// launching with the returned route and no new draw from stock (the gate's <c>RouteOverride is not
     /// null || Stock &gt; 0</c>).</summary>
-    private sealed class WingLaunch(int wingId, Data.AircraftSpec type, int side, int count, WingOrder order,
+    private sealed class WingLaunch(int wingId, AircraftSpec type, int side, int count, WingOrder order,
         IReadOnlyList<(double X, double Y)>? routeOverride = null)
     {
         public int WingId { get; } = wingId;
-        public Data.AircraftSpec Type { get; } = type;
+        public AircraftSpec Type { get; } = type;
         public int Side { get; } = side;
         public int CountRemaining { get; set; } = count;
         public WingOrder Order { get; } = order;

@@ -1,10 +1,12 @@
+using CyvaNia.Sim.Data;
+
 namespace CyvaNia.Sim.Entities;
 
 /// <summary>
 /// Sinks a fixed step each 1/30 s tick and detonates once, on seabed contact or at its fuse depth.
 /// </summary>
 internal sealed class DepthCharge {
-    public DepthCharge(int id, CyvaNia.Sim.Data.WeaponSpec weapon, double x, double y, double fuseDepth) {
+    public DepthCharge(int id, WeaponSpec weapon, double x, double y, double fuseDepth) {
         Id = id;
         Weapon = weapon;
         X = x;
@@ -13,7 +15,7 @@ internal sealed class DepthCharge {
     }
 
     public int Id { get; }
-    public CyvaNia.Sim.Data.WeaponSpec Weapon { get; }
+    public WeaponSpec Weapon { get; }
     public double X { get; }
     public double Y { get; }
     public double FuseDepth { get; }
@@ -56,7 +58,7 @@ internal sealed class DepthCharge {
             // Full damage out to half the radius, then linear to zero at the edge. With r = 100, d
             // = 75 gives 2 * (1 - 0.75) = 0.5.
             double falloff = d <= r / 2d ? 1d : 2d * (1d - d / r);
-            vessel.ApplyHit(new CyvaNia.Sim.Data.WeaponSpec.DamageSpec {
+            vessel.ApplyHit(new WeaponSpec.DamageSpec {
                 Penetration = Weapon.Damage.Penetration,
                 Amount = Weapon.Damage.Amount * falloff,
                 Flooding = Weapon.Damage.Flooding * falloff
@@ -81,7 +83,7 @@ public sealed record DetonationSnapshot(double X, double Y, double Depth);
 internal sealed class Mine {
     private int _ticksUntilArmed;
 
-    public Mine(int id, CyvaNia.Sim.Data.WeaponSpec weapon, int ownerSide, double x, double y, double depth) {
+    public Mine(int id, WeaponSpec weapon, int ownerSide, double x, double y, double depth) {
         Id = id;
         Weapon = weapon;
         OwnerSide = ownerSide;
@@ -94,7 +96,7 @@ internal sealed class Mine {
     }
 
     public int Id { get; }
-    public CyvaNia.Sim.Data.WeaponSpec Weapon { get; }
+    public WeaponSpec Weapon { get; }
     public int OwnerSide { get; }
     public double X { get; private set; }
     public double Y { get; private set; }
@@ -109,7 +111,7 @@ internal sealed class Mine {
             _ticksUntilArmed--;
             return;
         }
-        CyvaNia.Sim.Data.WeaponSpec.MineSpec spec = Weapon.Mine;
+        WeaponSpec.MineSpec spec = Weapon.Mine;
         if (spec.Kind == "magnetic") {
             Vessel? attractor = FindAttractor(state, spec.AttractionRadius);
             if (attractor is not null) {
@@ -187,7 +189,7 @@ internal sealed class Mine {
                 continue;
             }
             double falloff = d <= r / 2d ? 1d : 2d * (1d - d / r);
-            vessel.ApplyHit(new CyvaNia.Sim.Data.WeaponSpec.DamageSpec {
+            vessel.ApplyHit(new WeaponSpec.DamageSpec {
                 Penetration = Weapon.Damage.Penetration,
                 Amount = Weapon.Damage.Amount * falloff,
                 Flooding = Weapon.Damage.Flooding * falloff

@@ -387,7 +387,7 @@ internal sealed class Vessel
         // Ship ammo pool: keys folded sorted for stability.
         if (AmmoPool.Count > 0)
         {
-            var ammoKeys = new System.Collections.Generic.List<string>(AmmoPool.Keys);
+            var ammoKeys = new List<string>(AmmoPool.Keys);
             // Ordinal order keeps the fold independent of culture and dictionary enumeration
             // order.
             ammoKeys.Sort(System.StringComparer.Ordinal);
