@@ -27,7 +27,7 @@ internal sealed class Aircraft
     /// <summary>
     /// Movement per tick is Speed × Dt. At a speed of 90, one tick covers 3 units.
     /// </summary>
-    private const double TicksPerSecond = 30d;
+    private const double TicksPerSecond = Scenario.TicksPerSecond;
     private const double Dt = 1d / TicksPerSecond;
 
     /// <summary>
