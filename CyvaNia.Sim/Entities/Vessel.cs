@@ -51,7 +51,7 @@ internal sealed class Vessel
     // ---- identity / data ----
     public int Id { get; }
     public VesselSpec Spec { get; }
-    /// <summary>0 or 1 — force membership for per-side/per-group metrics.</summary>
+    /// <summary>Force membership for per-side/per-group metrics; side 0 is hostile to every side.</summary>
     public int Side { get; }
     /// <summary>Shared reserve ammo (item code → count), aliased by same-ammo Mounts.</summary>
     public Dictionary<string, int> AmmoPool { get; }
@@ -387,7 +387,7 @@ internal sealed class Vessel
         // Ship ammo pool: keys folded sorted for stability.
         if (AmmoPool.Count > 0)
         {
-            var ammoKeys = new System.Collections.Generic.List<string>(AmmoPool.Keys);
+            var ammoKeys = new List<string>(AmmoPool.Keys);
             // Ordinal order keeps the fold independent of culture and dictionary enumeration
             // order.
             ammoKeys.Sort(System.StringComparer.Ordinal);
@@ -432,10 +432,9 @@ internal sealed class Vessel
                 torpLoaded = m.LoadedTubes;
                 torpTubes = m.Weapon.Tubes;
                 torpReserve = m.AvailableReserve;
-                int selTicks = m.EffectiveReloadTicks;
                 // With 90 reload ticks and 30 left, progress is about 0.667. It is 0 when not
                 // reloading.
-                torpSelProgress = m.ReloadTicksLeft > 0 ? 1.0 - (double)m.ReloadTicksLeft / selTicks : 0;
+                torpSelProgress = m.ReloadTicksLeft > 0 ? 1.0 - (double)m.ReloadTicksLeft / m.EffectiveReloadTicks : 0;
                 break;
             }
         }
@@ -445,8 +444,7 @@ internal sealed class Vessel
         var builder = System.Collections.Immutable.ImmutableArray.CreateBuilder<MountSnapshot>(Mounts.Count);
         foreach (var m in Mounts)
         {
-            int mountReload = m.EffectiveReloadTicks;
-            double mountProgress = m.ReloadTicksLeft > 0 ? 1.0 - (double)m.ReloadTicksLeft / mountReload : 0;
+            double mountProgress = m.ReloadTicksLeft > 0 ? 1.0 - (double)m.ReloadTicksLeft / m.EffectiveReloadTicks : 0;
             builder.Add(new MountSnapshot(
                 m.HardpointId,
                 m.Weapon.Id,
