@@ -39,7 +39,7 @@ public sealed class FireGunCommand : SimCommand
         // With no variant for the loaded ammo, the gun's base muzzle velocity is used.
         double v0 = loaded?.MuzzleVelocity ?? mount.Weapon.Gun.MuzzleVelocity;
         // Small random dispersion in bearing.
-        double wander = (state.Rng.NextDouble() - 0.5) * 2 * 0.003;
+        double wander = (state.Rng.NextDouble() - 0.5) * 2 * Ballistics.GunDispersionRadians;
 
         state.Shells.Add(new Shell(
             state.NextEntityId++, mount.Weapon, VesselId,
