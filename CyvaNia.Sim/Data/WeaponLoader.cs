@@ -32,7 +32,7 @@ public static class WeaponLoader
     /// Matching is exact and case-sensitive: "Torpedo" is rejected.
     /// </summary>
     static readonly string[] KnownTypes = { "torpedo", "gun", "depth_charge", "mine" };
-    static readonly string[] KnownMineKinds = { "bottom", "magnetic" };
+    static readonly string[] KnownMineKinds = { WeaponSpec.MineSpec.Bottom, WeaponSpec.MineSpec.Magnetic };
 
     /// <summary>
     /// A null variant returns without error. The caller checks whether the variant must exist. name
@@ -156,7 +156,7 @@ public static class WeaponLoader
             DataYaml.Require(id, m.ArmingSeconds >= 0, "mine.arming_seconds must be >= 0 (s)");
             // The kind check above has already thrown for unknown kinds, so the else branch
             // handles only magnetic mines.
-            if (m.Kind == "bottom")
+            if (m.Kind == WeaponSpec.MineSpec.Bottom)
             {
                 DataYaml.Require(id, m.MaxLayDepth > 0, "mine.max_lay_depth must be > 0 (m) for a bottom mine (shallow-water lay limit)");
             }
