@@ -26,7 +26,7 @@ public sealed class ReloadSpecOverlayCommand : SimCommand
         {
             // The path is resolved once per override and reused for every matching spec. Overrides
             // apply in list order, so a later one wins on the same field.
-            var path = OverlayField.Resolve(OverlayField.RootType(ov.Kind), ov.Path, $"{Domain}:{Version}");
+            var chain = OverlayField.Resolve(OverlayField.RootType(ov.Kind), ov.Path, $"{Domain}:{Version}");
 
             if (ov.Kind == OverlayTargetKind.Weapon)
             {
@@ -35,7 +35,7 @@ public sealed class ReloadSpecOverlayCommand : SimCommand
                 foreach (var weapon in LiveWeaponSpecs(state))
                 {
                     if (weapon.Id == ov.SpecId)
-                        OverlayField.Set(weapon, path, ov.Value);
+                        OverlayField.Set(weapon, chain, ov.Value);
                 }
             }
             else
@@ -45,7 +45,7 @@ public sealed class ReloadSpecOverlayCommand : SimCommand
                 foreach (var vessel in state.Vessels)
                 {
                     if (vessel.Spec.Id == ov.SpecId)
-                        OverlayField.Set(vessel.Spec, path, ov.Value);
+                        OverlayField.Set(vessel.Spec, chain, ov.Value);
                 }
             }
         }
