@@ -40,6 +40,6 @@ public sealed class ThrowDepthChargeCommand(int vesselId, string hardpointId, do
         // vessel's position.
         state.ThrownDepthCharges.Add(new ThrownDepthCharge(
             state.NextEntityId++, mount.Weapon, vessel.Id,
-            vessel.X, vessel.Y, Bearing, Elevation, charge.ThrowVelocity, System.Math.Max(1.0, FuseDepth)));
+            vessel.X, vessel.Y, Bearing, Elevation, charge.ThrowVelocity, Math.Max(1.0, FuseDepth)));
     }
 }

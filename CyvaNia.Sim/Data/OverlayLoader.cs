@@ -57,10 +57,10 @@ public static class OverlayLoader
     {
         var root = OverlayField.RootType(kind);
         // Ordinal ordering makes the list independent of YAML key order and the machine culture.
-        foreach (var (specId, fields) in targets.OrderBy(pair => pair.Key, System.StringComparer.Ordinal))
+        foreach (var (specId, fields) in targets.OrderBy(pair => pair.Key, StringComparer.Ordinal))
         {
             foreach (var (path, value) in
-                fields.OrderBy(pair => pair.Key, System.StringComparer.Ordinal))
+                fields.OrderBy(pair => pair.Key, StringComparer.Ordinal))
             {
                 // The resolved chain is discarded; the call only makes a bad path throw. Because
                 // Load throws as a whole, a bad path rejects the entire overlay.

@@ -44,7 +44,7 @@ public static class TipsLoader
 
         // The default string comparer is ordinal and case-sensitive, so "Helm1" and "helm1" are
         // distinct ids.
-        var seen = new System.Collections.Generic.HashSet<string>();
+        var seen = new HashSet<string>();
         foreach (var tip in spec.Tips)
         {
             // The id is checked before the other rules so that later messages can name the tip.

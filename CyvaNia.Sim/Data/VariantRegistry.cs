@@ -35,7 +35,7 @@ public static class VariantRegistry
         DataYaml.Require(id, spec.Domains.Count > 0, "at least one domain is required");
 
         // Ids are compared ordinally, so ids differing only in case count as distinct domains.
-        var domainIds = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+        var domainIds = new HashSet<string>(StringComparer.Ordinal);
         foreach (var d in spec.Domains)
         {
             DataYaml.Require(id, d.Id.Length > 0, "domain id is required");
@@ -52,7 +52,7 @@ public static class VariantRegistry
 
             // Version names only need to be unique within their domain; two domains may reuse a
             // name.
-            var versionNames = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+            var versionNames = new HashSet<string>(StringComparer.Ordinal);
             foreach (var v in d.Versions)
             {
                 DataYaml.Require(id, v.Name.Length > 0, $"domain '{d.Id}': every version needs a name");

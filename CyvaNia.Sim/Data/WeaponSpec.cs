@@ -1,3 +1,5 @@
+using CyvaNia.Sim.Entities;
+
 namespace CyvaNia.Sim.Data;
 
 /// <summary>
@@ -72,10 +74,10 @@ public sealed class WeaponSpec
         /// Returns null for AmmoKind.Default, for a missing loadout or for a missing variant.
         /// Firing then falls back to the gun's own muzzle velocity.
         /// </summary>
-        public AmmoVariantSpec? VariantFor(CyvaNia.Sim.Entities.AmmoKind kind) => kind switch
+        public AmmoVariantSpec? VariantFor(AmmoKind kind) => kind switch
         {
-            CyvaNia.Sim.Entities.AmmoKind.Ap => Ammo?.Ap,
-            CyvaNia.Sim.Entities.AmmoKind.He => Ammo?.He,
+            AmmoKind.Ap => Ammo?.Ap,
+            AmmoKind.He => Ammo?.He,
             _ => null,
         };
 
@@ -83,12 +85,12 @@ public sealed class WeaponSpec
         /// Matches lowercase "ap" and "he" exactly. Any other string, an empty one, or a missing
         /// loadout gives AmmoKind.Default.
         /// </summary>
-        public CyvaNia.Sim.Entities.AmmoKind DefaultAmmo =>
+        public AmmoKind DefaultAmmo =>
             Ammo?.Default switch
             {
-                "ap" => CyvaNia.Sim.Entities.AmmoKind.Ap,
-                "he" => CyvaNia.Sim.Entities.AmmoKind.He,
-                _ => CyvaNia.Sim.Entities.AmmoKind.Default,
+                "ap" => AmmoKind.Ap,
+                "he" => AmmoKind.He,
+                _ => AmmoKind.Default,
             };
     }
 
