@@ -16,13 +16,13 @@ public sealed class OverlaySpec
     public int Schema { get; set; }
 
     /// <summary>
-    /// <c>weapons: { <i>class_id</i>: { <i>field_path</i>: value, ... }, ... }</c> —
-    /// per-<see cref="WeaponSpec.Class"/> overrides.
+    /// <c>weapons: { <i>weapon_id</i>: { <i>field_path</i>: value, ... }, ... }</c> —
+    /// per-<see cref="WeaponSpec.Id"/> overrides.
     /// </summary>
     public Dictionary<string, Dictionary<string, double>> Weapons { get; set; } = new();
 
     /// <summary>
-    /// <c>vessels: { <i>base_id</i>: { <i>field_path</i>: value, ... }, ... }</c> —
+    /// <c>vessels: { <i>vessel_id</i>: { <i>field_path</i>: value, ... }, ... }</c> —
     /// per-<see cref="VesselSpec.Id"/> overrides.
     /// </summary>
     public Dictionary<string, Dictionary<string, double>> Vessels { get; set; } = new();

@@ -3,7 +3,7 @@ namespace CyvaNia.Sim.Data;
 /// <summary>Addressable spec kinds for overlay overrides.</summary>
 public enum OverlayTargetKind
 {
-    /// <summary><c>spec_id</c> is a <see cref="WeaponSpec.Class"/>.</summary>
+    /// <summary><c>spec_id</c> is a <see cref="WeaponSpec.Id"/>.</summary>
     Weapon,
 
     /// <summary><c>spec_id</c> is a <see cref="VesselSpec.Id"/>.</summary>
@@ -21,9 +21,9 @@ public enum OverlayTargetKind
 /// </remarks>
 /// <param name="Kind">Which spec collection <paramref name="SpecId"/> keys into.</param>
 /// <param name="SpecId">
-/// A <see cref="WeaponSpec.Class"/> or <see cref="VesselSpec.Id"/>, per <paramref name="Kind"/>.
+/// A <see cref="WeaponSpec.Id"/> or <see cref="VesselSpec.Id"/>, per <paramref name="Kind"/>.
 /// </param>
-/// <param name="Path">Dotted snake_case path, e.g. "seeker.sea_skimmer_clutter_factor".</param>
+/// <param name="Path">Dotted snake_case path, e.g. "torpedo.speed".</param>
 /// <param name="Value">Numeric value, converted to the target leaf's declared type.</param>
 public sealed record SpecOverride(
     OverlayTargetKind Kind,
