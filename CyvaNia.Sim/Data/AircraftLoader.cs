@@ -17,8 +17,7 @@ public static class AircraftLoader
 
     public static AircraftSpec LoadFile(string path)
     {
-        string id = Path.GetFileNameWithoutExtension(path);
-        return Load(File.ReadAllText(path), id);
+        return Load(File.ReadAllText(path), Path.GetFileNameWithoutExtension(path));
     }
 
     public static AircraftSpec Load(string yaml, string id)
