@@ -7,8 +7,8 @@ using YamlDotNet.Serialization;
 namespace CyvaNia.Sim.Data;
 
 /// <summary>
-/// Parses and validates a biome definition file (docs/design/BIOMES_AND_MAPS.md,
-/// "Biome definition files", schema 1). Pure logic: YAML text in
+/// Parses and validates a biome definition file (<c>data/biomes/*.yaml</c>,
+/// schema 1). Pure logic: YAML text in
 /// a validated <see cref="BiomeSpec"/> out — the caller reads the file and
 /// hands the text here, so this library stays testable from plain .NET.
 /// <para>

@@ -3,8 +3,8 @@ using System.Collections.Generic;
 namespace CyvaNia.Sim.Data;
 
 /// <summary>
-/// A parsed biome definition file (docs/design/BIOMES_AND_MAPS.md, "Biome
-/// definition files", schema 1). Mirrors the on-disk shape with
+/// A parsed biome definition file (<c>data/biomes/*.yaml</c>,
+/// schema 1). Mirrors the on-disk shape with
 /// snake_case property names mapped by the deserializer.
 /// </summary>
 public sealed class BiomeSpec

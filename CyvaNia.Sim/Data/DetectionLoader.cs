@@ -5,7 +5,7 @@ namespace CyvaNia.Sim.Data;
 
 /// <summary>
 /// Parses and validates a detection calibration file (schema 1;
-/// docs/DATA_FILES.md "Detection files"). Pure logic: YAML text in
+/// <c>data/detection.yaml</c>). Pure logic: YAML text in
 /// a validated <see cref="DetectionSpec"/> out — the caller reads the file
 /// and hands the text here, so this library stays testable from
 /// plain .NET.

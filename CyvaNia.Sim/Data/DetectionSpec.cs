@@ -1,8 +1,8 @@
 namespace CyvaNia.Sim.Data;
 
 /// <summary>
-/// The in-memory shape of a detection calibration file (docs/DATA_FILES.md
-/// "Detection files", schema 1): the visual and passive picture's values plus
+/// The in-memory shape of a detection calibration file (<c>data/detection.yaml</c>,
+/// schema 1): the visual and passive picture's values plus
 /// the contact log's evidence tuning. Mirrors the on-disk shape
 /// with snake_case property names mapped by the deserializer.
 /// <para>

@@ -8,7 +8,7 @@ namespace CyvaNia.Sim.Data;
 
 /// <summary>
 /// Parses and validates the authored helm file (schema 1; the
-/// authored numbers live in docs/DATA_FILES.md "Helm files"). Pure
+/// authored numbers live in <c>data/helm.yaml</c>). Pure
 /// logic: YAML text in a validated <see cref="HelmSpec"/> out — the caller
 /// reads the file and hands the text here, so this library stays testable
 /// from plain .NET.

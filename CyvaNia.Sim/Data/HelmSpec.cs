@@ -4,8 +4,8 @@ using YamlDotNet.Serialization;
 namespace CyvaNia.Sim.Data;
 
 /// <summary>
-/// The in-memory shape of one helm file (docs/DATA_FILES.md
-/// "Helm files"): the helm-assist presets the station bar's assist
+/// The in-memory shape of one helm file (<c>data/helm.yaml</c>):
+/// the helm-assist presets the station bar's assist
 /// control cycles, plus the default rung. Mirrors the on-disk shape with
 /// snake_case property names mapped by the deserializer.
 /// </summary>

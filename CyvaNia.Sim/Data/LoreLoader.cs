@@ -6,8 +6,8 @@ using YamlDotNet.Serialization;
 namespace CyvaNia.Sim.Data;
 
 /// <summary>
-/// Parses and validates a lore menu entry (schema 1; the authored-content
-/// contract is design/LORE.md "Lore entries"). Pure logic: YAML text in a
+/// Parses and validates a lore menu entry (schema 1;
+/// <c>data/lore/*.yaml</c>). Pure logic: YAML text in a
 /// validated <see cref="LoreSpec"/> out — the caller reads the file and
 /// hands the text here, so this library stays testable from
 /// plain .NET. An authored file that fails a rule is rejected whole.
@@ -91,7 +91,7 @@ public static class LoreLoader
 }
 
 /// <summary>
-/// The in-memory shape of a lore menu entry (LORE.md "Lore entries",
+/// The in-memory shape of a lore menu entry (<c>data/lore/*.yaml</c>,
 /// schema 1). Mirrors the on-disk shape with snake_case property names
 /// mapped by the deserializer.
 /// </summary>
