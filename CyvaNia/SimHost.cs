@@ -150,7 +150,6 @@ public partial class SimHost : Node3D
     private const float TorpedoTrailWidth = 9f;
     private MeshInstance3D _farSea = null!;
     private const float FarSeaPlaneY = -0.9f;
-    private const float OceanZoneRadius = 1500f;
     private const float ClimbOutSeconds = 3.5f;
     private const float DeckPrepFraction = 0.35f;
     private const float RecoveryWatchRange = 400f;
